@@ -1,0 +1,13 @@
+namespace BSSDashboard
+{
+    public partial class NetworkInformationDash
+    {
+        /// <summary>
+        /// Only loads the layout defined in XAML.
+        /// </summary>
+        public NetworkInformationDash()
+        {
+            InitializeComponent();
+        }
+    }
+}
