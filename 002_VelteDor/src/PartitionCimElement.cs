@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 
 using WDSoftwareServicesLib;
+using static VelteDor.Base;
 
 namespace VelteDor
 {

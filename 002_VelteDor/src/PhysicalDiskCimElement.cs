@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
 using WDSoftwareServicesLib;
+using static VelteDor.Base;
 
 namespace VelteDor
 {

@@ -96,7 +96,7 @@ namespace VelteDor
             {
                 DeleteOnCompletion = Base.GetBoolVal(mo, "DeleteOnCompletion");
                 Description = Base.GetStringVal(mo, "Description");
-                ElapsedTime = Base.GetTimeSpan(mo, "ElapsedTime");
+                ElapsedTime = Base.GetTimeSpanVal(mo, "ElapsedTime");
                 ErrorCode = Base.GetUInt16Val(mo, "ErrorCode");
                 // ErrorDescription is read from the "Description" property, so it always matches
                 // Description.
@@ -115,7 +115,7 @@ namespace VelteDor
                 State = GetJobState(mo, "State");
                 Status = Base.GetStringVal(mo, "Status");
                 StatusDescription = Base.GetStringArrayVal(mo, "StatusDescription");
-                TimeBeforeRemoval = Base.GetTimeSpan(mo, "TimeBeforeRemoval");
+                TimeBeforeRemoval = Base.GetTimeSpanVal(mo, "TimeBeforeRemoval");
                 TimeOfLastStateChange = Base.GetDateTimeVal(mo, "TimeOfLastStateChange");
                 TimeSubmitted = Base.GetDateTimeVal(mo, "TimeSubmitted");
                 UniqueId = Base.GetStringVal(mo, "UniqueId");
