@@ -93,7 +93,13 @@ namespace VelteDor
 			Preferred = 1,
 			Supported = 2,
 			Blacklisted = 3,
-			Unsupported = 4
+			Unsupported = 4,
+			JBOD = 5,
+			SystemDisk = 6,
+			Uninitialized_WrongFormat = 7,
+			Uninitialized_SMARTFailed = 8,
+			Unallocated = 9,
+			SATA = 10
 		};
 
 		public enum UsageEnum

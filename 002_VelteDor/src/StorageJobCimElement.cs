@@ -30,7 +30,7 @@ namespace VelteDor
         /// </summary>
         public enum // based on the native value
         JobStateEnum : int
-        { Unknown = 0, Other = 1, New = 2, Started = 3, Running = 4, Suspended = 5, ShuttingDown = 6, Completed = 7, Terminated = 8, Killed = 9, Exception = 10, Service = 11, QueryPending = 12, Reserved = 13 };
+        { Unknown = 0, Other = 1, New = 2, Started = 3, Running = 4, Suspended = 5, ShuttingDown = 6, Completed = 7, Terminated = 8, Killed = 9, Exception = 10, Service = 11, QueryPending = 12, Reserved = 13, CompletedWithErrors = 32768, CompletedWithFailedOrSkippedItems = 32769 };
 
         public enum // based on the native value
 

@@ -13,12 +13,12 @@ namespace VelteDor
         public enum OperationalStatusEnum
         {
             /// <summary>
-            /// Members take their position as value, 0 through 19, so reordering or inserting
+            /// Members take their position as value, 0 through 20, so reordering or inserting
             /// changes how raw numbers decode.
             /// </summary>
             Unknown, Other, OK, Degraded, Stressed, PredictiveFailure, Error, NonRecoverableError,
             Starting, Stopping, Stopped, InService, NoContact, LostCommunication, Aborted, Dormant,
-            SupportingEntityInError, Completed, PowerMode, Relocating
+            SupportingEntityInError, Completed, PowerMode, Relocating, Mismatch
         };
 
         /// <summary>

@@ -175,6 +175,8 @@ namespace VelteDor
             ByPolicy = 2,
             MajorityDisksUnhealthy = 3,
             Incomplete = 4,
+            PortCountLoss = 5,
+            NvMemoryCorruption = 6,
         }
 
         /// <summary>
@@ -213,7 +215,11 @@ namespace VelteDor
             /// </summary>
             Initializing = 36865,
             Rebuilding = 36866,
-            Verifying = 36868
+            Verifying = 36868,
+            Degraded = 36872,
+            Busy = 36880,
+            OK_Info = 36896,
+            FailedToMount = 36928
         }
 
         public enum OperationalStatusEnum : int
@@ -244,6 +250,8 @@ namespace VelteDor
             ActuallyDegraded = 49233,
             Detached = 53250,
             Incomplete = 53251,
+            LockedForDataReorganization = 53252,
+            NoRedundancy = 53253,
         }
     }
 }

@@ -29,5 +29,6 @@ namespace VelteDor
         PLATFORM_UNKNOWN = 0,
         PLATFORM_REDHAWK,
         PLATFORM_INFINITY,
+        WD_PLATFORM_IAMS,
     };
 }

@@ -15,9 +15,9 @@ namespace WDEnclosure
             Bay = 0;
             IsData = false;
             DataPort = 0;
-            // New instances start as FirmwareWarning and SATA rather than a neutral value, so
+            // New instances start as Warning and SATA rather than a neutral value, so
             // unset records read as real states.
-            Status = PhysicalDiskCimElement.HealthStatusEnum.FirmwareWarning;
+            Status = PhysicalDiskCimElement.HealthStatusEnum.Warning;
             SerialNumber = string.Empty;
             // Capacity is unsigned, so it cannot hold a negative size.
             Capacity = 0;

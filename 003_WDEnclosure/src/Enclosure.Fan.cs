@@ -60,6 +60,8 @@ namespace WDEnclosure
                 if (!itemProfiles.TryGetValue(profileName, out itemProfile))      //check if profile is not null     
                     Log.Debug("Unable to find profile {0} for {1}", profileName, Name);    
             }
+            if (itemProfile == null)
+                return;
 
             // populate the default PWM ranges from the config
             FanThrottle fanThrottle = null;
@@ -180,10 +182,10 @@ namespace WDEnclosure
 
                 if (outcome)
                 {
-                    SensorInfo inf = new SensorInfo(index: 0
-                                                    , sensor: Name
-                                                    , state: String.Empty
-                                                    , others: String.Empty
+                    SensorInfo inf = new SensorInfo(id: 0
+                                                    , name: Name
+                                                    , model: String.Empty
+                                                    , serialNum: String.Empty
                                                     , value: rpmValue
                                                    );
                     infoList.Add(inf);

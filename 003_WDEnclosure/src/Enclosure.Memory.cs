@@ -217,10 +217,10 @@ namespace WDEnclosure
                 // failed.
                 if (outcome)
                 {
-                    SensorInfo inf = new SensorInfo(index: 0
-                                                    , sensor: Name
-                                                    , state: String.Empty
-                                                    , others: String.Empty
+                    SensorInfo inf = new SensorInfo(id: 0
+                                                    , name: Name
+                                                    , model: String.Empty
+                                                    , serialNum: String.Empty
                                                     , value: gDegree
                                                    );
                     infoList.Add(inf);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WDEnclosureError = WDEnclosure.WDEnclosure.Error;
 using WDHWLib = WDHWLibDn.WDHWLib;
 
 namespace WDEnclosure {

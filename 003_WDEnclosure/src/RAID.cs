@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using WDEnclosureError = WDEnclosure.WDEnclosure.Error;
 using WDHWLib = WDHWLibDn.WDHWLib;
 /** @addtogroup WDEnclosure
  *      @{
