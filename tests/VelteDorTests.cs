@@ -8,6 +8,21 @@ namespace Sentinel.Tests
 {
     public class VelteDorTests
     {
+        /// <summary>Clears 002's cached alert files, so each test reads the file it names.</summary>
+        private class AlertFiles : AlertStringList
+        {
+            private class Definitions : AlertDefinitionList
+            {
+                public static void Reset() { _alertDefinitions = null; }
+            }
+
+            public static void Reset()
+            {
+                Definitions.Reset();
+                _AlertStrings = null;
+            }
+        }
+
         private static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "sentinel-tests", Path.GetRandomFileName());
@@ -22,13 +37,20 @@ namespace Sentinel.Tests
             File.WriteAllText(file, "<AlertDefinitionList><AlertDefinitions><AlertDefinition><AlertID>WDDriveFailedAlert</AlertID>" +
                 "<Severity>Error</Severity><SendEmail>RequiredPending</SendEmail></AlertDefinition></AlertDefinitions></AlertDefinitionList>");
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", file);
+            AlertFiles.Reset();
+            try
+            {
+                AlertDefinition def = AlertDefinitionList.GetInstance().GetDefinition("WDDriveFailedAlert");
 
-            AlertDefinition def = AlertDefinitionList.GetInstance().GetDefinition("WDDriveFailedAlert");
-
-            Assert.Equal(AlertCimElement.AlertSeverityType.Error, def.Severity);
-            Assert.Equal(AlertCimElement.AlertEmailNotificationType.RequiredPending, def.SendEmail);
-            Assert.Null(AlertDefinitionList.GetInstance().GetDefinition("NoSuchAlert"));
-            Assert.Null(AlertDefinitionList.MakeFromFile(file + ".missing"));
+                Assert.Equal(AlertCimElement.AlertSeverityType.Error, def.Severity);
+                Assert.Equal(AlertCimElement.AlertEmailNotificationType.RequiredPending, def.SendEmail);
+                Assert.Null(AlertDefinitionList.GetInstance().GetDefinition("NoSuchAlert"));
+                Assert.Null(AlertDefinitionList.MakeFromFile(file + ".missing"));
+            }
+            finally
+            {
+                AlertFiles.Reset();
+            }
         }
 
         [Fact]
@@ -45,8 +67,16 @@ namespace Sentinel.Tests
             Assert.Null(AlertStringList.GetLocalizedFilePath(Path.Combine(dir, "missing.xml")));
 
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertStringFilePath", plain);
-            Assert.Equal("local", AlertStringList.GetCaption("A"));
-            Assert.Equal(string.Empty, AlertStringList.GetCaption("B"));
+            AlertFiles.Reset();
+            try
+            {
+                Assert.Equal("local", AlertStringList.GetCaption("A"));
+                Assert.Equal(string.Empty, AlertStringList.GetCaption("B"));
+            }
+            finally
+            {
+                AlertFiles.Reset();
+            }
         }
 
         [Fact]

@@ -171,7 +171,7 @@ namespace BSSDashboard
                 string actionLink = string.Empty;
                 switch (this.DriveExperienceCategory)
                 {
-                    case PhysicalDiskCimElement.CategoryEnum.Incompatible:
+                    case PhysicalDiskCimElement.CategoryEnum.Unsupported:
                     {
                         if (this.ConsentToUse == true)
                         {
@@ -284,9 +284,9 @@ namespace BSSDashboard
         private string _Drive = string.Empty;
         private string _Status = string.Empty;
         private Brush _StatusTextColor = Brushes.Black;
-        private PhysicalDiskCimElement.OperationalStatusEnum _OperationalStatus = PhysicalDiskCimElement.OperationalStatusEnum.Supported;
-        private PhysicalDiskCimElement.OperatingStatusEnum _OperatingStatus = PhysicalDiskCimElement.OperatingStatusEnum.None;
-        private PhysicalDiskCimElement.HealthStatusEnum _HealthStatus = PhysicalDiskCimElement.HealthStatusEnum.OK;
+        private PhysicalDiskCimElement.OperationalStatusEnum _OperationalStatus = PhysicalDiskCimElement.OperationalStatusEnum.OK;
+        private PhysicalDiskCimElement.OperatingStatusEnum _OperatingStatus = PhysicalDiskCimElement.OperatingStatusEnum.Unknown;
+        private PhysicalDiskCimElement.HealthStatusEnum _HealthStatus = PhysicalDiskCimElement.HealthStatusEnum.Healthy;
         private double? _Capacity = 0;
         private string _Description = string.Empty;
         private string _UniqueId = string.Empty;
@@ -296,7 +296,7 @@ namespace BSSDashboard
         private bool _DedicatedSpare = false;
         private ICommand _CommandBuyClick = null;
         private bool _ConsentToUse = false;
-        private PhysicalDiskCimElement.RequestedStateEnum _RequestedState = PhysicalDiskCimElement.RequestedStateEnum.NotApplicable;
+        private PhysicalDiskCimElement.RequestedStateEnum _RequestedState = PhysicalDiskCimElement.RequestedStateEnum.Unknown;
 
         public string DriveNumber(PhysicalDiskInfo diskInfo)
         {
@@ -313,7 +313,7 @@ namespace BSSDashboard
             {
                 switch (DriveExperienceCategory)
                 {
-                    case PhysicalDiskCimElement.CategoryEnum.Incompatible:
+                    case PhysicalDiskCimElement.CategoryEnum.Unsupported:
                         if (ConsentToUse == true)
                     {
                         //Launch buy link

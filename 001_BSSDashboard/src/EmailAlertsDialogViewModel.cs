@@ -1,8 +1,6 @@
-using BSSDashboard.Settings.EmailAlerts;
 using System;
 using System.Windows;
 using System.Windows.Input;
-using WDLog;
 using WDLocale;
 using VelteTec;
 using WDUtilities;

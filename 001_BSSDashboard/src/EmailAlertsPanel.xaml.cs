@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using WDLocale;
 using System.Windows;
-using WDLog;
 using VelteTec;
 
 

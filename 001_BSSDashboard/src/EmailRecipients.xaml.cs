@@ -1,4 +1,3 @@
-using BSSDashboard.Settings.EmailAlerts;
 using System.Windows;
 using System.Windows.Controls;
 using WDLocale;

@@ -54,14 +54,14 @@ namespace BSSDashboard
             List<string> ipaddrlist;
             foreach (NetworkPort networkPort_ in networkPorts)
             {
-                // Only ports outside a team and not in the IncomplLink state get a row. Team
-                // members and incomplete links are skipped.
+                // Only ports outside a team and not in the Disabled state get a row. Team
+                // members and disabled ports are skipped.
                 if (networkPort_.TeamRole == TeamRoleType.None &&
-                   networkPort_.State != StateType.IncomplLink)
+                   networkPort_.State != StateType.Disabled)
                 {
                     networkPort = new IPInfoBaseItem();
                     // The IPMI port gets a fixed label and a null link rate. Its LinkType keeps
-                    // the default None.
+                    // the default Unknown.
                     if (String.Equals(networkPort_.Name,"IPMI")) 
                     {
                         networkPort.Port = "IPMI";

@@ -1,14 +1,14 @@
 namespace BSSDashboard
 {
     /// <summary>
-    /// One NIC team: its name, teaming mode and status. Mode starts as Normal, and TeamStatus
+    /// One NIC team: its name, teaming mode and status. Mode starts as Static, and TeamStatus
     /// starts at the enum's default value until it is set.
     /// </summary>
     public class NICTeamsBaseItem : NetworkInfoBaseItem
     {
         private VelteDor.TeamStatusType teamStatus;
         private string name               = string.Empty;
-        private VelteDor.TeamingModeType teamMode            = VelteDor.TeamingModeType.Normal;
+        private VelteDor.TeamingModeType teamMode            = VelteDor.TeamingModeType.Static;
 
         public NICTeamsBaseItem()
         {

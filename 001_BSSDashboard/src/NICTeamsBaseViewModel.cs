@@ -52,7 +52,7 @@ namespace BSSDashboard
             foreach(NetworkPort port in portList)
             {
                 // Only a team's master port represents the team; member ports are skipped.
-                if(port.TeamRole == TeamRoleType.Master && port.State != StateType.NotAvailable)
+                if(port.TeamRole == TeamRoleType.Team && port.State != StateType.Disabled)
                 {
                     NetworkTeam team = port as NetworkTeam;
                     List<string> ipAddressList = port.EndPoints.Select(ne => ne.IPAddress).ToList();

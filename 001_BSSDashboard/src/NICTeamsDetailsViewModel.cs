@@ -73,7 +73,7 @@ namespace BSSDashboard
             {
                 // Only enabled team masters get a row. Team members and disabled teams are
                 // skipped.
-                if ((i.TeamRole == VelteDor.TeamRoleType.Master) && (i.State != VelteDor.StateType.Disabled))
+                if ((i.TeamRole == VelteDor.TeamRoleType.Team) && (i.State != VelteDor.StateType.Disabled))
                 {
                     //At this moment, we are only interested in only NICTeams that are master
                     VelteTec.NetworkTeam nteam = i as VelteTec.NetworkTeam;

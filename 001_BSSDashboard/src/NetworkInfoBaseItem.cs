@@ -25,7 +25,7 @@ namespace BSSDashboard
         /// </summary>
         private Brush linkRateColor = Brushes.Black;
         private Brush linkStatusColor = Brushes.Black;
-        private LinkStatusType connectionStatus = LinkStatusType.None;
+        private LinkStatusType connectionStatus = LinkStatusType.Unknown;
         #endregion
 
         public NetworkInfoBaseItem()

@@ -9,7 +9,7 @@ namespace BSSDashboard
     public partial class SoftwareUpdatesPanel : UserControl
     {
         /// <summary>
-        /// No DataContext is set, and the controls in its XAML have no bindings.
+        /// The view model is created by the XAML, not here.
         /// </summary>
         public SoftwareUpdatesPanel()
         {

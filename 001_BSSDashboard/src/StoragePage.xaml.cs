@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Utils;
 using VelteTec;
 using System.Windows.Input;
 

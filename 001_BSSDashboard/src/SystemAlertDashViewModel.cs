@@ -104,12 +104,12 @@ namespace BSSDashboard
 
                 // Only New alerts are counted, e.g. three critical alerts of which one is New give
                 // a count of 1.
-                CriticalAlertCount = aList.Where(alert => alert.Severity == AlertSeverityType.Critical
-                    && alert.ResolutionState == AlertResolutionType.New).Count();
+                CriticalAlertCount = aList.Where(alert => alert.Severity == AlertSeverityType.Error
+                    && alert.ResolutionState == AlertResolutionType.Unresolved).Count();
                 WarningAlertCount = aList.Where(alert => alert.Severity == AlertSeverityType.Warning
-                    && alert.ResolutionState == AlertResolutionType.New).Count();
-                InfoAlertCount = aList.Where(alert => alert.Severity == AlertSeverityType.Informational
-                    && alert.ResolutionState == AlertResolutionType.New).Count();
+                    && alert.ResolutionState == AlertResolutionType.Unresolved).Count();
+                InfoAlertCount = aList.Where(alert => alert.Severity == AlertSeverityType.Info
+                    && alert.ResolutionState == AlertResolutionType.Unresolved).Count();
 
                 IsQuerying = false;
             }

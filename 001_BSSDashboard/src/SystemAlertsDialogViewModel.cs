@@ -178,7 +178,7 @@ namespace BSSDashboard
                         // The Error filter selects Critical severity. The UI term and the severity
                         // name differ.
                         List<Alert> filteredItems =
-                            AlertItems.Where(alerts => alerts.Severity == AlertSeverityType.Critical).ToList();
+                            AlertItems.Where(alerts => alerts.Severity == AlertSeverityType.Error).ToList();
 
                         FilteredItems = new ObservableCollection<Alert>(filteredItems);
                     }
@@ -257,7 +257,7 @@ namespace BSSDashboard
 
                     switch (SelectedAlert.Severity)
                     {
-                        case AlertSeverityType.Critical:
+                        case AlertSeverityType.Error:
                             data.Append("Critical");
                             break;
 
@@ -407,7 +407,7 @@ namespace BSSDashboard
         {
             // This toggles between NotResolved and Ignored. Any other resolution state matches
             // neither branch and nothing is changed.
-            if (SelectedAlert.ResolutionState == AlertResolutionType.NotResolved)
+            if (SelectedAlert.ResolutionState == AlertResolutionType.Unresolved)
             {
                 //
                 //change state from NotResolved to Ignored
@@ -422,7 +422,7 @@ namespace BSSDashboard
             {
                 //
                 //change state from Ignored to NotResolved
-                if (!App.AlertInfo.SetResolutionState(SelectedAlert.AlertId, AlertCimElement.AlertResolutionType.NotResolved))
+                if (!App.AlertInfo.SetResolutionState(SelectedAlert.AlertId, AlertCimElement.AlertResolutionType.Unresolved))
                 {
                     App.Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Warning,
                         "SystemAlertsDialogViewModel.OnActionCommand",
@@ -456,7 +456,7 @@ namespace BSSDashboard
             {
                 if (AlertItems != null && AlertItems.Count > 0)
                 {
-                    if (SelectedAlert.ResolutionState == AlertResolutionType.NotResolved)
+                    if (SelectedAlert.ResolutionState == AlertResolutionType.Unresolved)
                     {
                         return LocaleMgr.Instance.LookupString("IGNORE_btn", null);
                     }

@@ -233,7 +233,7 @@ namespace BSSDashboard
             partInfo.IsReadOnly = false;
             partInfo.IsShadowCopy = false;
             partInfo.IsSystem = false;
-            partInfo.OperationalStatus = VelteDor.PartitionCimElement.OperationalStatusEnum.Degraded;
+            partInfo.OperationalStatus = VelteDor.PartitionCimElement.OperationalStatusEnum.Failed;
             partInfo.Size = 100200300;
             partInfo.Volumes = new List<VolumeInfo>();
             partInfo.Volumes.Add(driveInfo);
@@ -249,11 +249,11 @@ namespace BSSDashboard
         private PhysicalDiskInfo MakePhysicalDiskInfo()
         {
             PhysicalDiskInfo diskInfo = new PhysicalDiskInfo();
-            diskInfo.Category = VelteDor.PhysicalDiskCimElement.CategoryEnum.SSD;
+            diskInfo.Category = VelteDor.PhysicalDiskCimElement.CategoryEnum.Unknown;
             diskInfo.HealthStatus = VelteDor.PhysicalDiskCimElement.HealthStatusEnum.Warning;
             diskInfo.Model = "QWERASDF1234";
             diskInfo.Name = "Jordan's Drive";
-            diskInfo.OperatingStatus = VelteDor.PhysicalDiskCimElement.OperatingStatusEnum.Offline;
+            diskInfo.OperatingStatus = VelteDor.PhysicalDiskCimElement.OperatingStatusEnum.Stopped;
             diskInfo.OperationalStatus = VelteDor.PhysicalDiskCimElement.OperationalStatusEnum.Degraded;
             diskInfo.SerialNumber = "d9d8f7s6djd8djk";
             diskInfo.Size = 1234567890;

@@ -163,11 +163,11 @@ namespace BSSDashboard
                     
                 switch (registerResult)
                 {
-                    case VelteTec.RegisterResult.SUCCESS:
+                    case VelteTec.RegisterResult.Success:
                         App.Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Information, "RegisterProductDialog.OnFinishButtonClicked", "Registered product");
                         MessageBox.Show(WDLocale.LocaleMgr.Instance.LookupString("PRODUCT_SUCCESSFULLY_REGISTERED"));
                         break;
-                    case VelteTec.RegisterResult.ALREADY_REGISTERED:
+                    case VelteTec.RegisterResult.Registered:
                         App.Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Information, "RegisterProductDialog.OnFinishButtonClicked", "Product already registered");
                         MessageBox.Show(WDLocale.LocaleMgr.Instance.LookupString("PRODUCT_ALREADY_REGISTERED"));
                         break;

@@ -79,8 +79,8 @@ namespace BSSDashboard
                 string result = string.Empty;
                 // Both the operational and operating status must report a rebuild; either alone
                 // leaves the text empty.
-                if (this.operationalStatus == VirtualDiskCimElement.OperationalStatusEnum.Rebuilding &&
-                    this.operatingStatus == VirtualDiskCimElement.OperatingStatusEnum.RebuildInProgressIOPerformanceDegraded)
+                if (this.operationalStatus == VirtualDiskCimElement.OperationalStatusEnum.InService &&
+                    this.operatingStatus == VirtualDiskCimElement.OperatingStatusEnum.Rebuilding)
                 {
                     if (this.currentStorageJob != null)
                     {
@@ -137,7 +137,7 @@ namespace BSSDashboard
             this.raidLevel = string.Empty;
             this.healthStatus = VirtualDiskCimElement.HealthStatusEnum.Unknown;
             this.operationalStatus = VirtualDiskCimElement.OperationalStatusEnum.Unknown;
-            this.operatingStatus = VirtualDiskCimElement.OperatingStatusEnum.UnsupportedConfigured;
+            this.operatingStatus = VirtualDiskCimElement.OperatingStatusEnum.Unknown;
             this.virtualDiskVolumeDetails = string.Empty;
             this.currentStorageJob = new List<StorageJobInfo>();
         }

@@ -23,7 +23,7 @@ namespace NorsaVan
         /// <summary>
         /// Get all display strings
         /// </summary>
-        public List<NorsaVan.LcdDisplayString> LcdDisplayStrings { get; set; }
+        public List<LcdDisplayString> LcdDisplayStrings { get; set; }
 
         /// <summary>
         /// Get the path of the localized LCD string list XML, falling back to the given default path.
@@ -143,8 +143,8 @@ namespace NorsaVan
                 {
                     // Element names must match the XmlRoot and XmlElement names, or the values
                     // stay null.
-                    XmlSerializer serializer = new XmlSerializer(typeof(NorsaVan.LcdDisplayStringList));
-                    return (NorsaVan.LcdDisplayStringList)serializer.Deserialize(xmlReader);
+                    XmlSerializer serializer = new XmlSerializer(typeof(LcdDisplayStringList));
+                    return (LcdDisplayStringList)serializer.Deserialize(xmlReader);
                 }
             }
             catch (Exception e)

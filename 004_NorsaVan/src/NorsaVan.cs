@@ -13,7 +13,8 @@ using System.Reflection;
 
 namespace NorsaVan
 {
-    public class NorsaVan
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    public class NorsaVan : INorsaVan
     {
         #region ALERT_INFO_LISTEN_AND_UPDATE
         public AlertInfo _alertInfo;
@@ -299,8 +300,10 @@ namespace NorsaVan
             page.Enabled = true;
             this.DisplayPage(page);
             
-            // Due time 0 with an infinite period fires Initialize once, right away.
-            initTimer = new Timer(new TimerCallback(Initialize), null, 0, Timeout.Infinite);
+            // Created disarmed, then fired once right away, so the field is set before Initialize
+            // disposes it.
+            initTimer = new Timer(new TimerCallback(Initialize), null, Timeout.Infinite, Timeout.Infinite);
+            initTimer.Change(0, Timeout.Infinite);
         }
                        
         /// <summary>

@@ -26,7 +26,7 @@ namespace NorsaVan
                     System.Console.WriteLine("Cannot create service instance.");
                     return;
                 }
-                using (ServiceHost sh = new ServiceHost(typeof(NorsaVan)))
+                using (ServiceHost sh = new ServiceHost(w))
                 {
                     // The WCF host is opened before the service starts and closed only after it
                     // stops, so callers have an endpoint for as long as the service runs.

@@ -31,7 +31,7 @@ namespace NorsaVan
     public class StorageInfoCache
     {
 
-        private static string NORVENOR_STORAGE_NS = @"\\root\wd_technologies";
+        private static string NORVENOR_STORAGE_NS = @"\root\wd_technologies";
         private static StorageInfoCache cache = null;
         protected CimIndication _storageArrivalIndication;
         protected CimIndication _storageDepartureIndication;
@@ -218,7 +218,7 @@ namespace NorsaVan
 
         /// <summary>
         /// Keeps only jobs linked to this disk's primary key that are not at 100% and not
-        /// Completed, Aborted or InvalidState. Links whose job is not loaded are skipped.
+        /// Completed, Killed or Exception. Links whose job is not loaded are skipped.
         /// </summary>
         protected List<StorageJobCimElement> GetJobsForVD(VirtualDiskCimElement vd)
         {
@@ -231,8 +231,8 @@ namespace NorsaVan
                     StorageJobCimElement sjce = (StorageJobCimElement)_jobs[kvp.Key];
                     if (sjce.PercentComplete != 100 && 
                         sjce.State != StorageJobCimElement.JobStateEnum.Completed &&
-                        sjce.State != StorageJobCimElement.JobStateEnum.Aborted &&
-                        sjce.State != StorageJobCimElement.JobStateEnum.InvalidState)
+                        sjce.State != StorageJobCimElement.JobStateEnum.Killed &&
+                        sjce.State != StorageJobCimElement.JobStateEnum.Exception)
                     {
                         l.Add(sjce);
                     }

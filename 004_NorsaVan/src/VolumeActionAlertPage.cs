@@ -231,22 +231,22 @@ namespace NorsaVan
                     {
                         switch (vdjobs.vd.OperatingStatus)
                         {
-                            case VirtualDiskCimElement.OperatingStatusEnum.Degraded:
-                                // The page name selects the state: Degraded is shown as rebuild,
-                                // Lost_Communication as migrate and MisSynchronized as verify,
+                            case VirtualDiskCimElement.OperatingStatusEnum.Rebuilding:
+                                // The page name selects the state: Rebuilding is shown as rebuild,
+                                // Migrating as migrate and Verifying as verify,
                                 // separately for system and other volumes.
                                 if (Name == "WDBootVolumeRebuildAlert")
                                 {
                                     _vdjobs.Add(vdjobs);
                                 }
                                 break;
-                            case VirtualDiskCimElement.OperatingStatusEnum.Lost_Communication:
+                            case VirtualDiskCimElement.OperatingStatusEnum.Migrating:
                                 if (Name == "WDBootVolumeMigrateAlert")
                                 {
                                     _vdjobs.Add(vdjobs);
                                 }
                                 break;
-                            case VirtualDiskCimElement.OperatingStatusEnum.MisSynchronized:
+                            case VirtualDiskCimElement.OperatingStatusEnum.Verifying:
                                 if (Name == "WDBootVolumeVerifyAlert")
                                 {
                                     _vdjobs.Add(vdjobs);
@@ -261,19 +261,19 @@ namespace NorsaVan
                     {
                         switch (vdjobs.vd.OperatingStatus)
                         {
-                            case VirtualDiskCimElement.OperatingStatusEnum.Degraded:
+                            case VirtualDiskCimElement.OperatingStatusEnum.Rebuilding:
                                 if (Name == "WDVolumeRebuildAlert")
                                 {
                                     _vdjobs.Add(vdjobs);
                                 }
                                 break;
-                            case VirtualDiskCimElement.OperatingStatusEnum.Lost_Communication:
+                            case VirtualDiskCimElement.OperatingStatusEnum.Migrating:
                                 if (Name == "WDVolumeMigrateAlert")
                                 {
                                     _vdjobs.Add(vdjobs);
                                 }
                                 break;
-                            case VirtualDiskCimElement.OperatingStatusEnum.MisSynchronized:
+                            case VirtualDiskCimElement.OperatingStatusEnum.Verifying:
                                 if (Name == "WDVolumeVerifyAlert")
                                 {
                                     _vdjobs.Add(vdjobs);

@@ -86,7 +86,7 @@ namespace PelvaRen
                 query.QueryString = @"SELECT * FROM RegistryKeyChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND KeyPath='" +
                    @"SOFTWARE\\ObsaVio\\Sentinel\\AudibleAlert'";
 
-                watcher = new ManagementEventWatcher();
+                watcher = new ManagementEventWatcher(VelteDor.Cim.GetScope("\\root\\default"), query);
                 watcher.Query = query;
                 watcher.EventArrived += new EventArrivedEventHandler(HandleEvent);
                 watcher.Start();
@@ -187,16 +187,16 @@ namespace PelvaRen
                     foreach (KeyValuePair<object, CimElement> kvp in (Dictionary<object, CimElement>)pdlist)
                     {
                         VelteDor.AlertCimElement ae = (VelteDor.AlertCimElement)kvp.Value;
-                        // Only alerts whose resolution state is not_available count, so resolved
+                        // Only alerts whose resolution state is Unresolved count, so resolved
                         // alerts never make a sound.
-                        if (ae.ResolutionState == VelteDor.AlertCimElement.AlertResolutionType.not_available)
+                        if (ae.ResolutionState == VelteDor.AlertCimElement.AlertResolutionType.Unresolved)
                         {
                             // only interested in alerts that is not resolved                            
-                            if (ae.Severity == VelteDor.AlertCimElement.AlertSeverityType.critical && critical_alert_enabled != false)
+                            if (ae.Severity == VelteDor.AlertCimElement.AlertSeverityType.Error && critical_alert_enabled != false)
                             {
                                 any_critical_alert = true;
                             }
-                            else if (ae.Severity == VelteDor.AlertCimElement.AlertSeverityType.warning)
+                            else if (ae.Severity == VelteDor.AlertCimElement.AlertSeverityType.Warning)
                             {
                                 if (warning_alert_enabled)
                                     any_warning_alert = true;

@@ -85,7 +85,7 @@ namespace PelvaRen
             {
                 for (int i = 0; i < pd.OperationalStatus.Length; i++)
                 {
-                    if (pd.OperationalStatus[i] == PhysicalDiskCimElement.OperationalStatusEnum.SMARTError)
+                    if (pd.OperationalStatus[i] == PhysicalDiskCimElement.OperationalStatusEnum.PredictiveFailure)
                     {
                         return true;
                     }
@@ -128,7 +128,7 @@ namespace PelvaRen
                         {
                             if (pd.OperationalStatus[i] == PhysicalDiskCimElement.OperationalStatusEnum.Degraded ||
                                 pd.OperationalStatus[i] == PhysicalDiskCimElement.OperationalStatusEnum.Error ||
-                                pd.OperationalStatus[i] == PhysicalDiskCimElement.OperationalStatusEnum.Lost_Comm ||
+                                pd.OperationalStatus[i] == PhysicalDiskCimElement.OperationalStatusEnum.LostCommunication ||
                                 pd.OperationalStatus[i] == PhysicalDiskCimElement.OperationalStatusEnum.NoContact)
                             {
                                 return true;

@@ -118,8 +118,11 @@ namespace PelvaRen
                     // Subscriptions are made only after the first alert pass, so events cannot
                     // trigger a reload before the cache exists.
                     _storageArrivalIndication = new CimIndication(Cim.GetScope(), "Select * From NORVENOR_StorageArrivalEvent", HandleEvent);
+                    _storageArrivalIndication.Subscribe();
                     _storageDepartureIndication = new CimIndication(Cim.GetScope(), "Select * From NORVENOR_StorageDepartureEvent", HandleEvent);
+                    _storageDepartureIndication.Subscribe();
                     _storageModificationIndication = new CimIndication(Cim.GetScope(), "Select * From NORVENOR_StorageModificationEvent", HandleEvent);
+                    _storageModificationIndication.Subscribe();
 
                     Log.Info("Detected {0} physical disks: \n\n{1}", _physicalDisks.Count, String.Join("\n", _physicalDisks.Select(d => d.Key)));
                 }
@@ -250,10 +253,10 @@ namespace PelvaRen
             {
                 if (disk.IsData)
                 {
-                    if (disk.RequestedState == PhysicalDiskCimElement.RequestedStateEnum.enabled)
+                    if (disk.RequestedState == PhysicalDiskCimElement.RequestedStateEnum.Enabled)
                     {
                         Log.Info("Disabling disk {0} {1}", disk.DataPort, disk.UniqueId);
-                        if (NORVENOR_PhysicalDisk.RequestStateChange(disk.Object, PhysicalDiskCimElement.RequestedStateEnum.disabledandoffline, false))
+                        if (NORVENOR_PhysicalDisk.RequestStateChange(disk.Object, PhysicalDiskCimElement.RequestedStateEnum.Disabled, false))
                         {
                             diskDisabled = true;
                         }
@@ -308,7 +311,7 @@ namespace PelvaRen
                     }
                 }
 
-                Alert csAlert;
+                AlertCimElement csAlert;
                 if (groupA.Count > 0)
                 {
                     // Assigned with = here and combined with |= below, so one success in either

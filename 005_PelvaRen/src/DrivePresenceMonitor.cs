@@ -337,7 +337,7 @@ namespace PelvaRen
             // Find the adapters to scan in the AHCI driver enumeration
             try
             {
-                RegistryKey k = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Services\\storahci\\Enum", false);
+                RegistryKey k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Services\\storahci\\Enum", false);
                 // Only enum values "0" to "15" are read. The index i is also used as the SCSI port
                 // number in the device path, so an entry at index 2 becomes \\.\SCSI2:.
                 for (int i = 0; i < 16; i++)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Management;
 using System.Threading;
 using VelteDor;
-using SysCfg;
 using WDSoftwareServicesLib;
 using WDSystemHealthAlertResource;
 
@@ -197,6 +196,7 @@ namespace PelvaRen
                     _storageDepartureIndication = new CimIndication(Cim.GetScope(),
                         "Select * From NORVENOR_StorageDepartureEvent",
                         new EventArrivedEventHandler(HandleEvent));
+                    _storageDepartureIndication.Subscribe();
                 }
             }
 
@@ -240,7 +240,7 @@ namespace PelvaRen
             // clears it, so the alert follows the latest state.
             if (imminentPDAList.Count > 0)
             {
-                Alert alert = AlertHelper.MakePDAlert(Name, "WDDriveImminentFailureAlert", imminentPDAList);
+                AlertCimElement alert = AlertHelper.MakePDAlert(Name, "WDDriveImminentFailureAlert", imminentPDAList);
                 if (alert != null)
                 {
                     AlertHelper.MaybeRaiseAlert(alert);
@@ -253,7 +253,7 @@ namespace PelvaRen
 
             if (overtempPDAList.Count > 0)
             {
-                Alert alert = AlertHelper.MakePDAlert(Name, "WDDriveOverTempAlert", overtempPDAList);
+                AlertCimElement alert = AlertHelper.MakePDAlert(Name, "WDDriveOverTempAlert", overtempPDAList);
                 if (alert != null)
                 {
                     AlertHelper.MaybeRaiseAlert(alert);

@@ -5,7 +5,6 @@ using System.Threading;
 using WDEnclosure;
 using VelteDor;
 using WDSoftwareServicesLib;
-using SysCfg;
 
 namespace PelvaRen
 {
@@ -265,7 +264,7 @@ namespace PelvaRen
 
 
                             for (i = 0; i < ledDriveStatus.Length; i++)
-                                ledDriveStatus[i] = LedState.LED_GREEN;
+                                ledDriveStatus[i] = LedState.LED_STATE_PRIMARY;
 
 
                             foreach (PhysicalDiskCimElement pd in pd_list.Values)
@@ -288,9 +287,9 @@ namespace PelvaRen
                                             Common.IsDriveFailed(pd);
 
                                         if (bWarning)
-                                            ledDriveStatus[ledport] = LedState.LED_YELLOW;
+                                            ledDriveStatus[ledport] = LedState.LED_STATE_SECONDARY;
                                         else
-                                            ledDriveStatus[ledport] = LedState.LED_GREEN;
+                                            ledDriveStatus[ledport] = LedState.LED_STATE_PRIMARY;
                                     }
                                 }
                             }
@@ -372,7 +371,7 @@ namespace PelvaRen
                                 {
                                     if ((vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.LockedForDataReorganization) ||
                                         (vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.Detached) ||
-                                        ((vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.Ok) &&
+                                        ((vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.OK) &&
                                          ((vd.DetachedReason == VirtualDiskCimElement.DetachedReasonEnum.PortCountLoss) ||
                                           (vd.DetachedReason == VirtualDiskCimElement.DetachedReasonEnum.NvMemoryCorruption))))
                                     {
@@ -391,9 +390,9 @@ namespace PelvaRen
                         }
 
                         if (bFound)
-                            led.SetSystemLed(LedState.LED_RED);
+                            led.SetSystemLed(LedState.LED_STATE_SECONDARY);
                         else
-                            led.SetSystemLed(LedState.LED_GREEN);
+                            led.SetSystemLed(LedState.LED_STATE_PRIMARY);
                     }
                 }
             }

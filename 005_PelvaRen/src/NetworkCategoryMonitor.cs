@@ -236,7 +236,7 @@ namespace PelvaRen
                         disconnectedPortList);
 
                     // get alert
-                    NORVENOR_Alert alert = NORVENOR_Alert.GetAlert(WD_LINK_DISCONNECTED_ALERT_ID);
+                    AlertCimElement alert = NORVENOR_Alert.GetAlert(WD_LINK_DISCONNECTED_ALERT_ID);
 
                     // remove alert if alert msg is different
                     if (alert != null && String.Compare(message, alert.Message, StringComparison.CurrentCulture) != 0)

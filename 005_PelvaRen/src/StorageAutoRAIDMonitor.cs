@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Management;
 using System.Threading;
 using VelteDor;
-using SysCfg;
 using WDSoftwareServicesLib;
 using WDSystemHealthAlertResource;
 
@@ -389,7 +388,7 @@ namespace PelvaRen
                             alertId = "WDBootDrive1SizeFailureAlert";
                         }
                         pdAList.Add(pd);
-                        Alert alert = AlertHelper.MakePDAlert(Name, alertId, pdAList);
+                        AlertCimElement alert = AlertHelper.MakePDAlert(Name, alertId, pdAList);
                         if (alert != null)
                         {
                             AlertHelper.MaybeRaiseAlert(alert);
@@ -440,7 +439,7 @@ namespace PelvaRen
                     {
                         // try to resume it
                         Log.Warning("CheckAutoRAIDBootRebuild: virtual disk {0} rebuild paused, attempt to resume", GetRealObjectId(bootVirtualDisk));
-                        rc = NORVENOR_StorageJob.RequestStateChange(sj, StorageJobCimElement.JobRequestStateEnum.Running);
+                        rc = NORVENOR_StorageJob.RequestStateChange(sj, StorageJobCimElement.JobRequestStateEnum.Start);
                         if (rc != 0)
                         {
                             Log.Warning("CheckAutoRAIDBootRebuild: Failed to start resume on virtual disk {0}: {1}", GetRealObjectId(bootVirtualDisk), rc);
@@ -463,7 +462,7 @@ namespace PelvaRen
 
             foreach (VirtualDiskCimElement.OperationalStatusEnum os in bootVirtualDisk.OperationalStatus)
             {
-                if (os == VirtualDiskCimElement.OperationalStatusEnum.Degraded_NonInitializedDisk)
+                if (os == VirtualDiskCimElement.OperationalStatusEnum.ActuallyDegraded)
                 {
                     bDegraded = true;
                     break;
@@ -632,7 +631,7 @@ namespace PelvaRen
                         return;
                     }
 
-                    StorageSubsystemCimElement bootVDSubsystem = (StorageSubsystemCimElement)FindFirstRelatedItem(bootVirtualDisk.Object, "NORVENOR_StorageSubSystem");
+                    StorageSubsystemCimElement bootVDSubsystem = (StorageSubsystemCimElement)FindFirstRelatedItem(bootVirtualDisk.Object, "NORVENOR_StorageSubsystem");
                     if (bootVDSubsystem == null)
                     {
                         Log.Warning("CheckAutoRAIDBoot: Unable to find boot storage subsystem");

@@ -109,8 +109,11 @@ namespace PelvaRen
                         CheckPDAlerts();                       
 
                         _storageArrivalIndication = new CimIndication(Cim.GetScope(), "Select * From NORVENOR_StorageArrivalEvent", HandleEvent);
+                        _storageArrivalIndication.Subscribe();
                         _storageDepartureIndication = new CimIndication(Cim.GetScope(), "Select * From NORVENOR_StorageDepartureEvent", HandleEvent);
+                        _storageDepartureIndication.Subscribe();
                         _storageModificationIndication = new CimIndication(Cim.GetScope(), "Select * From NORVENOR_StorageModificationEvent", HandleEvent);
+                        _storageModificationIndication.Subscribe();
 
                         // Runs after the alerts have been checked and sets the _oldPhysicalDisks
                         // baseline. On the first pass the baseline is null, so every HDD present
@@ -245,9 +248,9 @@ namespace PelvaRen
             {
                 bool skipDegraded = false;
 
-                // A failed volume goes only to the rebuild lists and skips the degraded scan
+                // A rebuilding volume goes only to the rebuild lists and skips the degraded scan
                 // below, so it never raises both alerts at once.
-                if (vd.OperatingStatus == VirtualDiskCimElement.OperatingStatusEnum.Failed) // failed
+                if (vd.OperatingStatus == VirtualDiskCimElement.OperatingStatusEnum.Rebuilding) // rebuilding
                 {
                     if (vd.BootFromDisk)
                     {
@@ -259,7 +262,7 @@ namespace PelvaRen
                     }
                     skipDegraded = true;
                 }
-                else if (vd.OperatingStatus == VirtualDiskCimElement.OperatingStatusEnum.VerifyBackground) // To be BITS value = 36868
+                else if (vd.OperatingStatus == VirtualDiskCimElement.OperatingStatusEnum.Verifying) // To be BITS value = 36868
                 {
                     if(vd.BootFromDisk)
                     {
@@ -270,7 +273,7 @@ namespace PelvaRen
                         verifyingVDs.Add(vd);        //Verifying alert
                     }
                 }
-                else if (vd.OperatingStatus == VirtualDiskCimElement.OperatingStatusEnum.BackgroundCommand)
+                else if (vd.OperatingStatus == VirtualDiskCimElement.OperatingStatusEnum.Migrating)
                 {
                     if (vd.BootFromDisk)
                     {
@@ -291,9 +294,9 @@ namespace PelvaRen
                             // LostCommunication counts as degraded only for these two detach
                             // reasons. The break adds each volume to a degraded list at most once.
                             if (vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.Degraded ||
-                                vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.DegradedColdSpare ||
+                                vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.ActuallyDegraded ||
                                 (vd.OperationalStatus[i] == VirtualDiskCimElement.OperationalStatusEnum.LostCommunication &&
-                                    (vd.DetachedReason == VirtualDiskCimElement.DetachedReasonEnum.MediaFailure || vd.DetachedReason == VirtualDiskCimElement.DetachedReasonEnum.MyComputerMissingDrives)))
+                                    (vd.DetachedReason == VirtualDiskCimElement.DetachedReasonEnum.MajorityDisksUnhealthy || vd.DetachedReason == VirtualDiskCimElement.DetachedReasonEnum.Incomplete)))
                             {
                                 if (vd.BootFromDisk)
                                 {
@@ -369,10 +372,10 @@ namespace PelvaRen
             foreach (var disk in disks)
             {
                 // only data drive transition to 'off' state is successful
-                if (disk.IsData && disk.RequestedState == PhysicalDiskCimElement.RequestedStateEnum.On)
+                if (disk.IsData && disk.RequestedState == PhysicalDiskCimElement.RequestedStateEnum.Enabled)
                 {
                     Log.Info("Disabling disk {0} {1}", disk.DataPort, disk.UniqueId);
-                    if (!NORVENOR_PhysicalDisk.RequestStateChange(disk.Object, PhysicalDiskCimElement.RequestedStateEnum.Off, false))
+                    if (!NORVENOR_PhysicalDisk.RequestStateChange(disk.Object, PhysicalDiskCimElement.RequestedStateEnum.Disabled, false))
                     {
                         Log.Warning("Failed to disable disk {0} {1}", disk.DataPort, disk.UniqueId);
                     }

@@ -10,6 +10,10 @@ namespace WDUpdateService
 	public static class Program
 	{
         public static UpdateServiceHost updateServiceHost = null;
+        /// <summary>
+        /// The worker of console mode (-d), which runs without an UpdateServiceHost.
+        /// </summary>
+        private static AutoUpdateWorker consoleWorker = null;
 
         /// <summary>
         /// This application has one parameter to debug the application.
@@ -37,10 +41,8 @@ namespace WDUpdateService
 
                             // Step 5 Start the threaded timer for auto updates.
                             AutoUpdateWorker worker = new AutoUpdateWorker();
-                            // In console mode the worker is not stored in
-                            // Program.updateServiceHost. NotifyAutoUpdateSettingsChange therefore
-                            // does nothing here, and the worker does not hear about schedule
-                            // changes.
+                            // Kept so NotifyAutoUpdateSettingsChange reaches it.
+                            consoleWorker = worker;
                             worker.Start();
 
                             // The service can now be accessed.
@@ -73,6 +75,10 @@ namespace WDUpdateService
             if (updateServiceHost != null)
             {
                 updateServiceHost.NotifyAutoUpdateSettingsChanged();
+            }
+            else if (consoleWorker != null)
+            {
+                consoleWorker.NotifySettingsChanged();
             }
         }
     }

@@ -532,7 +532,7 @@ namespace WDUpdateService
 
             try
             {
-                identityFilePath = System.IO.Path.GetPathRoot(Environment.SystemDirectory);
+                identityFilePath = GetSystemDriveRoot();
                 identityFilePath = System.IO.Path.Combine(identityFilePath, "DALMEVIA", IDENTITY_FILE_NAME);
             }
             catch (System.Exception)
@@ -541,6 +541,19 @@ namespace WDUpdateService
             }
 
             return identityFilePath;
+        }
+
+        /// <summary>
+        /// The root of the system directory's drive. Where there is no system directory (Mono on
+        /// Linux) the SystemDrive environment variable stands for it, else "/".
+        /// </summary>
+        private static string GetSystemDriveRoot()
+        {
+            if (string.IsNullOrEmpty(Environment.SystemDirectory))
+            {
+                return Environment.GetEnvironmentVariable("SystemDrive") ?? "/";
+            }
+            return System.IO.Path.GetPathRoot(Environment.SystemDirectory);
         }
 
         /// <summary>
@@ -563,7 +576,7 @@ namespace WDUpdateService
             {
                 try
                 {
-                    path = System.IO.Path.GetPathRoot(Environment.SystemDirectory);
+                    path = GetSystemDriveRoot();
                     path = System.IO.Path.Combine(path, "DALMEVIA");
 
                     Registry.SetValue("", PRODUCT_DIR_VALNAME, path);
@@ -607,44 +620,49 @@ namespace WDUpdateService
                     try
                     {
                         Log.Debug("LoadProductIdentity: waiting for identityFileMutex...");
-                        // Waits up to 10 seconds. The mutex is never released after a successful
-                        // wait, so ownership ends only when the handle is disposed at the end of
-                        // the using block.
+                        // Waits up to 10 seconds; the mutex is released once the file is read.
                         if (identityFileMutex.WaitOne(10000))
                         {
                             Log.Info("LoadProductIdentity: loading identity file {0}.", identityFile);
 
                             // Each registry value is written as its element is read, so a parse
                             // error partway leaves earlier values updated and later ones stale.
-                            using (StreamReader stream = new StreamReader(identityFile))
+                            try
                             {
-                                using (XmlReader reader = XmlReader.Create(stream))
+                                using (StreamReader stream = new StreamReader(identityFile))
                                 {
-                                    while (reader.Read())
+                                    using (XmlReader reader = XmlReader.Create(stream))
                                     {
-                                        if (reader.NodeType == XmlNodeType.Element)
+                                        while (reader.Read())
                                         {
-                                            propertyName = reader.Name;
-                                            switch (propertyName)
+                                            if (reader.NodeType == XmlNodeType.Element)
                                             {
-                                                case "Version":
-                                                    Registry.SetValue(regKey, propertyName, ReadVersionString(reader));
-                                                    break;
-                                                case "Model":
-                                                case "ModelFamilyName":
-                                                    Registry.SetValue(regKey, "ModelFamilyName", reader.ReadElementString().Trim());
-                                                    break;
-                                                case "Name":
-                                                case "Description":
-                                                case "ProductModelURL":
-                                                case "Manufacturer":
-                                                case "ManufacturerURL":
-                                                    Registry.SetValue(regKey, propertyName, reader.ReadElementString().Trim());
-                                                    break;
+                                                propertyName = reader.Name;
+                                                switch (propertyName)
+                                                {
+                                                    case "Version":
+                                                        Registry.SetValue(regKey, propertyName, ReadVersionString(reader));
+                                                        break;
+                                                    case "Model":
+                                                    case "ModelFamilyName":
+                                                        Registry.SetValue(regKey, "ModelFamilyName", reader.ReadElementString().Trim());
+                                                        break;
+                                                    case "Name":
+                                                    case "Description":
+                                                    case "ProductModelURL":
+                                                    case "Manufacturer":
+                                                    case "ManufacturerURL":
+                                                        Registry.SetValue(regKey, propertyName, reader.ReadElementString().Trim());
+                                                        break;
+                                                }
                                             }
                                         }
                                     }
                                 }
+                            }
+                            finally
+                            {
+                                identityFileMutex.ReleaseMutex();
                             }
                         }
                         else
@@ -687,6 +705,7 @@ namespace WDUpdateService
                             System.IO.File.SetAttributes(oldid, System.IO.FileAttributes.Normal);
                             System.IO.File.Copy(newid, oldid, true);
                             bChanged = true;
+                            identityFileMutex.ReleaseMutex();
                         }
                         else
                         {

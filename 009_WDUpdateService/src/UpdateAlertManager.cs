@@ -28,7 +28,7 @@ namespace WDUpdateService
                 {
                     WDSoftwareServicesLib.Registry.SetValue("SoftwareUpdate", "AlertState", (int)alertType);
 
-                    Alert alert = AlertHelper.GetAlert(alertType);
+                    AlertCimElement alert = AlertHelper.GetAlert(alertType);
                     if (alert != null)
                     {
                         Log.Info("SetState: Desired alert {0} already raised. Skipping RaiseUpdateAlert.", alertType.ToString());
@@ -104,10 +104,10 @@ namespace WDUpdateService
                     }
                     else
                     {
-                        Alert currentAlert = AlertHelper.GetAlert(alertType);
+                        AlertCimElement currentAlert = AlertHelper.GetAlert(alertType);
                         if (currentAlert != null)
                         {
-                            Log.Info("Alert Already Raised: {0}", currentAlert.AlertId);
+                            Log.Info("Alert Already Raised: {0}", currentAlert.AlertID);
                         }
                         else
                         {

@@ -252,13 +252,16 @@ namespace WDUpdateService
                 string cimlayerAssemblyName = "VelteDor.dll";
                 string softwareServicesLibName = "WDSoftwareServicesLib.dll";
                 string updateSvcResourceLib = "WDUpdateServiceResource.dll";
+                // The update service's client proxy, built once for the progress app and the other clients.
+                string updateSvcProxyLib = "WDUpdateServiceProxy.dll";
 
                 // ensure the progress app is copied to the right local place
                 if (CopyFileFromDir(progressAppFilename, asmFolder, progressAppDir, true) &&
                     CopyFileFromDir(progressAppConfigFilename, asmFolder, progressAppDir, true) &&
                     CopyFileFromDir(cimlayerAssemblyName, asmFolder, progressAppDir, true) &&
                     CopyFileFromDir(softwareServicesLibName, asmFolder, progressAppDir, true) &&
-                    CopyFileFromDir(updateSvcResourceLib, asmFolder, progressAppDir, true))
+                    CopyFileFromDir(updateSvcResourceLib, asmFolder, progressAppDir, true) &&
+                    CopyFileFromDir(updateSvcProxyLib, asmFolder, progressAppDir, true))
                 {
                     ret = Path.Combine(progressAppDir, progressAppFilename);
                 }
@@ -1972,6 +1975,8 @@ namespace WDUpdateService
                     }
                 }
                 while (count > 0 && !IsCancelling());
+                // Closing returns the connection; unclosed responses use up the host's connections.
+                response.Close();
                 ret = sb.ToString();
             }
             catch (System.SystemException ex)
@@ -2048,6 +2053,7 @@ namespace WDUpdateService
                         fileStream.Write(buf, 0, count);
                     }
                 }
+                response.Close();
                 if (IsCancelling())
                 {
                     if (System.IO.File.Exists(filename))
@@ -2532,8 +2538,9 @@ namespace WDUpdateService
         {
             lock (lockCancelObject)
             {
-                m_CancelState =
-(CancelStateType)Registry.GetValue("SoftwareUpdate", "CancelState", CancelStateType.None);
+                // The registry keeps the state as its name (e.g. "Pending").
+                m_CancelState = (CancelStateType)Enum.Parse(typeof(CancelStateType),
+                    Registry.GetValue("SoftwareUpdate", "CancelState", CancelStateType.None).ToString());
                 return m_CancelState;
             }
         }

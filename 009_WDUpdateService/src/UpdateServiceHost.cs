@@ -1,7 +1,6 @@
 using System;
 using System.ServiceProcess;
 using System.ComponentModel;
-using VelteDor.Utilities;
 using WDSoftwareServicesLib;
 using System.ServiceModel;
 

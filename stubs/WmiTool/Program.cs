@@ -2,6 +2,7 @@
 // the programs see: make a drive fail, drop a link, fire an event.
 //   WmiTool set <namespace> <class> <keyProp>=<value> <prop>=<value>...   (typed like the stored value; arrays as comma lists)
 //   WmiTool event <namespace> <class> <prop>=<value>...                   (value text, or cimtype:value e.g. uint16:3)
+//   WmiTool delete <namespace> <class> <keyProp>=<value>                   (a drive pulled out)
 //   WmiTool list <namespace> <class>
 //   WmiTool reset
 using System;
@@ -42,6 +43,10 @@ namespace WmiTool
                 {
                     return Set(args[1], args[2], Pairs(args.Skip(3)));
                 }
+                if (cmd == "delete" && args.Length == 4)
+                {
+                    return Delete(args[1], args[2], Pairs(args.Skip(3))[0]);
+                }
                 if (cmd == "event" && args.Length >= 3)
                 {
                     ManagementBaseObject ev = new ManagementBaseObject(args[1], args[2]);
@@ -62,6 +67,7 @@ namespace WmiTool
                 }
                 Console.Error.WriteLine("usage: WmiTool set <namespace> <class> <keyProp>=<value> <prop>=<value>...");
                 Console.Error.WriteLine("       WmiTool event <namespace> <class> <prop>=<value>...");
+                Console.Error.WriteLine("       WmiTool delete <namespace> <class> <keyProp>=<value>");
                 Console.Error.WriteLine("       WmiTool list <namespace> <class>");
                 Console.Error.WriteLine("       WmiTool reset");
                 return 2;
@@ -84,6 +90,21 @@ namespace WmiTool
                 }
                 return new KeyValuePair<string, string>(a.Substring(0, eq), a.Substring(eq + 1));
             }).ToList();
+        }
+
+        /// <summary>Removes the instance whose key property holds the value, then raises the departure events.</summary>
+        private static int Delete(string ns, string cls, KeyValuePair<string, string> key)
+        {
+            Func<ManagementObject, bool> match = mo => mo.Find(key.Key) != null && string.Equals(Convert.ToString(mo.Find(key.Key).Value), key.Value, StringComparison.OrdinalIgnoreCase);
+            ManagementObject gone = (Store.Instances(ns, cls) ?? new List<ManagementObject>()).FirstOrDefault(match);
+            if (gone == null || Store.Delete(ns, cls, match) == 0)
+            {
+                Console.Error.WriteLine("No {0} with {1}={2} in {3}.", cls, key.Key, key.Value, ns);
+                return 1;
+            }
+            Providers.RaiseChange(gone, null, "NORVENOR_StorageDepartureEvent");
+            Console.WriteLine("Removed {0} {1}={2}.", cls, key.Key, key.Value);
+            return 0;
         }
 
         /// <summary>Sets the properties on the instance whose key property holds the value, then raises the change events.</summary>

@@ -15,12 +15,15 @@ namespace VelteTec
     /// </summary>
     public class ActivityInfoListener : BaseInfoListener
     {
-        private static IndicationQuery[] IndicationList = null;
-        private ActivityInfo _info = null;
         /// <summary>
-        /// IndicationList is passed to the base as it stands; RaiseEvent reads IndicationList[0],
-        /// so it needs at least one entry by the time events arrive.
+        /// The controller's event indications (EventID, Message, IndicationTime); RaiseEvent reads
+        /// IndicationList[0] for the namespace of the job classes.
         /// </summary>
+        private static IndicationQuery[] IndicationList =
+            {
+                new IndicationQuery("\\root\\lsimr13", "LSIESG_AlertIndication")
+            };
+        private ActivityInfo _info = null;
         public ActivityInfoListener(ActivityInfo info) : base(IndicationList)
         {            
             _info = info;

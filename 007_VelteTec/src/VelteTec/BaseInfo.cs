@@ -16,6 +16,13 @@ namespace VelteTec
 
 	    public static string _defaultNamespace = @"\root\StandardCimv2";
 
+        /// <summary>
+        /// Registry key of the product's own values, below the root that WDSoftwareServicesLib.Registry
+        /// already adds; both are empty, so the key is that root, where the update service keeps Version.
+        /// </summary>
+        protected const string service_key_root_path = "";
+        protected const string service_key_bp_app_path = "";
+
 	    private string _remoteComputer;
 	    private string _userName;
 	    private string _password;

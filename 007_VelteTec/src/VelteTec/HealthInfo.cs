@@ -251,7 +251,7 @@ namespace VelteTec
        {
            this.Name = String.Empty;
            this.Id = 0;
-           this.Status = EnclosureComponentStatus.NA;
+           this.Status = EnclosureComponentStatus.ENCLOSURE_COMPONENT_UNKNOWN;
            this.Type = ItemType.ItemType_Unknown;
            this.Value = 0;
            this.Model = String.Empty;

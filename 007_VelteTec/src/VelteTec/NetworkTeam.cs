@@ -51,15 +51,15 @@ namespace VelteTec
             : base(port)
         {
             TeamName = port.Name;
-            TeamRole = TeamRoleType.Host;
+            TeamRole = TeamRoleType.Team;
             AddTeamMemberInfo();
         }
 
         /// <summary>
-        /// Copies the scalar team fields only; Members is not copied and starts as a new empty list
-        /// in the clone.
+        /// Copies the team fields and the member list (the same member objects in a new list).
         /// </summary>
         public NetworkTeam(NetworkTeam nt) : base(nt) {
+            Members = new List<NetworkTeamMember>(nt.Members);
             _TeamName = nt._TeamName;
             _InstanceID = nt._InstanceID;
             _TeammingMode = nt._TeammingMode;

@@ -222,7 +222,7 @@ namespace VelteTec
             {
                 // Null and empty pool names both count as "no pool". This and DedicatedSpare
                 // differ only in that test, so a disk is never both.
-                return ((String.IsNullOrEmpty(StoragePool) == true) && (CanPool == false) && (Usage == VelteDor.PhysicalDiskCimElement.UsageEnum.Spare));
+                return ((String.IsNullOrEmpty(StoragePool) == true) && (CanPool == false) && (Usage == VelteDor.PhysicalDiskCimElement.UsageEnum.HotSpare));
             }
         }
 
@@ -233,7 +233,7 @@ namespace VelteTec
         {
             get
             {
-                return ((String.IsNullOrEmpty(StoragePool) == false) && (CanPool == false) && (Usage == VelteDor.PhysicalDiskCimElement.UsageEnum.Spare));
+                return ((String.IsNullOrEmpty(StoragePool) == false) && (CanPool == false) && (Usage == VelteDor.PhysicalDiskCimElement.UsageEnum.HotSpare));
             }
         }
 

@@ -201,17 +201,17 @@ namespace VelteTec
         {
             switch (role)
             {
-                case DomainRoleEnum.Standalone_Workstation:
+                case DomainRoleEnum.StandaloneWorkstation:
                     return "Standalone Workstation";
-                case DomainRoleEnum.Member_Workstation:
+                case DomainRoleEnum.MemberWorkstation:
                     return "Member Workstation";
-                case DomainRoleEnum.Standalone_Server:
+                case DomainRoleEnum.StandaloneServer:
                     return "Standalone Server";
-                case DomainRoleEnum.Member_Server:
+                case DomainRoleEnum.MemberServer:
                     return "Member Server";
-                case DomainRoleEnum.Backup_Domain_Controller:
+                case DomainRoleEnum.BackupDomainController:
                     return "Backup Domain Controller";
-                case DomainRoleEnum.Primary_Domain_Controller:
+                case DomainRoleEnum.PrimaryDomainController:
                     return "Primary Domain Controller";
                 // An unknown role gives an empty string, not an exception, so DomainRole can be
                 // empty even after a successful load.

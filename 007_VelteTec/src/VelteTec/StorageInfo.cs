@@ -475,7 +475,7 @@ namespace VelteTec
                                 info.Partitions = GetPartitions(vdCimElement);
                                 info.CurrentStorageJob = GetCurrentStorageJob((string)vdCimElement.GetPrimaryKey());
                                 bootStorageInfo.VirtualDiskList.Add(info);
-                                bootStorageInfo.HealthStatus = info.HealthStatus;
+                                bootStorageInfo.HealthStatus = (StoragePoolCimElement.HealthStatusEnum)info.HealthStatus;
                                 // This cast between two different enum types relies on their
                                 // numeric values lining up.
                                 bootStorageInfo.OperationalStatus = (StoragePoolCimElement.OperationalStatusEnum)info.OperationalStatus;
@@ -579,7 +579,7 @@ namespace VelteTec
                     // Jobs at 100 percent, or in a failed or error-completed state, are dropped.
                     // Every other state is returned, even with no progress yet.
                     if (job.PercentComplete != 100 &&
-                        job.State != StorageJobCimElement.JobStateEnum.Failed
+                        job.State != StorageJobCimElement.JobStateEnum.Exception
                         && job.State != StorageJobCimElement.JobStateEnum.CompletedWithErrors
                         && job.State != StorageJobCimElement.JobStateEnum.CompletedWithFailedOrSkippedItems)
                     {
@@ -800,11 +800,11 @@ namespace VelteTec
                                 // element behind it.
                                 vdi.RaidLevel = "Simple";
                                 vdi.Size = pdCimElement.Size;
-                                vdi.OperatingStatus = info.OperatingStatus;
+                                vdi.OperatingStatus = (VirtualDiskCimElement.OperatingStatusEnum)info.OperatingStatus;
                                 // This cast between two different enum types relies on their
                                 // numeric values lining up.
                                 vdi.OperationalStatus = (VirtualDiskCimElement.OperationalStatusEnum)info.OperationalStatus;
-                                vdi.HealthStatus = info.HealthStatus;
+                                vdi.HealthStatus = (VirtualDiskCimElement.HealthStatusEnum)info.HealthStatus;
                                 vdi.Partitions = GetPartitions(pdCimElement);
 
                                 sp.RaidLevel = vdi.RaidLevel;

@@ -702,7 +702,7 @@ namespace VelteTec
                     return;
                 }
 
-                if (!File.Exists(prgAppPath))
+                if (!System.IO.File.Exists(prgAppPath))
                 {
                     Log.Error("Update Progress App {0} does not exist.", prgAppPath);
                     return;

@@ -476,6 +476,9 @@ namespace WDUpdateProgressApp
     }
 }
 
+// The same contract is built once, in WDUpdateServiceProxy (010); this copy matches it and stays out.
+#if WDUPDATEPROGRESSAPP_OWN_PROXY
+
 [GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
 [ServiceContractAttribute(Namespace = "http://NORVENOR.ServiceModel.UpdateService", ConfigurationName = "IUpdateService", CallbackContract = typeof(IUpdateServiceCallback), SessionMode = SessionMode.Required)]
 public interface IUpdateService
@@ -642,3 +645,4 @@ public interface IUpdateService
     [OperationContractAttribute(Action = "http://NORVENOR.ServiceModel.UpdateService/IUpdateService/UpdateSystemSpecifiedVersion", IsOneWay = true)]
     System.Threading.Tasks.Task UpdateSystemSpecifiedVersionAsync(string type, string version, string newVersion);
 }
+#endif

@@ -10,6 +10,12 @@ namespace WDUpdateService
     // Extension methods for easier usage
     public static class WcfExtensions
     {
+        /// <summary>
+        /// Mono's duplex client never ends its receive loop on Close and waits out the whole close
+        /// timeout (one minute, whatever the binding says); the channel is aborted after this.
+        /// </summary>
+        static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(3);
+
         // Async
         public static void UsingThread<T>(this T client, AutoResetEvent exitEvent, Action<T> work)
             where T : UpdateServiceClient
@@ -42,9 +48,9 @@ namespace WDUpdateService
                         // Close throws on a faulted channel, and Abort is the teardown that does
                         // not throw.
                         client.UnregisterCallback(callbackid);
-                        client.Close();
+                        ((ICommunicationObject)client).Close(CloseTimeout);
                     }
-                    catch (CommunicationException)
+                    catch (Exception e) when (e is CommunicationException || e is TimeoutException)
                     {
                         client.Abort();
                     }
@@ -95,9 +101,9 @@ namespace WDUpdateService
                 try
                 {
                     client.UnregisterCallback(callbackid);
-                    client.Close();
+                    ((ICommunicationObject)client).Close(CloseTimeout);
                 }
-                catch (CommunicationException)
+                catch (Exception e) when (e is CommunicationException || e is TimeoutException)
                 {
                     client.Abort();
                 }

@@ -1,0 +1,294 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using PelvaRen;
+using VelteDor;
+using Xunit;
+
+namespace Sentinel.Tests
+{
+    /// <summary>
+    /// 005's monitors as its host starts them, on a freshly seeded WMI store and device folder; the
+    /// changes come from WmiTool, and a monitor's own timer method is called where the timer would
+    /// take minutes.
+    /// </summary>
+    public class PelvaRenTests : IDisposable
+    {
+        private const string NS = "root\\WD_Technologies";
+        private readonly PelvaRenHost host = new PelvaRenHost();
+        private readonly string hwDir;
+        private readonly string oldStore = Environment.GetEnvironmentVariable("SENTINEL_WMI_STORE");
+        private readonly string oldHwDir = Environment.GetEnvironmentVariable("SENTINEL_HW_DIR");
+
+        /// <summary>Clears 002's cached alert files, so that each load follows the registry paths of its test.</summary>
+        private class AlertFiles : AlertStringList
+        {
+            private class Definitions : AlertDefinitionList
+            {
+                public static void Reset() { _alertDefinitions = null; }
+            }
+
+            public static void Reset()
+            {
+                Definitions.Reset();
+                _AlertStrings = null;
+            }
+        }
+
+        public PelvaRenTests()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "sentinel-tests", "pelvaren-" + Path.GetRandomFileName());
+            hwDir = Path.Combine(dir, "hw");
+            Environment.SetEnvironmentVariable("SENTINEL_WMI_STORE", Path.Combine(dir, "wmi"));
+            Environment.SetEnvironmentVariable("SENTINEL_HW_DIR", hwDir);
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", Path.Combine(bin, "AlertDefinitions.xml"));
+            WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertStringFilePath", Path.Combine(bin, "AlertStrings.xml"));
+            AlertFiles.Reset();
+            AlertHelper.InitializeAlertStrings();
+            host.StartMonitors();
+        }
+
+        /// <summary>Stops the monitors and leaves the store, device folder and alert files to the next test.</summary>
+        public void Dispose()
+        {
+            host.StopMonitors();
+            Environment.SetEnvironmentVariable("SENTINEL_WMI_STORE", oldStore);
+            Environment.SetEnvironmentVariable("SENTINEL_HW_DIR", oldHwDir);
+            AlertFiles.Reset();
+        }
+
+        /// <summary>Runs WmiTool; Mono splits its command line by shell rules, so backslashes are doubled there.</summary>
+        private static void Wmi(string args)
+        {
+            string tool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WmiTool.exe");
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            ProcessStartInfo psi = new ProcessStartInfo(mono ? "mono" : tool, (mono ? "\"" + tool + "\" " + args.Replace("\\", "\\\\") : args))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (Process p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, args + ": " + output);
+            }
+        }
+
+        /// <summary>A reference property argument of WmiTool, e.g. PhysicalDisk=...NORVENOR_PhysicalDisk.ObjectId='{PD-0}'.</summary>
+        private static string Ref(string prop, string cls, string id)
+        {
+            return "\"" + prop + "=\\\\.\\" + NS + ":NORVENOR_" + cls + ".ObjectId='" + id + "'\"";
+        }
+
+        /// <summary>Calls a monitor's own (non-public) method, as its timer or event would.</summary>
+        private void Call(string monitor, string method, params object[] args)
+        {
+            object m = host.GetMonitor(monitor);
+            m.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+                .First(mi => mi.Name == method && mi.GetParameters().Length == args.Length).Invoke(m, args);
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10; i++)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        private string HwState(string name)
+        {
+            string file = Path.Combine(hwDir, "state.ini");
+            string line = File.Exists(file) ? File.ReadAllLines(file).FirstOrDefault(l => l.StartsWith(name + "=")) : null;
+            return line == null ? null : line.Substring(name.Length + 1);
+        }
+
+        private static PhysicalDiskCimElement Disk(string id)
+        {
+            NORVENOR_PhysicalDisk disks = new NORVENOR_PhysicalDisk();
+            disks.Load();
+            return (PhysicalDiskCimElement)disks.GetByKey(id);
+        }
+
+        [Fact]
+        public void StorageStatusMonitorRaisesAndClearsTheDriveFailedAlert()
+        {
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=2 OperationalStatus=3,6");
+            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDDriveFailedAlert") != null));
+            AlertCimElement alert = NORVENOR_Alert.GetAlert("WDDriveFailedAlert");
+            Assert.Equal("StorageStatusMonitor", alert.Source);
+            Assert.Equal("Drive failed", alert.Caption);
+            Assert.Contains("WD-WCC0000002", alert.Message);
+            Assert.Equal(AlertCimElement.AlertSeverityType.Error, alert.Severity);
+
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=0 OperationalStatus=2");
+            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDDriveFailedAlert") == null));
+        }
+
+        [Fact]
+        public void StorageStatusMonitorRaisesVolumeAlertsFromTheVirtualDiskState()
+        {
+            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperationalStatus=3");
+            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36866");
+            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDBootVolumeRebuildAlert") != null && NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert") != null));
+            Assert.Contains("Volume Data", NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert").Message);
+            Assert.Null(NORVENOR_Alert.GetAlert("WDBootVolumeDegradedAlert"));
+            Assert.Null(NORVENOR_Alert.GetAlert("WDVolumeRebuildAlert"));
+
+            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperationalStatus=2");
+            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert") == null));
+        }
+
+        [Fact]
+        public void StorageStatusMonitorDisablesABlacklistedDrive()
+        {
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-2} Category=3");
+            Assert.True(WaitFor(() => Disk("{PD-2}").RequestedState == PhysicalDiskCimElement.RequestedStateEnum.Disabled));
+            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDBlacklistedDriveAlert") != null));
+            Assert.Equal(PhysicalDiskCimElement.RequestedStateEnum.Enabled, Disk("{PD-1}").RequestedState);
+        }
+
+        [Fact]
+        public void DriveSMARTMonitorRaisesOverTemperatureAndImminentFailure()
+        {
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-0} Temperature=49");
+            Call("DriveSMARTMonitor", "CheckAllAlerts", (object)null);
+            Assert.Null(NORVENOR_Alert.GetAlert("WDDriveOverTempAlert"));
+
+            // The profile's Warning range starts at 50 (stubs/WDSystemConfig/systemconfig.xml).
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-0} Temperature=50 OperationalStatus=2,5");
+            Call("DriveSMARTMonitor", "CheckAllAlerts", (object)null);
+            AlertCimElement hot = NORVENOR_Alert.GetAlert("WDDriveOverTempAlert");
+            Assert.Equal("DriveSMARTMonitor", hot.Source);
+            Assert.Contains("WD-WCC0000001", hot.Message);
+            Assert.Equal("DriveSMARTMonitor", NORVENOR_Alert.GetAlert("WDDriveImminentFailureAlert").Source);
+        }
+
+        [Fact]
+        public void DriveCategoryMonitorRaisesAndClearsTheCategoryAlerts()
+        {
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3} Category=4 ConsentToUse=false");
+            Call("DriveCategoryMonitor", "CheckAllAlerts", (object)null);
+            Assert.Equal("DriveCategoryMonitor", NORVENOR_Alert.GetAlert("WDUnsupportedDriveAlert").Source);
+            Assert.Equal(PhysicalDiskCimElement.RequestedStateEnum.Disabled, Disk("{PD-3}").RequestedState);
+
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3} Category=2");
+            Call("DriveCategoryMonitor", "CheckAllAlerts", (object)null);
+            Assert.Null(NORVENOR_Alert.GetAlert("WDUnsupportedDriveAlert"));
+            Assert.NotNull(NORVENOR_Alert.GetAlert("WDSupportedDriveAlert"));
+        }
+
+        /// <summary>
+        /// The seed holds one subsystem with every drive and no subsystem-to-virtual-disk link; the
+        /// boot mirror's link to its lost drive PD-5 becomes that link, and the data drives' links
+        /// point at a controller that is not there, so the boot controller holds PD-4 and PD-5.
+        /// </summary>
+        private void DegradeBootMirror(string spareSize)
+        {
+            Wmi("set " + NS + " NORVENOR_StorageSubsystem ObjectId={SS-1} Model=0x9230");
+            Wmi("set " + NS + " NORVENOR_ResiliencySetting ObjectId={RS-MIRROR} Name=RAID1");
+            Wmi("set " + NS + " NORVENOR_VirtualDiskToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", "{PD-5}") + " " + Ref("PhysicalDisk", "StorageSubsystem", "{SS-1}"));
+            foreach (string pd in new[] { "{PD-0}", "{PD-1}", "{PD-2}", "{PD-3}" })
+            {
+                Wmi("set " + NS + " NORVENOR_StorageSubsystemToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", pd) + " " + Ref("StorageSubsystem", "StorageSubsystem", "{SS-DATA}"));
+            }
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-5} Size=" + spareSize);
+            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36872 OperationalStatus=3");
+        }
+
+        [Fact]
+        public void StorageAutoRAIDMonitorRebuildsTheBootMirrorOntoAFittingSpare()
+        {
+            DegradeBootMirror("500000000000");
+            Call("StorageAutoRAIDMonitor", "CheckAutoRAIDBoot", (object)null);
+
+            NORVENOR_VirtualDisk vds = new NORVENOR_VirtualDisk();
+            vds.Load();
+            Assert.Equal(VirtualDiskCimElement.OperationalStatusEnum.OK, ((VirtualDiskCimElement)vds.GetByKey("{VD-BOOT}")).OperationalStatus[0]);
+            Assert.NotNull(vds.GetByKey("{VD-DATA}"));
+            Assert.Null(NORVENOR_Alert.GetAlert("WDBootDrive1SizeFailureAlert"));
+        }
+
+        [Fact]
+        public void StorageAutoRAIDMonitorRaisesTheSizeAlertForATooSmallSpare()
+        {
+            DegradeBootMirror("250000000000");
+            Call("StorageAutoRAIDMonitor", "CheckAutoRAIDBoot", (object)null);
+
+            Assert.Contains("WD-WCC0000006", NORVENOR_Alert.GetAlert("WDBootDrive1SizeFailureAlert").Message);
+            NORVENOR_VirtualDisk vds = new NORVENOR_VirtualDisk();
+            vds.Load();
+            Assert.Equal(VirtualDiskCimElement.OperationalStatusEnum.Degraded, ((VirtualDiskCimElement)vds.GetByKey("{VD-BOOT}")).OperationalStatus[0]);
+        }
+
+        [Fact]
+        public void NetworkCategoryMonitorRaisesAndClearsTheLinkAlert()
+        {
+            Wmi("set root\\cimv2 Win32_NetworkAdapter DeviceID=2 NetConnectionStatus=7");
+            Wmi("event root\\wmi MSNdis_StatusMediaDisconnect InstanceName=Ethernet2");
+            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert") != null));
+            Assert.Equal("The network link is down on these ports: Ethernet port 2.", NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert").Message);
+
+            Wmi("set root\\cimv2 Win32_NetworkAdapter DeviceID=2 NetConnectionStatus=2");
+            Wmi("event root\\wmi MSNdis_StatusMediaConnect InstanceName=Ethernet2");
+            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert") == null));
+        }
+
+        [Fact]
+        public void AudibleAlertMonitorBeepsWhileAnUnresolvedCriticalAlertExists()
+        {
+            WDSoftwareServicesLib.Registry.SetBool("AudibleAlert", "CriticalAudibleAlarmEnabled", true);
+            Func<int> beeps = () => int.Parse(HwState("beep.count") ?? "0");
+
+            NORVENOR_Alert.RaiseAlert("WDCPUFanFailedAlert", source: "tests");
+            Assert.True(WaitFor(() => beeps() >= 2));
+            Assert.True(NORVENOR_Alert.SetResolutionState("WDCPUFanFailedAlert", AlertCimElement.AlertResolutionType.Ignored));
+            Assert.True(WaitFor(() => { int n = beeps(); Thread.Sleep(1500); return beeps() == n; }));
+
+            NORVENOR_Alert.RaiseAlert("WDPowerSupplyFailedAlert", source: "tests");
+            int before = beeps();
+            Assert.True(WaitFor(() => beeps() >= before + 2));
+            WDSoftwareServicesLib.Registry.SetBool("AudibleAlert", "CriticalAudibleAlarmEnabled", false);
+            Assert.True(WaitFor(() => { int n = beeps(); Thread.Sleep(1500); return beeps() == n; }));
+        }
+
+        [Fact]
+        public void LEDManagerTurnsAFailedDrivesLightAmberAndBack()
+        {
+            string led = "led.LED_TYPE_DRIVE." + Common.GetLEDPortFromDataDrivePort(1);
+            Assert.True(WaitFor(() => HwState(led + ".LED_COLOR_BLUE") == "on"));
+
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=2 OperationalStatus=6");
+            Assert.True(WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "on" && HwState(led + ".LED_COLOR_BLUE") == "off"));
+
+            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=0 OperationalStatus=2");
+            Assert.True(WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "off" && HwState(led + ".LED_COLOR_BLUE") == "on"));
+        }
+
+        [Fact]
+        public void HostFindsItsMonitorsAndDrivePresenceReturnsWithoutAdapters()
+        {
+            foreach (string name in new[] { "StorageStatusMonitor", "DriveSMARTMonitor", "DriveCategoryMonitor", "StorageAutoRAIDMonitor",
+                "NetworkCategoryMonitor", "AudibleAlertMonitor", "LEDManager", "DrivePresenceMonitor" })
+            {
+                Assert.True(host.GetMonitor(name).IsRunning());
+            }
+            Assert.Null(host.GetMonitor("NoSuchMonitor"));
+
+            BaseMonitor presence = host.GetMonitor("DrivePresenceMonitor");
+            FieldInfo thread = presence.GetType().GetField("_portMonitorThread", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.Null(thread.GetValue(presence));
+        }
+    }
+}

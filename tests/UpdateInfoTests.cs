@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using VelteDor;
+using VelteTec;
+using ComponentRelease = WDUpdateService.ComponentRelease;
+using UpdateResult = WDUpdateService.UpdateResult;
+using Xunit;
+
+namespace Sentinel.Tests
+{
+    /// <summary>
+    /// The dashboard's update layer (007 UpdateInfo) against the update service of
+    /// UpdateServiceFixture, on the client endpoint of the tests' App.config.
+    /// </summary>
+    [Collection("UpdateService")]
+    public class UpdateInfoTests
+    {
+        private readonly UpdateServiceFixture fixture;
+
+        public UpdateInfoTests(UpdateServiceFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        private string Zip
+        {
+            get { return Path.Combine(fixture.PackageFolder, "SampleTool-1.1.0.0.zip"); }
+        }
+
+        /// <summary>
+        /// Starts an update through a listening UpdateInfo and returns the item result of the
+        /// progress event that ends it (None after a minute without one).
+        /// </summary>
+        private static UpdateResult Follow(Action<UpdateInfo> start)
+        {
+            var results = new BlockingCollection<UpdateResult>();
+            UpdateInfo info = new UpdateInfo();
+            info.UpdateProgressEvent += (s, e) => results.Add(e.itemResult);
+            start(info);
+            UpdateResult r;
+            while (results.TryTake(out r, TimeSpan.FromSeconds(60)))
+            {
+                if (r == UpdateResult.UpgradeSetComplete || r == UpdateResult.UpgradeSetFailed || r == UpdateResult.Cancelled)
+                {
+                    return r;
+                }
+            }
+            return UpdateResult.None;
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 600 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void AutoInstallFlagDayAndHourAreSetAndReadBack()
+        {
+            UpdateInfo info = new UpdateInfo();
+            info.AutomaticUpdatesEnabled = true;
+            info.InstallDayOfWeek = 4;
+            info.InstallHourOfDay = 30;
+
+            Assert.True(info.AutomaticUpdatesEnabled);
+            Assert.True(info.communicationSuccessful);
+            Assert.Equal(4, info.InstallDayOfWeek);
+            // UpdateInfo clamps the hour before it sends it.
+            Assert.Equal(23, info.InstallHourOfDay);
+        }
+
+        [Fact]
+        public void GetAvailableComponentsListsWhatTheServerOffers()
+        {
+            ComponentRelease release = new UpdateInfo().GetAvailableComponents();
+
+            Assert.Equal("1.1.0.0", release.Version);
+            Assert.Equal("SampleTool", Assert.Single(release.Files).Id);
+        }
+
+        [Fact]
+        public void UpdateFromFileRaisesProgressToTheEnd()
+        {
+            Assert.Equal(UpdateResult.UpgradeSetComplete, Follow(info => info.UpdateFromFile(Zip, false, false, true)));
+            Assert.True(File.Exists(fixture.ToolFile));
+        }
+
+        [Fact]
+        public void UpdateAllRaisesProgressToTheEnd()
+        {
+            Assert.Equal(UpdateResult.UpgradeSetComplete, Follow(info => info.UpdateAllAvailableComponents(false, false, true)));
+            Assert.True(File.Exists(fixture.ToolFile));
+            Assert.Equal("1.1.0.0", new UpdateInfo().CurrentSoftwareVersion);
+        }
+
+        /// <summary>
+        /// The dashboard's calls on exit: the progress window (008, needs a display) runs the update.
+        /// </summary>
+        [Fact]
+        public void StaticUpdatesStartTheProgressWindow()
+        {
+            // The service hands out the window from its own folder, here the tests' folder.
+            string built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "008_WDUpdateProgressApp", "bin", "Debug");
+            foreach (string name in new[] { "WDUpdateProgressApp.exe", "WDUpdateProgressApp.exe.config" })
+            {
+                File.Copy(Path.Combine(built, name), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), true);
+            }
+
+            UpdateInfo.UpdateFromFileStatic(Zip, true, true, false);
+            Assert.True(WaitFor(() => File.Exists(fixture.ToolFile)));
+
+            UpdateInfo.UpdateAllStatic(false, true, false);
+            Assert.True(WaitFor(() => new UpdateInfo().CurrentSoftwareVersion == "1.1.0.0"));
+        }
+
+        [Fact]
+        public void IsBootVolumeRebuildingFollowsTheRebuildAlert()
+        {
+            NORVENOR_Alert.RemoveAlert("WDBootVolumeRebuildAlert");
+            Assert.False(UpdateInfo.IsBootVolumeRebuilding());
+
+            Assert.Equal(0u, NORVENOR_Alert.RaiseAlert("WDBootVolumeRebuildAlert"));
+            Assert.True(UpdateInfo.IsBootVolumeRebuilding());
+            NORVENOR_Alert.RemoveAlert("WDBootVolumeRebuildAlert");
+        }
+    }
+}

@@ -1,0 +1,365 @@
+extern alias UpdateSvc;
+
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.Compression;
+using System.ServiceModel;
+using System.Threading;
+using Xunit;
+using Svc = UpdateSvc::WDUpdateService;
+using Lib = WDSoftwareServicesLib;
+
+namespace Sentinel.Tests
+{
+    /// <summary>
+    /// The update service (009) hosted in this process on the endpoint of its App.config, with the
+    /// update server stand-in offering the example packages (stubs/UpdateServer/example), a private
+    /// data folder, system drive and install folder.
+    /// </summary>
+    public class UpdateServiceFixture : IDisposable
+    {
+        public const string Endpoint = "net.tcp://localhost:8791/WDUpdateService";
+        public readonly string Root;
+        public readonly string ToolFile;
+        public readonly string IdentityFile;
+        public readonly string PackageFolder;
+        public readonly UpdateServer.UpdateServer Server;
+        private readonly ServiceHost host;
+
+        public UpdateServiceFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "sentinel-tests", "update-" + Path.GetRandomFileName());
+            Environment.SetEnvironmentVariable("SENTINEL_DATA_DIR", Path.Combine(Root, "data"));
+            Environment.SetEnvironmentVariable("SystemDrive", Path.Combine(Root, "sys"));
+            Environment.SetEnvironmentVariable("SAMPLE_TOOL_DIR", Path.Combine(Root, "tool"));
+            ToolFile = Path.Combine(Root, "tool", "SampleTool.txt");
+            IdentityFile = Path.Combine(Root, "sys", "DALMEVIA", "Identity.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(IdentityFile));
+
+            string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "UpdateServer", "example");
+            int port = FreePort();
+            Server = new UpdateServer.UpdateServer(port, example);
+            Server.Start();
+            PackageFolder = Path.GetDirectoryName(Server.Packages[0].ZipPath);
+            Lib.Registry.SetString("SoftwareUpdate", "UpgradeServerURL", "http://127.0.0.1:" + port + "/");
+            Lib.Registry.SetString("", "SoftwareType", "Sentinel");
+
+            host = new ServiceHost(typeof(Svc.UpdateService));
+            host.AddServiceEndpoint(typeof(Svc.IUpdateService), new NetTcpBinding(SecurityMode.None), Endpoint);
+            host.Open();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// A fresh machine at version 1.0.0.0 with nothing installed and no update set pending.
+        /// </summary>
+        public void Reset()
+        {
+            System.IO.File.WriteAllText(IdentityFile, System.IO.File.ReadAllText(ExampleIdentity()).Replace("<Minor>1</Minor>", "<Minor>0</Minor>"));
+            Lib.Registry.SetString("", "Version", "1.0.0.0");
+            Lib.Registry.SetString("SoftwareUpdate", "CurrentUpdateSetPath", "");
+            Lib.Registry.SetString("SoftwareUpdate", "CancelState", "None");
+            if (System.IO.File.Exists(ToolFile))
+            {
+                System.IO.File.Delete(ToolFile);
+            }
+        }
+
+        private string ExampleIdentity()
+        {
+            string dir = Path.Combine(Root, "identity");
+            if (!Directory.Exists(dir))
+            {
+                ZipFile.ExtractToDirectory(Path.Combine(PackageFolder, "Sentinel-1.1.0.0.zip"), dir);
+            }
+            return Path.Combine(dir, "Identity.xml");
+        }
+
+        public void Dispose()
+        {
+            host.Abort();
+            Server.Stop();
+        }
+    }
+
+    [CollectionDefinition("UpdateService")]
+    public class UpdateServiceCollection : ICollectionFixture<UpdateServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// A client of the update service over its WCF contract, collecting the progress callbacks.
+    /// </summary>
+    public class UpdateClient : Svc.IUpdateServiceCallback, IDisposable
+    {
+        public readonly BlockingCollection<Tuple<Svc.UpdateResult, string>> Progress = new BlockingCollection<Tuple<Svc.UpdateResult, string>>();
+        public readonly Svc.IUpdateService Service;
+
+        public UpdateClient()
+        {
+            Service = new DuplexChannelFactory<Svc.IUpdateService>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress(UpdateServiceFixture.Endpoint)).CreateChannel();
+            Service.RegisterCallback();
+        }
+
+        /// <summary>
+        /// The result of the next progress report that ends an update, or None after the timeout.
+        /// </summary>
+        public Svc.UpdateResult WaitForEnd(int seconds = 60)
+        {
+            Tuple<Svc.UpdateResult, string> p;
+            while (Progress.TryTake(out p, TimeSpan.FromSeconds(seconds)))
+            {
+                switch (p.Item1)
+                {
+                    case Svc.UpdateResult.UpgradeSetComplete:
+                    case Svc.UpdateResult.UpgradeSetFailed:
+                    case Svc.UpdateResult.Cancelled:
+                    case Svc.UpdateResult.UpgradeSetCompleteRebootPending:
+                    case Svc.UpdateResult.UpgradeSetInstallingRebootPending:
+                        return p.Item1;
+                }
+            }
+            return Svc.UpdateResult.None;
+        }
+
+        public void UpdateProgressReceived(int itemIndex, int itemCount, Svc.UpdateResult itemResult, int subItemIndex, int subItemCount, Svc.UpdateResult subItemResult, string statusString)
+        {
+            Progress.Add(Tuple.Create(itemResult, statusString));
+        }
+
+        public void UpdateSystemResponseReceived(int result, string resultString, string messageURL, string releaseNotesURLs, string response) { }
+        public void GetAvailableUpdatesResponseReceived(int result, string resultString, string messageURL, string releaseNotesURLs, string response) { }
+        public void SetAutoInstallResponseReceived() { }
+        public void GetAutoInstallSettingsResponseReceived(bool autoOn, int dayOfWeek, int hourOfDay) { }
+
+        public void Dispose()
+        {
+            // Mono's duplex Close waits out a minute; the session ends either way.
+            ((ICommunicationObject)Service).Abort();
+        }
+    }
+
+    [Collection("UpdateService")]
+    public class UpdateServiceTests
+    {
+        private readonly UpdateServiceFixture fixture;
+
+        public UpdateServiceTests(UpdateServiceFixture fixture)
+        {
+            this.fixture = fixture;
+            fixture.Reset();
+        }
+
+        [Fact]
+        public void GetAvailableComponentsListsTheServersComponentsAndRaisesUpdateAvailable()
+        {
+            using (UpdateClient client = new UpdateClient())
+            {
+                DateTime before = DateTime.Now.AddSeconds(-1);
+                Lib.Registry.SetValue("SoftwareUpdate", "AlertState", 0);
+
+                Svc.ComponentRelease release = client.Service.GetAvailableComponents();
+
+                Assert.Equal("1.1.0.0", release.Version);
+                Svc.File component = Assert.Single(release.Files);
+                Assert.Equal("SampleTool", component.Id);
+                Assert.Equal("1.0.0.0", component.InstalledVersion);
+                Assert.Equal((int)Svc.UpdateAlertType.WDUpdateAvailable, Lib.Registry.GetValue("SoftwareUpdate", "AlertState"));
+                Assert.True(client.Service.GetLastCheckTime() >= before);
+
+                // At the newest version the server offers nothing.
+                Lib.Registry.SetString("", "Version", "1.1.0.0");
+                Assert.Null(client.Service.GetAvailableComponents());
+            }
+        }
+
+        [Fact]
+        public void UpdateFromFileInstallsAPackageFromAZipAndFromAFolder()
+        {
+            using (UpdateClient client = new UpdateClient())
+            {
+                client.Service.UpdateFromFile(Path.Combine(fixture.PackageFolder, "SampleTool-1.1.0.0.zip"), false);
+                Assert.Equal(Svc.UpdateResult.UpgradeSetComplete, client.WaitForEnd());
+                Assert.StartsWith("SampleTool 1.1.0.0 installed", System.IO.File.ReadAllText(fixture.ToolFile));
+                Assert.Equal("1.0.0.0", Lib.Registry.GetString("", "Version", null));
+
+                // The folder also holds the bundle, whose Identity.xml brings the new version.
+                DateTime before = DateTime.Now.AddSeconds(-1);
+                System.IO.File.Delete(fixture.ToolFile);
+                client.Service.UpdateFromFile(fixture.PackageFolder, false);
+                Assert.Equal(Svc.UpdateResult.UpgradeSetComplete, client.WaitForEnd());
+                Assert.True(System.IO.File.Exists(fixture.ToolFile));
+                Assert.Equal("1.1.0.0", Lib.Registry.GetString("", "Version", null));
+                Assert.Contains("<Minor>1</Minor>", System.IO.File.ReadAllText(fixture.IdentityFile));
+                Assert.True(client.Service.GetLastUpdateTime() >= before);
+                Assert.False(client.Service.IsUpdateRunning());
+                Assert.Equal(string.Empty, Lib.Registry.GetString("SoftwareUpdate", "CurrentUpdateSetPath", null));
+            }
+        }
+
+        [Fact]
+        public void UpdateFromAPathWithoutPackagesFails()
+        {
+            string empty = Path.Combine(fixture.Root, "empty");
+            Directory.CreateDirectory(empty);
+            using (UpdateClient client = new UpdateClient())
+            {
+                client.Service.UpdateFromFile(empty, false);
+                Assert.Equal(Svc.UpdateResult.UpgradeSetFailed, client.WaitForEnd());
+                client.Service.UpdateFromFile(Path.Combine(fixture.Root, "missing"), false);
+                Assert.Equal(Svc.UpdateResult.UpgradeSetFailed, client.WaitForEnd());
+                Assert.False(client.Service.IsUpdateRunning());
+            }
+        }
+
+        [Fact]
+        public void UpdateAllAvailableComponentsDownloadsAndInstallsTheBundle()
+        {
+            using (UpdateClient client = new UpdateClient())
+            {
+                client.Service.UpdateAllAvailableComponents(false);
+
+                Assert.Equal(Svc.UpdateResult.UpgradeSetComplete, client.WaitForEnd());
+                Assert.True(System.IO.File.Exists(fixture.ToolFile));
+                Assert.Equal("1.1.0.0", Lib.Registry.GetString("", "Version", null));
+            }
+        }
+
+        [Fact]
+        public void CancelStopsARunningUpdate()
+        {
+            // A package of two slow files: the cancel is seen before the second one.
+            string package = Path.Combine(fixture.Root, "slow");
+            Directory.CreateDirectory(package);
+            System.IO.File.WriteAllText(Path.Combine(package, "slow.sh"), "sleep 2\n");
+            System.IO.File.WriteAllText(Path.Combine(package, "Slow.xml"),
+                "<Release><Id>Slow</Id><Name>Slow</Name><Version>1.0.0.0</Version><Files>" +
+                "<File><FileName>slow.sh</FileName><Index>1</Index><InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File>" +
+                "<File><FileName>slow.sh</FileName><Index>2</Index><InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File>" +
+                "</Files></Release>");
+            string zip = Path.Combine(fixture.Root, "Slow.zip");
+            ZipFile.CreateFromDirectory(package, zip);
+
+            using (UpdateClient client = new UpdateClient())
+            using (UpdateClient other = new UpdateClient())
+            {
+                client.Service.UpdateFromFile(zip, false);
+                Tuple<Svc.UpdateResult, string> p;
+                while (client.Progress.TryTake(out p, TimeSpan.FromSeconds(30)) && !p.Item2.StartsWith("Installing slow.sh"))
+                {
+                }
+                Assert.True(other.Service.IsUpdateRunning());
+                other.Service.Cancel();
+
+                Assert.Equal(Svc.UpdateResult.Cancelled, client.WaitForEnd());
+                Assert.False(other.Service.IsUpdateRunning());
+            }
+        }
+
+        [Fact]
+        public void AutoInstallSettingsKeepTheirValuesAndClampOutOfRangeOnes()
+        {
+            using (UpdateClient client = new UpdateClient())
+            {
+                client.Service.SetAutoInstallFlag(true);
+                client.Service.SetAutoInstallHourOfDay(5);
+                client.Service.SetAutoInstallDayOfWeek(3);
+                client.Service.SetAutoInstallDayOfMonth(15);
+                client.Service.SetAutoInstallFrequency(3);
+                Assert.True(client.Service.GetAutoInstallFlag());
+                Assert.Equal(5, client.Service.GetAutoInstallHourOfDay());
+                Assert.Equal(3, client.Service.GetAutoInstallDayOfWeek());
+                Assert.Equal(15, client.Service.GetAutoInstallDayOfMonth());
+                Assert.Equal(3, client.Service.GetAutoInstallFrequency());
+
+                client.Service.SetAutoInstallFlag(false);
+                client.Service.SetAutoInstallHourOfDay(24);
+                client.Service.SetAutoInstallDayOfWeek(7);
+                client.Service.SetAutoInstallDayOfMonth(32);
+                client.Service.SetAutoInstallFrequency(0);
+                Assert.False(client.Service.GetAutoInstallFlag());
+                Assert.Equal(0, client.Service.GetAutoInstallHourOfDay());
+                Assert.Equal(0, client.Service.GetAutoInstallDayOfWeek());
+                Assert.Equal(1, client.Service.GetAutoInstallDayOfMonth());
+                Assert.Equal(2, client.Service.GetAutoInstallFrequency());
+            }
+        }
+
+        [Fact]
+        public void AutoUpdateWorkerSchedulesTheNextInstallFromTheSettings()
+        {
+            DateTime now = DateTime.Now;
+            int hour = (now.Hour + 2) % 24;
+            Lib.Registry.SetValue("SoftwareUpdate", "AutoInstallFlag", 1);
+            Lib.Registry.SetValue("SoftwareUpdate", "UpdateCheckFrequency", 1);
+            Lib.Registry.SetValue("SoftwareUpdate", "AutoInstallHourOfDay", hour);
+            Lib.Registry.SetString("SoftwareUpdate", "NextAutoUpdateTime", "");
+
+            Svc.AutoUpdateWorker worker = new Svc.AutoUpdateWorker();
+            worker.Start();
+            DateTime next = DateTime.MinValue;
+            for (int i = 0; i < 100 && next == DateTime.MinValue; i++)
+            {
+                Thread.Sleep(100);
+                next = Lib.SystemSettings.GetDateTime("SoftwareUpdate", "NextAutoUpdateTime");
+            }
+            worker.Stop();
+            Lib.Registry.SetValue("SoftwareUpdate", "AutoInstallFlag", 0);
+
+            DateTime day = hour > now.Hour ? now.Date : now.Date.AddDays(1);
+            // The worker adds a wait computed a moment later to its own "now": allow that moment.
+            Assert.InRange((day.AddHours(hour) - next).TotalSeconds, 0, 1);
+        }
+
+        [Fact]
+        public void ResumeUpdateContinuesAStoredSet()
+        {
+            Svc.UpgradeSet set = new Svc.UpgradeSet(DateTime.Now);
+            string zip = Path.Combine(set.GetFolder(), "SampleTool-1.1.0.0.zip");
+            System.IO.File.Copy(Path.Combine(fixture.PackageFolder, "SampleTool-1.1.0.0.zip"), zip);
+            set.Items.Add(Svc.UpdateServiceHelper.ProcessComponentZip(zip, set));
+            set.SaveToFile();
+            Lib.Registry.SetString("SoftwareUpdate", "CurrentUpdateSetPath", set.GetFullPath());
+
+            using (UpdateClient client = new UpdateClient())
+            {
+                client.Service.ResumeUpdate();
+
+                Assert.Equal(Svc.UpdateResult.UpgradeSetComplete, client.WaitForEnd());
+                Assert.True(System.IO.File.Exists(fixture.ToolFile));
+            }
+        }
+
+        [Fact]
+        public void GetProgressAppPathCopiesTheProgressApp()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string name in new[] { "WDUpdateProgressApp.exe", "WDUpdateProgressApp.exe.config" })
+            {
+                if (!System.IO.File.Exists(Path.Combine(dir, name)))
+                {
+                    System.IO.File.WriteAllText(Path.Combine(dir, name), name);
+                }
+            }
+
+            using (UpdateClient client = new UpdateClient())
+            {
+                string path = client.Service.GetProgressAppPath();
+
+                Assert.Equal(Path.Combine(Lib.SystemSettings.GetAppDataFolder("UpdateProgressApp"), "WDUpdateProgressApp.exe"), path);
+                Assert.True(System.IO.File.Exists(path));
+                Assert.True(System.IO.File.Exists(Path.Combine(Path.GetDirectoryName(path), "WDUpdateServiceResource.dll")));
+            }
+        }
+    }
+}
