@@ -190,19 +190,19 @@ namespace Sentinel.Tests
         }
 
         /// <summary>
-        /// The seed holds one subsystem with every drive and no subsystem-to-virtual-disk link; the
-        /// boot mirror's link to its lost drive PD-5 becomes that link, and the data drives' links
-        /// point at a controller that is not there, so the boot controller holds PD-4 and PD-5.
+        /// The boot mirror loses its drive PD-5, whose port then holds a spare of the given size. The
+        /// seed has one subsystem for all drives and no subsystem-to-virtual-disk link: the data
+        /// drives leave the boot controller, and the mirror's link to PD-5 becomes its subsystem link.
         /// </summary>
         private void DegradeBootMirror(string spareSize)
         {
             Wmi("set " + NS + " NORVENOR_StorageSubsystem ObjectId={SS-1} Model=0x9230");
             Wmi("set " + NS + " NORVENOR_ResiliencySetting ObjectId={RS-MIRROR} Name=RAID1");
-            Wmi("set " + NS + " NORVENOR_VirtualDiskToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", "{PD-5}") + " " + Ref("PhysicalDisk", "StorageSubsystem", "{SS-1}"));
             foreach (string pd in new[] { "{PD-0}", "{PD-1}", "{PD-2}", "{PD-3}" })
             {
-                Wmi("set " + NS + " NORVENOR_StorageSubsystemToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", pd) + " " + Ref("StorageSubsystem", "StorageSubsystem", "{SS-DATA}"));
+                Wmi("delete " + NS + " NORVENOR_StorageSubsystemToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", pd));
             }
+            Wmi("set " + NS + " NORVENOR_VirtualDiskToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", "{PD-5}") + " " + Ref("PhysicalDisk", "StorageSubsystem", "{SS-1}"));
             Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-5} Size=" + spareSize);
             Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36872 OperationalStatus=3");
         }

@@ -122,10 +122,13 @@ namespace Sentinel.Tests
         [Fact]
         public void IsBootVolumeRebuildingFollowsTheRebuildAlert()
         {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", Path.Combine(bin, "AlertDefinitions.xml"));
+            WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertStringFilePath", Path.Combine(bin, "AlertStrings.xml"));
             NORVENOR_Alert.RemoveAlert("WDBootVolumeRebuildAlert");
             Assert.False(UpdateInfo.IsBootVolumeRebuilding());
 
-            Assert.Equal(0u, NORVENOR_Alert.RaiseAlert("WDBootVolumeRebuildAlert"));
+            Assert.Equal(0u, NORVENOR_Alert.RaiseAlert("WDBootVolumeRebuildAlert", null, null, null, "StorageStatusMonitor"));
             Assert.True(UpdateInfo.IsBootVolumeRebuilding());
             NORVENOR_Alert.RemoveAlert("WDBootVolumeRebuildAlert");
         }

@@ -14,6 +14,12 @@ namespace Sentinel.Tests
 {
     public class VelteTecTests
     {
+        public VelteTecTests()
+        {
+            // A store of its own, so drives pulled or changed by other tests are back.
+            Environment.SetEnvironmentVariable("SENTINEL_WMI_STORE", Path.Combine(Path.GetTempPath(), "sentinel-tests", "veltetec-" + Path.GetRandomFileName()));
+        }
+
         private static bool WaitFor(Func<bool> done, int ms = 20000)
         {
             Stopwatch sw = Stopwatch.StartNew();
