@@ -190,19 +190,12 @@ namespace Sentinel.Tests
         }
 
         /// <summary>
-        /// The boot mirror loses its drive PD-5, whose port then holds a spare of the given size. The
-        /// seed has one subsystem for all drives and no subsystem-to-virtual-disk link: the data
-        /// drives leave the boot controller, and the mirror's link to PD-5 becomes its subsystem link.
+        /// The boot mirror (RAID1 on the seed's boot controller, model 0x9230) loses its drive PD-5,
+        /// whose port then holds a spare of the given size.
         /// </summary>
         private void DegradeBootMirror(string spareSize)
         {
-            Wmi("set " + NS + " NORVENOR_StorageSubsystem ObjectId={SS-1} Model=0x9230");
-            Wmi("set " + NS + " NORVENOR_ResiliencySetting ObjectId={RS-MIRROR} Name=RAID1");
-            foreach (string pd in new[] { "{PD-0}", "{PD-1}", "{PD-2}", "{PD-3}" })
-            {
-                Wmi("delete " + NS + " NORVENOR_StorageSubsystemToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", pd));
-            }
-            Wmi("set " + NS + " NORVENOR_VirtualDiskToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", "{PD-5}") + " " + Ref("PhysicalDisk", "StorageSubsystem", "{SS-1}"));
+            Wmi("delete " + NS + " NORVENOR_VirtualDiskToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", "{PD-5}"));
             Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-5} Size=" + spareSize);
             Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36872 OperationalStatus=3");
         }
