@@ -108,28 +108,7 @@ namespace Sentinel.Tests
 
         private static void WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 300 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(condition());
-        }
-
-        /// <summary>Runs WmiTool; Mono splits its command line by shell rules, so backslashes are doubled there.</summary>
-        private static void Wmi(string args)
-        {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "WmiTool.exe") + "\" " + args.Replace("\\", "\\\\"))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using (Process p = Process.Start(psi))
-            {
-                string text = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, args + ": " + text);
-            }
+            Assert.True(TestSupport.WaitFor(condition, 30));
         }
 
         /// <summary>Raises the alert as a monitor does; the definition is added where another test's file is cached.</summary>
@@ -175,7 +154,7 @@ namespace Sentinel.Tests
             Shows("sentinel", "192.168.1.20");
             Press("down");
             Shows("Drives:", "6");
-            Wmi("delete " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3}");
+            TestSupport.Wmi("delete " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3}");
             Shows("Drives:", "5");
         }
 
@@ -195,7 +174,7 @@ namespace Sentinel.Tests
         {
             Start();
             Shows("sentinel", "192.168.1.20");
-            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperatingStatus=36866");
+            TestSupport.Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperatingStatus=36866");
             Raise("WDVolumeRebuildAlert");
             Shows("Volume rebuild", "Progress 40 %");
         }

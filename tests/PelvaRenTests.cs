@@ -23,21 +23,6 @@ namespace Sentinel.Tests
         private readonly string oldStore = Environment.GetEnvironmentVariable("SENTINEL_WMI_STORE");
         private readonly string oldHwDir = Environment.GetEnvironmentVariable("SENTINEL_HW_DIR");
 
-        /// <summary>Clears 002's cached alert files, so that each load follows the registry paths of its test.</summary>
-        private class AlertFiles : AlertStringList
-        {
-            private class Definitions : AlertDefinitionList
-            {
-                public static void Reset() { _alertDefinitions = null; }
-            }
-
-            public static void Reset()
-            {
-                Definitions.Reset();
-                _AlertStrings = null;
-            }
-        }
-
         public PelvaRenTests()
         {
             string dir = Path.Combine(Path.GetTempPath(), "sentinel-tests", "pelvaren-" + Path.GetRandomFileName());
@@ -47,7 +32,7 @@ namespace Sentinel.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", Path.Combine(bin, "AlertDefinitions.xml"));
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertStringFilePath", Path.Combine(bin, "AlertStrings.xml"));
-            AlertFiles.Reset();
+            TestSupport.AlertFiles.Reset();
             AlertHelper.InitializeAlertStrings();
             host.StartMonitors();
         }
@@ -58,26 +43,7 @@ namespace Sentinel.Tests
             host.StopMonitors();
             Environment.SetEnvironmentVariable("SENTINEL_WMI_STORE", oldStore);
             Environment.SetEnvironmentVariable("SENTINEL_HW_DIR", oldHwDir);
-            AlertFiles.Reset();
-        }
-
-        /// <summary>Runs WmiTool; Mono splits its command line by shell rules, so backslashes are doubled there.</summary>
-        private static void Wmi(string args)
-        {
-            string tool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WmiTool.exe");
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            ProcessStartInfo psi = new ProcessStartInfo(mono ? "mono" : tool, (mono ? "\"" + tool + "\" " + args.Replace("\\", "\\\\") : args))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using (Process p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, args + ": " + output);
-            }
+            TestSupport.AlertFiles.Reset();
         }
 
         /// <summary>A reference property argument of WmiTool, e.g. PhysicalDisk=...NORVENOR_PhysicalDisk.ObjectId='{PD-0}'.</summary>
@@ -92,19 +58,6 @@ namespace Sentinel.Tests
             object m = host.GetMonitor(monitor);
             m.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
                 .First(mi => mi.Name == method && mi.GetParameters().Length == args.Length).Invoke(m, args);
-        }
-
-        private static bool WaitFor(Func<bool> condition, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10; i++)
-            {
-                if (condition())
-                {
-                    return true;
-                }
-                Thread.Sleep(100);
-            }
-            return false;
         }
 
         private string HwState(string name)
@@ -124,50 +77,50 @@ namespace Sentinel.Tests
         [Fact]
         public void StorageStatusMonitorRaisesAndClearsTheDriveFailedAlert()
         {
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=2 OperationalStatus=3,6");
-            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDDriveFailedAlert") != null));
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=2 OperationalStatus=3,6");
+            Assert.True(TestSupport.WaitFor(() => NORVENOR_Alert.GetAlert("WDDriveFailedAlert") != null));
             AlertCimElement alert = NORVENOR_Alert.GetAlert("WDDriveFailedAlert");
             Assert.Equal("StorageStatusMonitor", alert.Source);
             Assert.Equal("Drive failed", alert.Caption);
             Assert.Contains("WD-WCC0000002", alert.Message);
             Assert.Equal(AlertCimElement.AlertSeverityType.Error, alert.Severity);
 
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=0 OperationalStatus=2");
-            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDDriveFailedAlert") == null));
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=0 OperationalStatus=2");
+            Assert.True(TestSupport.WaitFor(() => NORVENOR_Alert.GetAlert("WDDriveFailedAlert") == null));
         }
 
         [Fact]
         public void StorageStatusMonitorRaisesVolumeAlertsFromTheVirtualDiskState()
         {
-            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperationalStatus=3");
-            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36866");
-            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDBootVolumeRebuildAlert") != null && NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert") != null));
+            TestSupport.Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperationalStatus=3");
+            TestSupport.Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36866");
+            Assert.True(TestSupport.WaitFor(() => NORVENOR_Alert.GetAlert("WDBootVolumeRebuildAlert") != null && NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert") != null));
             Assert.Contains("Volume Data", NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert").Message);
             Assert.Null(NORVENOR_Alert.GetAlert("WDBootVolumeDegradedAlert"));
             Assert.Null(NORVENOR_Alert.GetAlert("WDVolumeRebuildAlert"));
 
-            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperationalStatus=2");
-            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert") == null));
+            TestSupport.Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-DATA} OperationalStatus=2");
+            Assert.True(TestSupport.WaitFor(() => NORVENOR_Alert.GetAlert("WDVolumeDegradedAlert") == null));
         }
 
         [Fact]
         public void StorageStatusMonitorDisablesABlacklistedDrive()
         {
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-2} Category=3");
-            Assert.True(WaitFor(() => Disk("{PD-2}").RequestedState == PhysicalDiskCimElement.RequestedStateEnum.Disabled));
-            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDBlacklistedDriveAlert") != null));
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-2} Category=3");
+            Assert.True(TestSupport.WaitFor(() => Disk("{PD-2}").RequestedState == PhysicalDiskCimElement.RequestedStateEnum.Disabled));
+            Assert.True(TestSupport.WaitFor(() => NORVENOR_Alert.GetAlert("WDBlacklistedDriveAlert") != null));
             Assert.Equal(PhysicalDiskCimElement.RequestedStateEnum.Enabled, Disk("{PD-1}").RequestedState);
         }
 
         [Fact]
         public void DriveSMARTMonitorRaisesOverTemperatureAndImminentFailure()
         {
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-0} Temperature=49");
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-0} Temperature=49");
             Call("DriveSMARTMonitor", "CheckAllAlerts", (object)null);
             Assert.Null(NORVENOR_Alert.GetAlert("WDDriveOverTempAlert"));
 
             // The profile's Warning range starts at 50 (stubs/WDSystemConfig/systemconfig.xml).
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-0} Temperature=50 OperationalStatus=2,5");
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-0} Temperature=50 OperationalStatus=2,5");
             Call("DriveSMARTMonitor", "CheckAllAlerts", (object)null);
             AlertCimElement hot = NORVENOR_Alert.GetAlert("WDDriveOverTempAlert");
             Assert.Equal("DriveSMARTMonitor", hot.Source);
@@ -178,12 +131,12 @@ namespace Sentinel.Tests
         [Fact]
         public void DriveCategoryMonitorRaisesAndClearsTheCategoryAlerts()
         {
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3} Category=4 ConsentToUse=false");
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3} Category=4 ConsentToUse=false");
             Call("DriveCategoryMonitor", "CheckAllAlerts", (object)null);
             Assert.Equal("DriveCategoryMonitor", NORVENOR_Alert.GetAlert("WDUnsupportedDriveAlert").Source);
             Assert.Equal(PhysicalDiskCimElement.RequestedStateEnum.Disabled, Disk("{PD-3}").RequestedState);
 
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3} Category=2");
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-3} Category=2");
             Call("DriveCategoryMonitor", "CheckAllAlerts", (object)null);
             Assert.Null(NORVENOR_Alert.GetAlert("WDUnsupportedDriveAlert"));
             Assert.NotNull(NORVENOR_Alert.GetAlert("WDSupportedDriveAlert"));
@@ -195,9 +148,9 @@ namespace Sentinel.Tests
         /// </summary>
         private void DegradeBootMirror(string spareSize)
         {
-            Wmi("delete " + NS + " NORVENOR_VirtualDiskToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", "{PD-5}"));
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-5} Size=" + spareSize);
-            Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36872 OperationalStatus=3");
+            TestSupport.Wmi("delete " + NS + " NORVENOR_VirtualDiskToPhysicalDisk " + Ref("PhysicalDisk", "PhysicalDisk", "{PD-5}"));
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-5} Size=" + spareSize);
+            TestSupport.Wmi("set " + NS + " NORVENOR_VirtualDisk ObjectId={VD-BOOT} OperatingStatus=36872 OperationalStatus=3");
         }
 
         [Fact]
@@ -228,14 +181,14 @@ namespace Sentinel.Tests
         [Fact]
         public void NetworkCategoryMonitorRaisesAndClearsTheLinkAlert()
         {
-            Wmi("set root\\cimv2 Win32_NetworkAdapter DeviceID=2 NetConnectionStatus=7");
-            Wmi("event root\\wmi MSNdis_StatusMediaDisconnect InstanceName=Ethernet2");
-            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert") != null));
+            TestSupport.Wmi("set root\\cimv2 Win32_NetworkAdapter DeviceID=2 NetConnectionStatus=7");
+            TestSupport.Wmi("event root\\wmi MSNdis_StatusMediaDisconnect InstanceName=Ethernet2");
+            Assert.True(TestSupport.WaitFor(() => NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert") != null));
             Assert.Equal("The network link is down on these ports: Ethernet port 2.", NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert").Message);
 
-            Wmi("set root\\cimv2 Win32_NetworkAdapter DeviceID=2 NetConnectionStatus=2");
-            Wmi("event root\\wmi MSNdis_StatusMediaConnect InstanceName=Ethernet2");
-            Assert.True(WaitFor(() => NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert") == null));
+            TestSupport.Wmi("set root\\cimv2 Win32_NetworkAdapter DeviceID=2 NetConnectionStatus=2");
+            TestSupport.Wmi("event root\\wmi MSNdis_StatusMediaConnect InstanceName=Ethernet2");
+            Assert.True(TestSupport.WaitFor(() => NORVENOR_Alert.GetAlert("WDEthernetLinkDisconnectedAlert") == null));
         }
 
         [Fact]
@@ -245,28 +198,28 @@ namespace Sentinel.Tests
             Func<int> beeps = () => int.Parse(HwState("beep.count") ?? "0");
 
             NORVENOR_Alert.RaiseAlert("WDCPUFanFailedAlert", source: "tests");
-            Assert.True(WaitFor(() => beeps() >= 2));
+            Assert.True(TestSupport.WaitFor(() => beeps() >= 2));
             Assert.True(NORVENOR_Alert.SetResolutionState("WDCPUFanFailedAlert", AlertCimElement.AlertResolutionType.Ignored));
-            Assert.True(WaitFor(() => { int n = beeps(); Thread.Sleep(1500); return beeps() == n; }));
+            Assert.True(TestSupport.WaitFor(() => { int n = beeps(); Thread.Sleep(1500); return beeps() == n; }));
 
             NORVENOR_Alert.RaiseAlert("WDPowerSupplyFailedAlert", source: "tests");
             int before = beeps();
-            Assert.True(WaitFor(() => beeps() >= before + 2));
+            Assert.True(TestSupport.WaitFor(() => beeps() >= before + 2));
             WDSoftwareServicesLib.Registry.SetBool("AudibleAlert", "CriticalAudibleAlarmEnabled", false);
-            Assert.True(WaitFor(() => { int n = beeps(); Thread.Sleep(1500); return beeps() == n; }));
+            Assert.True(TestSupport.WaitFor(() => { int n = beeps(); Thread.Sleep(1500); return beeps() == n; }));
         }
 
         [Fact]
         public void LEDManagerTurnsAFailedDrivesLightAmberAndBack()
         {
             string led = "led.LED_TYPE_DRIVE." + Common.GetLEDPortFromDataDrivePort(1);
-            Assert.True(WaitFor(() => HwState(led + ".LED_COLOR_BLUE") == "on"));
+            Assert.True(TestSupport.WaitFor(() => HwState(led + ".LED_COLOR_BLUE") == "on"));
 
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=2 OperationalStatus=6");
-            Assert.True(WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "on" && HwState(led + ".LED_COLOR_BLUE") == "off"));
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=2 OperationalStatus=6");
+            Assert.True(TestSupport.WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "on" && HwState(led + ".LED_COLOR_BLUE") == "off"));
 
-            Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=0 OperationalStatus=2");
-            Assert.True(WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "off" && HwState(led + ".LED_COLOR_BLUE") == "on"));
+            TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=0 OperationalStatus=2");
+            Assert.True(TestSupport.WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "off" && HwState(led + ".LED_COLOR_BLUE") == "on"));
         }
 
         [Fact]

@@ -8,21 +8,6 @@ namespace Sentinel.Tests
 {
     public class VelteDorTests
     {
-        /// <summary>Clears 002's cached alert files, so each test reads the file it names.</summary>
-        private class AlertFiles : AlertStringList
-        {
-            private class Definitions : AlertDefinitionList
-            {
-                public static void Reset() { _alertDefinitions = null; }
-            }
-
-            public static void Reset()
-            {
-                Definitions.Reset();
-                _AlertStrings = null;
-            }
-        }
-
         private static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "sentinel-tests", Path.GetRandomFileName());
@@ -37,7 +22,7 @@ namespace Sentinel.Tests
             File.WriteAllText(file, "<AlertDefinitionList><AlertDefinitions><AlertDefinition><AlertID>WDDriveFailedAlert</AlertID>" +
                 "<Severity>Error</Severity><SendEmail>RequiredPending</SendEmail></AlertDefinition></AlertDefinitions></AlertDefinitionList>");
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", file);
-            AlertFiles.Reset();
+            TestSupport.AlertFiles.Reset();
             try
             {
                 AlertDefinition def = AlertDefinitionList.GetInstance().GetDefinition("WDDriveFailedAlert");
@@ -49,7 +34,7 @@ namespace Sentinel.Tests
             }
             finally
             {
-                AlertFiles.Reset();
+                TestSupport.AlertFiles.Reset();
             }
         }
 
@@ -67,7 +52,7 @@ namespace Sentinel.Tests
             Assert.Null(AlertStringList.GetLocalizedFilePath(Path.Combine(dir, "missing.xml")));
 
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertStringFilePath", plain);
-            AlertFiles.Reset();
+            TestSupport.AlertFiles.Reset();
             try
             {
                 Assert.Equal("local", AlertStringList.GetCaption("A"));
@@ -75,7 +60,7 @@ namespace Sentinel.Tests
             }
             finally
             {
-                AlertFiles.Reset();
+                TestSupport.AlertFiles.Reset();
             }
         }
 

@@ -20,20 +20,6 @@ namespace Sentinel.Tests
             Environment.SetEnvironmentVariable("SENTINEL_WMI_STORE", Path.Combine(Path.GetTempPath(), "sentinel-tests", "veltetec-" + Path.GetRandomFileName()));
         }
 
-        private static bool WaitFor(Func<bool> done, int ms = 20000)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (sw.ElapsedMilliseconds > ms)
-                {
-                    return false;
-                }
-                Thread.Sleep(100);
-            }
-            return true;
-        }
-
         private static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -75,14 +61,6 @@ namespace Sentinel.Tests
             p.WaitForExit();
         }
 
-        private static void WmiTool(string args)
-        {
-            Process p = Start("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WmiTool.exe") + "\" " + args);
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
-        }
-
         [Fact]
         public void ServerInfoShowsHostAndWorkgroupOnFirstLoad()
         {
@@ -92,7 +70,7 @@ namespace Sentinel.Tests
             info.StartListening();
             try
             {
-                Assert.True(WaitFor(() => changes > 0));
+                Assert.True(TestSupport.WaitFor(() => changes > 0));
                 Assert.Equal("sentinel", info.HostName);
                 Assert.False(info.IsPartOfDomain);
                 Assert.Equal("WORKGROUP", info.Workgroup);
@@ -113,7 +91,7 @@ namespace Sentinel.Tests
             info.StartListening();
             try
             {
-                Assert.True(WaitFor(() => changes > 0));
+                Assert.True(TestSupport.WaitFor(() => changes > 0));
                 List<NetworkPort> ports = info.GetNetworkPortList();
 
                 NetworkPort port = ports.Single(p => p.Name == "Ethernet");
@@ -141,7 +119,7 @@ namespace Sentinel.Tests
             info.StartListening();
             try
             {
-                Assert.True(WaitFor(() => loads > 0));
+                Assert.True(TestSupport.WaitFor(() => loads > 0));
                 List<StoragePoolInfo> pools = info.GetStoragePoolList();
                 StoragePoolInfo data = pools.Single(p => p.Name == "DataPool");
                 Assert.Equal(4, data.PhysicalDiskList.Count);
@@ -153,17 +131,17 @@ namespace Sentinel.Tests
 
                 PhysicalDiskInfo disk = info.GetPhysicalDiskList().Single(d => d.SerialNumber == "WD-WCC0000004");
                 Assert.False(disk.Unallocated);
-                WmiTool("set root/WD_Technologies NORVENOR_PhysicalDisk ObjectId={PD-3} CanPool=true");
-                Assert.True(WaitFor(() => info.GetPhysicalDiskList().Single(d => d.UniqueId == disk.UniqueId).Unallocated));
+                TestSupport.Wmi("set root/WD_Technologies NORVENOR_PhysicalDisk ObjectId={PD-3} CanPool=true");
+                Assert.True(TestSupport.WaitFor(() => info.GetPhysicalDiskList().Single(d => d.UniqueId == disk.UniqueId).Unallocated));
 
                 Assert.True(info.RequestStateChange(disk.UniqueId, PhysicalDiskCimElement.RequestedStateEnum.Disabled, false));
-                Assert.True(WaitFor(() => !info.GetPhysicalDiskList().Single(d => d.UniqueId == disk.UniqueId).IsEnabled));
+                Assert.True(TestSupport.WaitFor(() => !info.GetPhysicalDiskList().Single(d => d.UniqueId == disk.UniqueId).IsEnabled));
                 Assert.True(info.RequestStateChange(disk.UniqueId, PhysicalDiskCimElement.RequestedStateEnum.Enabled, true));
-                Assert.True(WaitFor(() => info.GetPhysicalDiskList().Single(d => d.UniqueId == disk.UniqueId).IsEnabled));
+                Assert.True(TestSupport.WaitFor(() => info.GetPhysicalDiskList().Single(d => d.UniqueId == disk.UniqueId).IsEnabled));
             }
             finally
             {
-                WmiTool("set root/WD_Technologies NORVENOR_PhysicalDisk ObjectId={PD-3} CanPool=false");
+                TestSupport.Wmi("set root/WD_Technologies NORVENOR_PhysicalDisk ObjectId={PD-3} CanPool=false");
                 info.Dispose();
             }
         }
@@ -183,25 +161,25 @@ namespace Sentinel.Tests
             info.StartListening();
             try
             {
-                Assert.True(WaitFor(() => changes > 0));
+                Assert.True(TestSupport.WaitFor(() => changes > 0));
                 Assert.Equal(0u, AlertInfo.RaiseAlert("WDDriveFailedAlert", "Drive failed", "Drive 3 failed", AlertSeverityType.Error, AlertEmailNotificationType.RequiredPending));
                 Assert.Equal(0u, AlertInfo.RaiseAlert("WDFanAlert", "Fan slow", "System fan slow", AlertSeverityType.Warning, AlertEmailNotificationType.NotRequired));
-                Assert.True(WaitFor(() => info.GetAlertList().Count == 2));
+                Assert.True(TestSupport.WaitFor(() => info.GetAlertList().Count == 2));
                 Alert drive = info.GetAlertList().Single(a => a.AlertId == "WDDriveFailedAlert");
                 Assert.Equal(AlertSeverityType.Error, drive.Severity);
                 Assert.Equal("Drive 3 failed", drive.Message);
                 Assert.Equal(AlertResolutionType.Unresolved, drive.ResolutionState);
 
                 Assert.True(info.SetResolutionState(drive.AlertId, AlertCimElement.AlertResolutionType.Ignored));
-                Assert.True(WaitFor(() => info.GetAlertList().Single(a => a.AlertId == drive.AlertId).ResolutionState == AlertResolutionType.Ignored));
+                Assert.True(TestSupport.WaitFor(() => info.GetAlertList().Single(a => a.AlertId == drive.AlertId).ResolutionState == AlertResolutionType.Ignored));
                 Assert.True(info.SetResolutionState(drive.AlertId, AlertCimElement.AlertResolutionType.Unresolved));
-                Assert.True(WaitFor(() => info.GetAlertList().Single(a => a.AlertId == drive.AlertId).ResolutionState == AlertResolutionType.Unresolved));
+                Assert.True(TestSupport.WaitFor(() => info.GetAlertList().Single(a => a.AlertId == drive.AlertId).ResolutionState == AlertResolutionType.Unresolved));
 
                 Assert.True(info.RemoveAlert(drive.AlertId));
-                Assert.True(WaitFor(() => info.GetAlertList().Count == 1));
+                Assert.True(TestSupport.WaitFor(() => info.GetAlertList().Count == 1));
                 Assert.False(info.RemoveAlert(drive.AlertId));
                 Assert.True(info.RemoveAllAlerts());
-                Assert.True(WaitFor(() => info.GetAlertList().Count == 0));
+                Assert.True(TestSupport.WaitFor(() => info.GetAlertList().Count == 0));
             }
             finally
             {
@@ -218,8 +196,8 @@ namespace Sentinel.Tests
             info.StartListening();
             try
             {
-                WmiTool("event root/lsimr13 LSIESG_AlertIndication EventID=60 \"Message=Consistency check started on VD 1\" IndicationTime=20261213080000.000000+000");
-                Assert.True(WaitFor(() => changes > 0));
+                TestSupport.Wmi("event root/lsimr13 LSIESG_AlertIndication EventID=60 \"Message=Consistency check started on VD 1\" IndicationTime=20261213080000.000000+000");
+                Assert.True(TestSupport.WaitFor(() => changes > 0));
                 ActivityJobInfo job = info.Activities.Single();
                 Assert.Equal("60", job.EventID);
                 Assert.Equal("Consistency check started on VD 1", job.Description);
@@ -253,13 +231,13 @@ namespace Sentinel.Tests
             info.StartListening();
             try
             {
-                Assert.True(WaitFor(() => info.GetSensorInfoList().Count(si => si.Type == WDSystemConfig.ItemType.ITEM_POWERSUPPLY) == 2));
+                Assert.True(TestSupport.WaitFor(() => info.GetSensorInfoList().Count(si => si.Type == WDSystemConfig.ItemType.ITEM_POWERSUPPLY) == 2));
                 Assert.Contains(info.GetSensorInfoList(), si => si.Type == WDSystemConfig.ItemType.TYPE_CPU);
 
                 int seen;
                 lock (changes) { seen = changes.Count; }
                 SetReading(readings, "powersupply.POWER_SUPPLY_2", "0");
-                Assert.True(WaitFor(() => { lock (changes) { return changes.Skip(seen).Any(c => c.status == WDEnclosure.EnclosureComponentStatus.ENCLOSURE_COMPONENT_CRITICAL); } }));
+                Assert.True(TestSupport.WaitFor(() => { lock (changes) { return changes.Skip(seen).Any(c => c.status == WDEnclosure.EnclosureComponentStatus.ENCLOSURE_COMPONENT_CRITICAL); } }));
                 Assert.Contains(info.GetSensorInfoList(), si => si.Type == WDSystemConfig.ItemType.ITEM_POWERSUPPLY
                                                                && si.Status == WDEnclosure.EnclosureComponentStatus.ENCLOSURE_COMPONENT_CRITICAL);
             }
@@ -289,7 +267,7 @@ namespace Sentinel.Tests
             Process sink = Start("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port);
             try
             {
-                Assert.True(WaitFor(() => Listening(port)));
+                Assert.True(TestSupport.WaitFor(() => Listening(port)));
                 AlertEmailInfo info = new AlertEmailInfo();
 
                 Assert.True(info.SendEmail("nas@sentinel.test", "ops@sentinel.test", "Test alert mail", "Body of the test",
@@ -319,7 +297,7 @@ namespace Sentinel.Tests
             Process server = Start("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RegistrationServer.exe") + "\" " + port + " \"" + Path.Combine(dir, "serials.txt") + "\"");
             try
             {
-                Assert.True(WaitFor(() => Listening(port)));
+                Assert.True(TestSupport.WaitFor(() => Listening(port)));
                 WDSoftwareServicesLib.Registry.SetString("SystemSettings", "RegistrationServerUrl", "http://127.0.0.1:" + port);
                 ProductRegistration registration = new ProductRegistration();
 
