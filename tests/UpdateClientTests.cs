@@ -100,6 +100,16 @@ namespace Sentinel.Tests
         }
 
         [Fact]
+        public void SpawnStartsTheProgressWindowThatFollowsTheUpdate()
+        {
+            string output = null;
+            string log = UpdateInfoTests.RunWindow(() => Assert.Equal(0, Run("-path \"" + Path.Combine(fixture.PackageFolder, "SampleTool-1.1.0.0.zip") + "\" -spawn", out output)));
+
+            Assert.Contains("Spawn args -monitor -quiet", output);
+            Assert.Contains("Form1 body: The update is complete.", log);
+        }
+
+        [Fact]
         public void BadArgumentsPrintTheUsageAndDoNothing()
         {
             string output;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Threading;
 using VelteDor;
 using VelteTec;
 using ComponentRelease = WDUpdateService.ComponentRelease;
@@ -51,13 +50,17 @@ namespace Sentinel.Tests
             return UpdateResult.None;
         }
 
-        private static bool WaitFor(Func<bool> condition)
+        /// <summary>
+        /// Runs start, which spawns the progress window (008, needs a display: xvfb-run), and
+        /// returns what the window logged up to its shutdown.
+        /// </summary>
+        internal static string RunWindow(Action start)
         {
-            for (int i = 0; i < 600 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return condition();
+            string log = Path.Combine(WDSoftwareServicesLib.Log.LogFolder, "WDUpdateProgressApp.log");
+            File.Delete(log);
+            start();
+            TestSupport.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Form1 Shutdown"), 60);
+            return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
         }
 
         [Fact]
@@ -100,23 +103,16 @@ namespace Sentinel.Tests
         }
 
         /// <summary>
-        /// The dashboard's calls on exit: the progress window (008, needs a display) runs the update.
+        /// The dashboard's calls on exit: the progress window runs the update.
         /// </summary>
         [Fact]
         public void StaticUpdatesStartTheProgressWindow()
         {
-            // The service hands out the window from its own folder, here the tests' folder.
-            string built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "008_WDUpdateProgressApp", "bin", "Debug");
-            foreach (string name in new[] { "WDUpdateProgressApp.exe", "WDUpdateProgressApp.exe.config" })
-            {
-                File.Copy(Path.Combine(built, name), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), true);
-            }
+            Assert.Contains("-quiet -path", RunWindow(() => UpdateInfo.UpdateFromFileStatic(Zip, true, true, false)));
+            Assert.True(File.Exists(fixture.ToolFile));
 
-            UpdateInfo.UpdateFromFileStatic(Zip, true, true, false);
-            Assert.True(WaitFor(() => File.Exists(fixture.ToolFile)));
-
-            UpdateInfo.UpdateAllStatic(false, true, false);
-            Assert.True(WaitFor(() => new UpdateInfo().CurrentSoftwareVersion == "1.1.0.0"));
+            Assert.Contains("Form1 body: The update is complete.", RunWindow(() => UpdateInfo.UpdateAllStatic(false, true, false)));
+            Assert.Equal("1.1.0.0", new UpdateInfo().CurrentSoftwareVersion);
         }
 
         [Fact]
@@ -125,6 +121,7 @@ namespace Sentinel.Tests
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", Path.Combine(bin, "AlertDefinitions.xml"));
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertStringFilePath", Path.Combine(bin, "AlertStrings.xml"));
+            TestSupport.AlertFiles.Reset();
             NORVENOR_Alert.RemoveAlert("WDBootVolumeRebuildAlert");
             Assert.False(UpdateInfo.IsBootVolumeRebuilding());
 

@@ -45,6 +45,13 @@ namespace Sentinel.Tests
             Lib.Registry.SetString("SoftwareUpdate", "UpgradeServerURL", "http://127.0.0.1:" + port + "/");
             Lib.Registry.SetString("", "SoftwareType", "Sentinel");
 
+            // The progress window (008) ships beside the service, here in the tests' folder.
+            string built = Path.Combine(example, "..", "..", "..", "008_WDUpdateProgressApp", "bin", "Debug");
+            foreach (string name in new[] { "WDUpdateProgressApp.exe", "WDUpdateProgressApp.exe.config" })
+            {
+                System.IO.File.Copy(Path.Combine(built, name), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), true);
+            }
+
             host = new ServiceHost(typeof(Svc.UpdateService));
             host.AddServiceEndpoint(typeof(Svc.IUpdateService), new NetTcpBinding(SecurityMode.None), Endpoint);
             host.Open();
@@ -343,15 +350,6 @@ namespace Sentinel.Tests
         [Fact]
         public void GetProgressAppPathCopiesTheProgressApp()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string name in new[] { "WDUpdateProgressApp.exe", "WDUpdateProgressApp.exe.config" })
-            {
-                if (!System.IO.File.Exists(Path.Combine(dir, name)))
-                {
-                    System.IO.File.WriteAllText(Path.Combine(dir, name), name);
-                }
-            }
-
             using (UpdateClient client = new UpdateClient())
             {
                 string path = client.Service.GetProgressAppPath();
