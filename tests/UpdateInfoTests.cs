@@ -30,24 +30,33 @@ namespace Sentinel.Tests
         }
 
         /// <summary>
-        /// Starts an update through a listening UpdateInfo and returns the item result of the
-        /// progress event that ends it (None after a minute without one).
+        /// Starts an update through an UpdateInfo that listens first, as the dashboard's start
+        /// does, and returns the item result of the progress event that ends it (None after a
+        /// minute without one).
         /// </summary>
         private static UpdateResult Follow(Action<UpdateInfo> start)
         {
             var results = new BlockingCollection<UpdateResult>();
             UpdateInfo info = new UpdateInfo();
             info.UpdateProgressEvent += (s, e) => results.Add(e.itemResult);
-            start(info);
-            UpdateResult r;
-            while (results.TryTake(out r, TimeSpan.FromSeconds(60)))
+            info.StartListening();
+            try
             {
-                if (r == UpdateResult.UpgradeSetComplete || r == UpdateResult.UpgradeSetFailed || r == UpdateResult.Cancelled)
+                start(info);
+                UpdateResult r;
+                while (results.TryTake(out r, TimeSpan.FromSeconds(60)))
                 {
-                    return r;
+                    if (r == UpdateResult.UpgradeSetComplete || r == UpdateResult.UpgradeSetFailed || r == UpdateResult.Cancelled)
+                    {
+                        return r;
+                    }
                 }
+                return UpdateResult.None;
             }
-            return UpdateResult.None;
+            finally
+            {
+                info.StopListening();
+            }
         }
 
         /// <summary>
@@ -92,6 +101,23 @@ namespace Sentinel.Tests
         {
             Assert.Equal(UpdateResult.UpgradeSetComplete, Follow(info => info.UpdateFromFile(Zip, false, false, true)));
             Assert.True(File.Exists(fixture.ToolFile));
+        }
+
+        /// <summary>
+        /// Once no progress report came for 3 s, a listening UpdateInfo turns the service's
+        /// WDUpdateComplete alert into a progress event.
+        /// </summary>
+        [Fact]
+        public void UpdateAlertBecomesProgressOnceReportsStop()
+        {
+            Assert.Equal(UpdateResult.UpgradeSetComplete, Follow(info => info.UpdateFromFile(Zip, false, false, true)));
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", Path.Combine(bin, "AlertDefinitions.xml"));
+            TestSupport.AlertFiles.Reset();
+            System.Threading.Thread.Sleep(3500);
+
+            Assert.Equal(UpdateResult.UpgradeSetComplete, Follow(info => NORVENOR_Alert.RaiseAlert("WDUpdateComplete", source: "tests")));
+            NORVENOR_Alert.RemoveAlert("WDUpdateComplete");
         }
 
         [Fact]

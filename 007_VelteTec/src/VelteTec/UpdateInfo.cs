@@ -830,6 +830,7 @@ namespace VelteTec
             try
             {
                 StopListening();
+                exitEvent.Reset();
                 _workerThread = new UpdateInfoListener(this);
                 _workerThread.Start();
             }
@@ -896,9 +897,9 @@ namespace VelteTec
                     {
                         Log.Debug("CheckAlerts: alert={0} time={1}", alert.AlertID, DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt"));
                         
-                        // Progress messages are throttled to one per 3 seconds since
-                        // lastProgressMessageTime. While that field is still DateTime.MaxValue,
-                        // the difference is negative and no message is sent.
+                        // An alert becomes a progress message only once no progress report has
+                        // come for 3 seconds (lastProgressMessageTime, set by the callback handler).
+                        // Before the first report the field is DateTime.MaxValue and none is sent.
                         if(DateTime.Now - lastProgressMessageTime > TimeSpan.FromSeconds(3.0))
                         {
                             if (alert.AlertID == "WDUpdateComplete")

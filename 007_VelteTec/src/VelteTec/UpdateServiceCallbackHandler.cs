@@ -68,6 +68,9 @@ namespace VelteTec
         /// </summary>
         public void UpdateProgressReceived(int itemIndex, int itemCount, UpdateResult itemResult, int subItemIndex, int subItemCount, UpdateResult subItemResult, string statusString)
         {
+            // message received - feed watchdog
+            UpdateInfo.lastProgressMessageTime = DateTime.Now;
+
             // info may be null, in which case progress is only logged, not raised.
             if (info != null)
                 info.RaiseUpdateProgress(itemIndex, itemCount, itemResult, subItemIndex, subItemCount, subItemResult, statusString);
