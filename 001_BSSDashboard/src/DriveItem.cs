@@ -161,8 +161,8 @@ namespace BSSDashboard
         }
 
         /// <summary>
-        /// Only an incompatible drive without consent shows "enable"; every other case, including
-        /// an incompatible drive with consent, shows "buy".
+        /// Only an Unsupported drive without consent shows "enable"; every other case, including
+        /// an Unsupported drive with consent, shows "buy".
         /// </summary>
         public string ActionLink
         {

@@ -51,7 +51,7 @@ namespace BSSDashboard
             List<NetworkPort> portList = App.NetworkInfo.GetNetworkPortList();
             foreach(NetworkPort port in portList)
             {
-                // Only a team's master port represents the team; member ports are skipped.
+                // Only the port in the Team role represents the team; member ports are skipped.
                 if(port.TeamRole == TeamRoleType.Team && port.State != StateType.Disabled)
                 {
                     NetworkTeam team = port as NetworkTeam;

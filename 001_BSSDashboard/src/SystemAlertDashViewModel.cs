@@ -8,7 +8,7 @@ using VelteTec;
 namespace BSSDashboard
 {
     /// <summary>
-    /// Summary of alerts still in the New state, counted per severity. Nothing is counted at
+    /// Summary of alerts still in the Unresolved state, counted per severity. Nothing is counted at
     /// construction; the first counts arrive with the first change event.
     /// </summary>
     public class SystemAlertDashViewModel : ViewModelBase
@@ -102,8 +102,8 @@ namespace BSSDashboard
             {
                 List<Alert> aList = App.AlertInfo.GetAlertList();
 
-                // Only New alerts are counted, e.g. three critical alerts of which one is New give
-                // a count of 1.
+                // Only Unresolved alerts are counted, e.g. three critical alerts of which one is
+                // Unresolved give a count of 1.
                 CriticalAlertCount = aList.Where(alert => alert.Severity == AlertSeverityType.Error
                     && alert.ResolutionState == AlertResolutionType.Unresolved).Count();
                 WarningAlertCount = aList.Where(alert => alert.Severity == AlertSeverityType.Warning

@@ -175,8 +175,7 @@ namespace BSSDashboard
 
                 case (int)FilterType.Error:
                     {
-                        // The Error filter selects Critical severity. The UI term and the severity
-                        // name differ.
+                        // The Error filter selects Error severity.
                         List<Alert> filteredItems =
                             AlertItems.Where(alerts => alerts.Severity == AlertSeverityType.Error).ToList();
 
@@ -405,12 +404,12 @@ namespace BSSDashboard
 
         public void OnActionCommand()
         {
-            // This toggles between NotResolved and Ignored. Any other resolution state matches
+            // This toggles between Unresolved and Ignored. Any other resolution state matches
             // neither branch and nothing is changed.
             if (SelectedAlert.ResolutionState == AlertResolutionType.Unresolved)
             {
                 //
-                //change state from NotResolved to Ignored
+                //change state from Unresolved to Ignored
                 if (!App.AlertInfo.SetResolutionState(SelectedAlert.AlertId, AlertCimElement.AlertResolutionType.Ignored))
                 {
                     App.Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Warning,
@@ -421,7 +420,7 @@ namespace BSSDashboard
             else if (SelectedAlert.ResolutionState == AlertResolutionType.Ignored)
             {
                 //
-                //change state from Ignored to NotResolved
+                //change state from Ignored to Unresolved
                 if (!App.AlertInfo.SetResolutionState(SelectedAlert.AlertId, AlertCimElement.AlertResolutionType.Unresolved))
                 {
                     App.Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Warning,
@@ -447,7 +446,7 @@ namespace BSSDashboard
         }
 
         /// <summary>
-        /// The label shows Ignore for a NotResolved alert and Activate for every other state. With
+        /// The label shows Ignore for an Unresolved alert and Activate for every other state. With
         /// no alerts it falls back to Ignore.
         /// </summary>
         public string ActionText

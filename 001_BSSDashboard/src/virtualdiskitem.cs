@@ -77,8 +77,8 @@ namespace BSSDashboard
             get
             {
                 string result = string.Empty;
-                // Both the operational and operating status must report a rebuild; either alone
-                // leaves the text empty.
+                // The operational status must be InService and the operating status Rebuilding;
+                // either alone leaves the text empty.
                 if (this.operationalStatus == VirtualDiskCimElement.OperationalStatusEnum.InService &&
                     this.operatingStatus == VirtualDiskCimElement.OperatingStatusEnum.Rebuilding)
                 {
