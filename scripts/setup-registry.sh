@@ -25,5 +25,8 @@ set_value "SystemSettings" "RegistrationServerUrl" string "http://127.0.0.1:8091
 set_value "SystemSettings" "SerialNumber" string "WX11A0000001"
 set_value "SoftwareUpdate" "UpgradeServerURL" string "http://127.0.0.1:8790/"
 
+# The machine's SATA controller in the AHCI driver's enumeration (005 DrivePresenceMonitor rescans it).
+CODE+="using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"System\\CurrentControlSet\\Services\\storahci\\Enum\")) k.SetValue(\"0\", @\"PCI\\VEN_1B4B&DEV_9235&SUBSYS_92351B4B&REV_11\\3&11583659&0&E0\");"
+
 csharp -e "Action<string, string, string, string> Set = (key, name, type, value) => { using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\ObsaVio\Sentinel\\\" + key)) { if (type == \"int\") k.SetValue(name, int.Parse(value)); else k.SetValue(name, value); } }; $CODE"
 echo "Registry settings written."

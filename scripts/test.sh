@@ -7,4 +7,5 @@ export MONO_REGISTRY_PATH="$(mktemp -d)"
 export SENTINEL_WMI_STORE="$(mktemp -d)"
 export SENTINEL_HW_DIR="$(mktemp -d)"
 export SENTINEL_LOG_DIR="$(mktemp -d)"
-dotnet test tests/Sentinel.Tests/Sentinel.Tests.csproj "$@"
+# Without shadow copies, so Mono finds PelvaRen.exe.config and libkernel32.so beside PelvaRen.exe.
+dotnet test tests/Sentinel.Tests/Sentinel.Tests.csproj "$@" -- xUnit.ShadowCopy=false

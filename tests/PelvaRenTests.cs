@@ -34,6 +34,11 @@ namespace Sentinel.Tests
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertStringFilePath", Path.Combine(bin, "AlertStrings.xml"));
             TestSupport.AlertFiles.Reset();
             AlertHelper.InitializeAlertStrings();
+            // The machine's SATA controller, as scripts/setup-registry.sh writes it.
+            using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("System\\CurrentControlSet\\Services\\storahci\\Enum"))
+            {
+                k.SetValue("0", "PCI\\VEN_1B4B&DEV_9235&SUBSYS_92351B4B&REV_11\\3&11583659&0&E0");
+            }
             host.StartMonitors();
         }
 
@@ -223,18 +228,15 @@ namespace Sentinel.Tests
         }
 
         [Fact]
-        public void HostFindsItsMonitorsAndDrivePresenceReturnsWithoutAdapters()
+        public void DrivePresenceMonitorRescansTheAdaptersAtStartAndAfterABayChange()
         {
-            foreach (string name in new[] { "StorageStatusMonitor", "DriveSMARTMonitor", "DriveCategoryMonitor", "StorageAutoRAIDMonitor",
-                "NetworkCategoryMonitor", "AudibleAlertMonitor", "LEDManager", "DrivePresenceMonitor" })
-            {
-                Assert.True(host.GetMonitor(name).IsRunning());
-            }
-            Assert.Null(host.GetMonitor("NoSuchMonitor"));
+            string rescans = Path.Combine(hwDir, "rescans");
+            Func<int> count = () => File.Exists(rescans) ? File.ReadAllLines(rescans).Length : 0;
+            Assert.True(TestSupport.WaitFor(() => count() == 1));
+            Assert.Equal("\\\\.\\SCSI0: 0x4101c", File.ReadAllLines(rescans)[0]);
 
-            BaseMonitor presence = host.GetMonitor("DrivePresenceMonitor");
-            FieldInfo thread = presence.GetType().GetField("_portMonitorThread", BindingFlags.Instance | BindingFlags.NonPublic);
-            Assert.Null(thread.GetValue(presence));
+            File.WriteAllText(Path.Combine(hwDir, "baychange"), "");
+            Assert.True(TestSupport.WaitFor(() => count() == 2, 30));
         }
     }
 }
