@@ -54,13 +54,6 @@ namespace Sentinel.Tests
                 File.Move(path + ".new", path);
         }
 
-        private static string State(string dir, string key)
-        {
-            string path = Path.Combine(dir, "state.ini");
-            string line = File.Exists(path) ? File.ReadAllLines(path).FirstOrDefault(l => l.StartsWith(key + "=")) : null;
-            return line == null ? null : line.Substring(key.Length + 1);
-        }
-
         /// <summary>
         /// Runs the monitor from freshly built sensors, collecting its status events.
         /// </summary>
@@ -98,9 +91,9 @@ namespace Sentinel.Tests
         private static void WaitForState(string dir, string key, string value)
         {
             DateTime end = DateTime.Now.AddMilliseconds(TIMEOUT_MS);
-            while (State(dir, key) != value && DateTime.Now < end)
+            while (TestSupport.HwState(dir, key) != value && DateTime.Now < end)
                 Thread.Sleep(100);
-            Assert.Equal(value, State(dir, key));
+            Assert.Equal(value, TestSupport.HwState(dir, key));
         }
 
         [Fact]
@@ -173,10 +166,10 @@ namespace Sentinel.Tests
             Assert.True(led.SetDriveLed(2, LedState.LED_STATE_SECONDARY));
             Assert.True(led.SetSystemLed(LedState.LED_STATE_PRIMARY_BLINK));
 
-            Assert.Equal("on", State(dir, "led.LED_TYPE_DRIVE.2.LED_COLOR_AMBER"));
-            Assert.Equal("off", State(dir, "led.LED_TYPE_DRIVE.2.LED_COLOR_BLUE"));
-            Assert.Equal("on", State(dir, "blink.LED_TYPE_SYSTEM.0.LED_COLOR_BLUE"));
-            Assert.Equal("off", State(dir, "led.LED_TYPE_SYSTEM.0.LED_COLOR_BLUE"));
+            Assert.Equal("on", TestSupport.HwState(dir, "led.LED_TYPE_DRIVE.2.LED_COLOR_AMBER"));
+            Assert.Equal("off", TestSupport.HwState(dir, "led.LED_TYPE_DRIVE.2.LED_COLOR_BLUE"));
+            Assert.Equal("on", TestSupport.HwState(dir, "blink.LED_TYPE_SYSTEM.0.LED_COLOR_BLUE"));
+            Assert.Equal("off", TestSupport.HwState(dir, "led.LED_TYPE_SYSTEM.0.LED_COLOR_BLUE"));
         }
     }
 }

@@ -86,12 +86,6 @@ namespace Sentinel.Tests
             }
         }
 
-        private string Backlight()
-        {
-            string state = Path.Combine(hwDir, "state.ini");
-            return File.Exists(state) ? File.ReadAllLines(state).FirstOrDefault(l => l.StartsWith("lcd.backlight=")) : null;
-        }
-
         private void Shows(params string[] rows)
         {
             for (int i = 0; i < 300 && !Rows().SequenceEqual(rows); i++)
@@ -185,9 +179,9 @@ namespace Sentinel.Tests
             WDSoftwareServicesLib.Registry.SetValue("LcdService", "TimeToLCDOff", 2000);
             Start();
             Shows("sentinel", "192.168.1.20");
-            WaitFor(() => Backlight() == "lcd.backlight=0");
+            WaitFor(() => TestSupport.HwState(hwDir, "lcd.backlight") == "0");
             Press("down");
-            WaitFor(() => Backlight() == "lcd.backlight=100");
+            WaitFor(() => TestSupport.HwState(hwDir, "lcd.backlight") == "100");
         }
 
         [Fact]

@@ -65,13 +65,6 @@ namespace Sentinel.Tests
                 .First(mi => mi.Name == method && mi.GetParameters().Length == args.Length).Invoke(m, args);
         }
 
-        private string HwState(string name)
-        {
-            string file = Path.Combine(hwDir, "state.ini");
-            string line = File.Exists(file) ? File.ReadAllLines(file).FirstOrDefault(l => l.StartsWith(name + "=")) : null;
-            return line == null ? null : line.Substring(name.Length + 1);
-        }
-
         private static PhysicalDiskCimElement Disk(string id)
         {
             NORVENOR_PhysicalDisk disks = new NORVENOR_PhysicalDisk();
@@ -200,7 +193,7 @@ namespace Sentinel.Tests
         public void AudibleAlertMonitorBeepsWhileAnUnresolvedCriticalAlertExists()
         {
             WDSoftwareServicesLib.Registry.SetBool("AudibleAlert", "CriticalAudibleAlarmEnabled", true);
-            Func<int> beeps = () => int.Parse(HwState("beep.count") ?? "0");
+            Func<int> beeps = () => int.Parse(TestSupport.HwState(hwDir, "beep.count") ?? "0");
 
             NORVENOR_Alert.RaiseAlert("WDCPUFanFailedAlert", source: "tests");
             Assert.True(TestSupport.WaitFor(() => beeps() >= 2));
@@ -218,13 +211,13 @@ namespace Sentinel.Tests
         public void LEDManagerTurnsAFailedDrivesLightAmberAndBack()
         {
             string led = "led.LED_TYPE_DRIVE." + Common.GetLEDPortFromDataDrivePort(1);
-            Assert.True(TestSupport.WaitFor(() => HwState(led + ".LED_COLOR_BLUE") == "on"));
+            Assert.True(TestSupport.WaitFor(() => TestSupport.HwState(hwDir, led + ".LED_COLOR_BLUE") == "on"));
 
             TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=2 OperationalStatus=6");
-            Assert.True(TestSupport.WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "on" && HwState(led + ".LED_COLOR_BLUE") == "off"));
+            Assert.True(TestSupport.WaitFor(() => TestSupport.HwState(hwDir, led + ".LED_COLOR_AMBER") == "on" && TestSupport.HwState(hwDir, led + ".LED_COLOR_BLUE") == "off"));
 
             TestSupport.Wmi("set " + NS + " NORVENOR_PhysicalDisk ObjectId={PD-1} HealthStatus=0 OperationalStatus=2");
-            Assert.True(TestSupport.WaitFor(() => HwState(led + ".LED_COLOR_AMBER") == "off" && HwState(led + ".LED_COLOR_BLUE") == "on"));
+            Assert.True(TestSupport.WaitFor(() => TestSupport.HwState(hwDir, led + ".LED_COLOR_AMBER") == "off" && TestSupport.HwState(hwDir, led + ".LED_COLOR_BLUE") == "on"));
         }
 
         [Fact]

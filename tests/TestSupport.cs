@@ -1,13 +1,16 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using VelteDor;
 using Xunit;
 
 namespace Sentinel.Tests
 {
-    /// <summary>What several test classes share: waiting, the WmiTool command, 002's cached alert files.</summary>
+    /// <summary>What several test classes share: waiting, a free port, the device state, the WmiTool command, 002's cached alert files.</summary>
     internal static class TestSupport
     {
         public static bool WaitFor(Func<bool> condition, int seconds = 20)
@@ -21,6 +24,24 @@ namespace Sentinel.Tests
                 Thread.Sleep(100);
             }
             return condition();
+        }
+
+        /// <summary>A TCP port on the loopback that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>A value the programs set in the device folder's state.ini (stubs/WDHWLibDn), or null.</summary>
+        public static string HwState(string dir, string key)
+        {
+            string path = Path.Combine(dir, "state.ini");
+            string line = File.Exists(path) ? File.ReadAllLines(path).FirstOrDefault(l => l.StartsWith(key + "=")) : null;
+            return line == null ? null : line.Substring(key.Length + 1);
         }
 
         /// <summary>Runs WmiTool; Mono splits its command line by shell rules, so backslashes are doubled there.</summary>

@@ -122,6 +122,7 @@ namespace Sentinel.Tests
 
             List<string> seen = Run("The update failed.", null, "-path", empty);
 
+            Assert.Contains("body: The update failed.", seen);
             Assert.Contains("progress: 1 of 1 done", seen);
             Assert.False(File.Exists(fixture.ToolFile));
         }

@@ -38,7 +38,7 @@ namespace Sentinel.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(IdentityFile));
 
             string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "UpdateServer", "example");
-            int port = FreePort();
+            int port = TestSupport.FreePort();
             Server = new UpdateServer.UpdateServer(port, example);
             Server.Start();
             PackageFolder = Path.GetDirectoryName(Server.Packages[0].ZipPath);
@@ -55,15 +55,6 @@ namespace Sentinel.Tests
             host = new ServiceHost(typeof(Svc.UpdateService));
             host.AddServiceEndpoint(typeof(Svc.IUpdateService), new NetTcpBinding(SecurityMode.None), Endpoint);
             host.Open();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>

@@ -20,15 +20,6 @@ namespace Sentinel.Tests
             Environment.SetEnvironmentVariable("SENTINEL_WMI_STORE", Path.Combine(Path.GetTempPath(), "sentinel-tests", "veltetec-" + Path.GetRandomFileName()));
         }
 
-        private static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private static bool Listening(int port)
         {
             try
@@ -263,7 +254,7 @@ namespace Sentinel.Tests
         public void AlertEmailTestMailReachesTheSmtpServerAndKeepsTheSettings()
         {
             AlertEmailInfo settings = new AlertEmailInfo { ToAddress = "admin@sentinel.test", SmtpServerPort = 2525, UseWDSMTPServer = true };
-            int port = FreePort();
+            int port = TestSupport.FreePort();
             Process sink = Start("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port);
             try
             {
@@ -293,7 +284,7 @@ namespace Sentinel.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "sentinel-tests", Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
-            int port = FreePort();
+            int port = TestSupport.FreePort();
             Process server = Start("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RegistrationServer.exe") + "\" " + port + " \"" + Path.Combine(dir, "serials.txt") + "\"");
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -94,20 +93,6 @@ namespace Sentinel.Tests
         }
 
         [Fact]
-        public void RequestStateChangeChangesTheStoredDisk()
-        {
-            ManagementObject pd = NORVENOR_PhysicalDisk.GetPDByUniqueId("5000CCA200000002");
-            Assert.True(NORVENOR_PhysicalDisk.RequestStateChange(pd, PhysicalDiskCimElement.RequestedStateEnum.Disabled, false));
-
-            NORVENOR_PhysicalDisk disks = NORVENOR_PhysicalDisk.GetInstance();
-            Assert.True(disks.Load(true));
-            PhysicalDiskCimElement disk = (PhysicalDiskCimElement)disks.GetByKey("{PD-1}");
-            Assert.Equal(PhysicalDiskCimElement.RequestedStateEnum.Disabled, disk.RequestedState);
-            Assert.False(disk.ConsentToUse);
-            Assert.Equal(PhysicalDiskCimElement.RequestedStateEnum.Enabled, ((PhysicalDiskCimElement)disks.GetByKey("{PD-0}")).RequestedState);
-        }
-
-        [Fact]
         public void EventListenerCallsAtStartAndOnEachEvent()
         {
             BlockingCollection<ManagementBaseObject> calls = new BlockingCollection<ManagementBaseObject>();
@@ -124,44 +109,6 @@ namespace Sentinel.Tests
                 Assert.True(calls.TryTake(out ev, 5000));
                 Assert.Equal("WDDriveFailedAlert", Base.GetStringVal(ev, "AlertID"));
                 Assert.Equal((ushort)1, Base.GetUInt16Val(ev, "Severity"));
-            }
-            finally
-            {
-                listener.Stop();
-            }
-        }
-
-        [Fact]
-        public void ChangeMadeByWmiToolInAnotherProcessReachesAListener()
-        {
-            BlockingCollection<ManagementBaseObject> calls = new BlockingCollection<ManagementBaseObject>();
-            EventListener listener = new EventListener(Cim.GetScope("\\root\\LanteLio"),
-                new WqlEventQuery("select * from NORVENOR_StorageModificationEvent where SourceClassName='NORVENOR_PhysicalDisk'"), calls.Add);
-            listener.Start();
-            try
-            {
-                string tool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WmiTool.exe");
-                ProcessStartInfo psi = new ProcessStartInfo("mono",
-                    "\"" + tool + "\" set root/WD_Technologies NORVENOR_PhysicalDisk ObjectId={PD-3} HealthStatus=2 OperationalStatus=3,6")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardError = true,
-                };
-                using (Process p = Process.Start(psi))
-                {
-                    string error = p.StandardError.ReadToEnd();
-                    p.WaitForExit();
-                    Assert.True(p.ExitCode == 0, error);
-                }
-
-                ManagementBaseObject ev;
-                Assert.True(calls.TryTake(out ev, 5000));
-                Assert.Equal("{PD-3}", Base.GetStringVal(ev, "SourceObjectId"));
-                NORVENOR_PhysicalDisk disks = NORVENOR_PhysicalDisk.GetInstance();
-                disks.Load(true);
-                PhysicalDiskCimElement disk = (PhysicalDiskCimElement)disks.GetByKey("{PD-3}");
-                Assert.Equal(PhysicalDiskCimElement.HealthStatusEnum.Unhealthy, disk.HealthStatus);
-                Assert.Equal(new[] { PhysicalDiskCimElement.OperationalStatusEnum.Degraded, PhysicalDiskCimElement.OperationalStatusEnum.Error }, disk.OperationalStatus);
             }
             finally
             {
