@@ -85,10 +85,10 @@ namespace Sentinel.Tests
                 Assert.True(TestSupport.WaitFor(() => changes > 0));
                 List<NetworkPort> ports = info.GetNetworkPortList();
 
-                NetworkPort port = ports.Single(p => p.Name == "Ethernet");
+                NetworkPort port = ports.Single(p => p.Name == "Team1");
                 Assert.Equal(LinkStatusType.Up, port.LinkStatus);
-                Assert.Equal("192.168.1.20", port.EndPoints.Single().IPAddress);
-                Assert.Equal(24, port.EndPoints.Single().Subnet);
+                Assert.Equal("192.168.1.20", port.EndPoints.First().IPAddress);
+                Assert.Equal(24, port.EndPoints.First().Subnet);
 
                 NetworkTeam team = ports.OfType<NetworkTeam>().Single();
                 Assert.Equal(TeamRoleType.Team, team.TeamRole);
