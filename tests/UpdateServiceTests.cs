@@ -41,7 +41,7 @@ namespace Sentinel.Tests
             int port = TestSupport.FreePort();
             Server = new UpdateServer.UpdateServer(port, example);
             Server.Start();
-            PackageFolder = Path.GetDirectoryName(Server.Packages[0].ZipPath);
+            PackageFolder = Path.Combine(Path.GetTempPath(), "sentinel-update-server", port.ToString());
             Lib.Registry.SetString("SoftwareUpdate", "UpgradeServerURL", "http://127.0.0.1:" + port + "/");
             Lib.Registry.SetString("", "SoftwareType", "Sentinel");
 

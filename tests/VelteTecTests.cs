@@ -315,9 +315,8 @@ namespace Sentinel.Tests
             SupportInfo support = new SupportInfo();
             support.GatherLogs(false);
 
-            Assert.True(File.Exists(support.LogRecovery.ArchivePath));
-            Assert.StartsWith(dataDir, support.LogRecovery.ArchivePath);
-            Assert.True(new FileInfo(support.LogRecovery.ArchivePath).Length > 100);
+            string archive = Assert.Single(Directory.GetFiles(Path.Combine(dataDir, "Logs"), "*.zip"));
+            Assert.True(new FileInfo(archive).Length > 100);
         }
     }
 }

@@ -221,8 +221,21 @@ namespace VelteDor
 
         public static uint[] GetUInt32ArrayVal(ManagementBaseObject mo, string name)
         {
-            uint[] val = mo[name] as uint[];
-            return (val == null) ? null : (uint[])val.Clone();
+            try
+            {
+                if (mo[name] != null)
+                {
+                    uint[] orgArray = (uint[])mo[name];
+                    uint[] nArray = new uint[orgArray.Length];
+                    System.Array.Copy(orgArray, nArray, orgArray.Length);
+                    return nArray;
+                }
+            }
+            catch (System.Exception e)
+            {
+                Log.Except("Exception in GetUInt32ArrayVal [{0}] : {1}", name, e.Message);
+            }
+            return null;
         }
 
         /// <summary>

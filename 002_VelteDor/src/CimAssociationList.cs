@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
+using WDSoftwareServicesLib;
 
 namespace VelteDor
 {
@@ -59,7 +60,7 @@ namespace VelteDor
                 }
                 catch (SystemException e)
                 {
-                    WDSoftwareServicesLib.Log.Except("CimAssociationList.Load(): exception when loading class {0}. {1}", this.AssociationClass, e.Message);
+                    Log.Except("CimAssociationList.Load(): exception when loading class {0}. {1}", this.AssociationClass, e.Message);
                     return false;
                 }
             }

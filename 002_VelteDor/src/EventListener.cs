@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using WDSoftwareServicesLib;
 using System.Threading;
 
 namespace VelteDor
@@ -111,7 +112,7 @@ namespace VelteDor
             }
             catch (Exception ex)
             {
-                WDSoftwareServicesLib.Log.Except("EventListener handler exception: {0}", ex);
+                Log.Except("EventListener handler exception: {0}", ex);
             }
         }
     }

@@ -60,8 +60,6 @@ namespace WDEnclosure
                 if (!itemProfiles.TryGetValue(profileName, out itemProfile))      //check if profile is not null     
                     Log.Debug("Unable to find profile {0} for {1}", profileName, Name);    
             }
-            if (itemProfile == null)
-                return;
 
             // populate the default PWM ranges from the config
             FanThrottle fanThrottle = null;

@@ -83,15 +83,6 @@ namespace NorsaVan
         /// <param name="filename">The path of the file to use to populate the DisplayStringList.</param>
         public void Load(string filename)
         {
-            LcdDisplayStringList LCDStringList = LcdDisplayStringList.MakeFromFile(filename);
-            if (LCDStringList != null)
-            {
-                foreach (LcdDisplayString lcdDisplayString in LCDStringList.LcdDisplayStrings)
-                {
-                    Add(lcdDisplayString.ID, lcdDisplayString.LCDLine0, 0);
-                    Add(lcdDisplayString.ID, lcdDisplayString.LCDLine1, 1);
-                }
-            }
         }
 
         /// <summary>

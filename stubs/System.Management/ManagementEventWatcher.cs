@@ -30,11 +30,6 @@ namespace System.Management
         private Thread thread;
         private volatile bool running;
 
-        public ManagementEventWatcher()
-            : this(new ManagementScope(), new EventQuery())
-        {
-        }
-
         public ManagementEventWatcher(ManagementScope scope, EventQuery query)
         {
             Scope = scope ?? new ManagementScope();

@@ -28,8 +28,6 @@ namespace System.Management
     {
         NotFound = unchecked((int)0x80041002),
         TypeMismatch = unchecked((int)0x80041005),
-        InvalidParameter = unchecked((int)0x80041008),
-        InvalidNamespace = unchecked((int)0x8004100E),
         InvalidClass = unchecked((int)0x80041010),
         InvalidQuery = unchecked((int)0x80041017),
         InvalidMethod = unchecked((int)0x8004102E),

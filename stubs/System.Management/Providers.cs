@@ -63,7 +63,6 @@ namespace System.Management
                 ? Alert(method, p) : Storage(target, method, p);
             ManagementBaseObject outParams = new ManagementBaseObject(null, "__PARAMETERS");
             outParams.Add("ReturnValue", "uint32", rc);
-            outParams.Add("returnValue", "uint32", rc);
             return outParams;
         }
 

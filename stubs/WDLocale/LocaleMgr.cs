@@ -59,11 +59,6 @@ namespace WDLocale
             return Instance;
         }
 
-        public string Culture
-        {
-            get { return _Culture; }
-        }
-
         /// <summary>
         /// Texts are then looked up in this culture, else its language, else en-US.
         /// </summary>

@@ -13,7 +13,7 @@ namespace WDSoftwareServicesLib
         public string NasType { get; private set; }
         public string Lang { get; private set; }
         public string LogId { get; private set; }
-        public string ArchivePath { get; private set; }
+        private string ArchivePath { get; set; }
 
         public LogRecovery()
         {

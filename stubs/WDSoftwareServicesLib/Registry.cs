@@ -10,11 +10,6 @@ namespace WDSoftwareServicesLib
     {
         public const string ProductRoot = @"SOFTWARE\ObsaVio\Sentinel";
 
-        public static RegistryKey LocalMachine
-        {
-            get { return Microsoft.Win32.Registry.LocalMachine; }
-        }
-
         private static string KeyPath(string key)
         {
             return string.IsNullOrEmpty(key) ? ProductRoot : ProductRoot + "\\" + key;

@@ -47,7 +47,7 @@ namespace WDSystemConfig
             {
                 string path = Environment.GetEnvironmentVariable("SENTINEL_SYSTEMCONFIG");
                 if (string.IsNullOrEmpty(path))
-                    {
+                {
                     // CodeBase, not Location: a shadow-copied assembly (test runners) leaves the xml behind.
                     string dir = System.IO.Path.GetDirectoryName(new Uri(typeof(SystemConfigFile).Assembly.CodeBase).LocalPath);
                     path = System.IO.Path.Combine(dir, "systemconfig.xml");

@@ -50,7 +50,11 @@ namespace WDUpdateService
                         client.UnregisterCallback(callbackid);
                         ((ICommunicationObject)client).Close(CloseTimeout);
                     }
-                    catch (Exception e) when (e is CommunicationException || e is TimeoutException)
+                    catch (CommunicationException)
+                    {
+                        client.Abort();
+                    }
+                    catch (TimeoutException)
                     {
                         client.Abort();
                     }
@@ -103,7 +107,11 @@ namespace WDUpdateService
                     client.UnregisterCallback(callbackid);
                     ((ICommunicationObject)client).Close(CloseTimeout);
                 }
-                catch (Exception e) when (e is CommunicationException || e is TimeoutException)
+                catch (CommunicationException)
+                {
+                    client.Abort();
+                }
+                catch (TimeoutException)
                 {
                     client.Abort();
                 }
