@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Svc = UpdateSvc::WDUpdateService;
 using Lib = WDSoftwareServicesLib;
@@ -100,13 +101,29 @@ namespace Sentinel.Tests
     public class UpdateClient : Svc.IUpdateServiceCallback, IDisposable
     {
         public readonly BlockingCollection<Tuple<Svc.UpdateResult, string>> Progress = new BlockingCollection<Tuple<Svc.UpdateResult, string>>();
-        public readonly Svc.IUpdateService Service;
+        public Svc.IUpdateService Service;
 
+        /// <summary>
+        /// Mono's net.tcp listener now and then loses a client of its own process that connects as
+        /// the previous one goes, and that client waits for the server's answer forever: after 10 s
+        /// the connection is dropped and made again.
+        /// </summary>
         public UpdateClient()
         {
-            Service = new DuplexChannelFactory<Svc.IUpdateService>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress(UpdateServiceFixture.Endpoint)).CreateChannel();
-            Service.RegisterCallback();
+            var factory = new DuplexChannelFactory<Svc.IUpdateService>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress(UpdateServiceFixture.Endpoint));
+            for (int attempt = 1; ; attempt++)
+            {
+                Svc.IUpdateService channel = factory.CreateChannel();
+                Service = channel;
+                Task<string> register = Task.Run(() => channel.RegisterCallback());
+                if (attempt == 3 || register.Wait(TimeSpan.FromSeconds(10)))
+                {
+                    register.Wait();
+                    return;
+                }
+                ((ICommunicationObject)Service).Abort();
+            }
         }
 
         /// <summary>
