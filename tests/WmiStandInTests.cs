@@ -20,6 +20,7 @@ namespace Sentinel.Tests
             string store = Path.Combine(Path.GetTempPath(), "sentinel-tests", "wmi-" + Path.GetRandomFileName());
             Environment.SetEnvironmentVariable("SENTINEL_WMI_STORE", store);
             string defs = Path.Combine(store + "-defs.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(defs));
             File.WriteAllText(defs, "<AlertDefinitionList><AlertDefinitions><AlertDefinition><AlertID>WDDriveFailedAlert</AlertID>" +
                 "<Severity>Error</Severity><SendEmail>RequiredPending</SendEmail></AlertDefinition></AlertDefinitions></AlertDefinitionList>");
             WDSoftwareServicesLib.Registry.SetString("DALMEVIA System Config", "AlertDefinitionFilePath", defs);
