@@ -84,8 +84,9 @@ namespace Sentinel.Tests
         [Fact]
         public void MonitorFollowsAnUpdateThatAnotherClientStarted()
         {
-            using (Process monitor = Start("-monitor"))
+            // The client connects first: Mono's net.tcp listener may lose one of two connections that come at once.
             using (UpdateClient client = new UpdateClient())
+            using (Process monitor = Start("-monitor"))
             {
                 // The monitor registers its callback once connected; give it that moment.
                 Thread.Sleep(3000);

@@ -104,17 +104,17 @@ namespace Sentinel.Tests
         public Svc.IUpdateService Service;
 
         /// <summary>
-        /// Mono's net.tcp listener now and then loses a client of its own process that connects as
-        /// the previous one goes, and that client waits for the server's answer forever: after 10 s
-        /// the connection is dropped and made again.
+        /// Mono's net.tcp listener now and then loses a connection that comes as it turns to wait for
+        /// the next one, and that client waits for the server's answer until another connection comes:
+        /// after 10 s the connection is dropped and made again, on a new factory (Mono's Abort disposes
+        /// the channel's factory too).
         /// </summary>
         public UpdateClient()
         {
-            var factory = new DuplexChannelFactory<Svc.IUpdateService>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress(UpdateServiceFixture.Endpoint));
             for (int attempt = 1; ; attempt++)
             {
-                Svc.IUpdateService channel = factory.CreateChannel();
+                Svc.IUpdateService channel = new DuplexChannelFactory<Svc.IUpdateService>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
+                    new EndpointAddress(UpdateServiceFixture.Endpoint)).CreateChannel();
                 Service = channel;
                 Task<string> register = Task.Run(() => channel.RegisterCallback());
                 if (attempt == 3 || register.Wait(TimeSpan.FromSeconds(10)))
