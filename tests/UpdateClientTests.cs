@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Svc = UpdateSvc::WDUpdateService;
 
@@ -42,8 +43,10 @@ namespace Sentinel.Tests
             {
                 process.ErrorDataReceived += (s, e) => { };
                 process.BeginErrorReadLine();
-                output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000), "client did not exit: " + output);
+                // A window the client spawned holds its output open until the window ends.
+                Task<string> read = process.StandardOutput.ReadToEndAsync();
+                Assert.True(process.WaitForExit(120000) && read.Wait(60000), "client or its window did not exit");
+                output = read.Result;
                 return process.ExitCode;
             }
         }
@@ -93,8 +96,8 @@ namespace Sentinel.Tests
                 client.Service.UpdateFromFile(Path.Combine(fixture.PackageFolder, "SampleTool-1.1.0.0.zip"), false);
                 Assert.Equal(Svc.UpdateResult.UpgradeSetComplete, client.WaitForEnd());
 
-                string output = monitor.StandardOutput.ReadToEnd();
                 Assert.True(monitor.WaitForExit(30000));
+                string output = monitor.StandardOutput.ReadToEnd();
                 Assert.Equal(0, monitor.ExitCode);
                 Assert.Contains("Finished.", output);
             }
