@@ -86,13 +86,16 @@ namespace Sentinel.Tests
             }
         }
 
+        /// <summary>Asserts on the read that ended the wait: a later read may find the file as the LCD rewrites it.</summary>
         private void Shows(params string[] rows)
         {
-            for (int i = 0; i < 300 && !Rows().SequenceEqual(rows); i++)
+            string[] seen = Rows();
+            for (int i = 0; i < 300 && !seen.SequenceEqual(rows); i++)
             {
                 Thread.Sleep(100);
+                seen = Rows();
             }
-            Assert.Equal(rows, Rows());
+            Assert.Equal(rows, seen);
         }
 
         private void Press(string button)
