@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
-using System.Threading;
 using VelteDor;
 using Xunit;
 
@@ -89,12 +88,8 @@ namespace Sentinel.Tests
         /// <summary>Asserts on the read that ended the wait: a later read may find the file as the LCD rewrites it.</summary>
         private void Shows(params string[] rows)
         {
-            string[] seen = Rows();
-            for (int i = 0; i < 300 && !seen.SequenceEqual(rows); i++)
-            {
-                Thread.Sleep(100);
-                seen = Rows();
-            }
+            string[] seen = null;
+            TestSupport.WaitFor(() => (seen = Rows()).SequenceEqual(rows), 30);
             Assert.Equal(rows, seen);
         }
 
