@@ -169,7 +169,8 @@ namespace BSSDashboard
             }
             catch (Exception e)
             {
-                Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Error, "App.OnStartup()", "Threw an exception", e);
+                if (null != Logger)
+                    Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Error, "App.OnStartup()", "Threw an exception", e);
             }
             // Runs even after a failed step, so the StartupUri window still opens.
             base.OnStartup(eventArgs);
@@ -205,7 +206,8 @@ namespace BSSDashboard
             }
             catch (Exception e)
             {
-                Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Error, "App.OnExit()", "Threw an exception", e);
+                if (null != Logger)
+                    Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Error, "App.OnExit()", "Threw an exception", e);
             }
             base.OnExit(eventArgs);
         }
@@ -250,8 +252,9 @@ namespace BSSDashboard
             }
             catch (Exception e)
             {
-                Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Error, "App.InitTranslationLayer",
-                            "Creating Translation Layer objects", e);
+                if (null != Logger)
+                    Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Error, "App.InitTranslationLayer",
+                                "Creating Translation Layer objects", e);
             }
         }
 
