@@ -180,6 +180,7 @@ namespace BSSDashboard
             catch (Exception e2)
             {
                App.Logger.Log(Logger.Destination.FileAndEvent, Logger.Severity.Error, "RegisterProductDialog.OnFinishButtonClicked", "Threw an exception", e2);
+               return;
             }
             finally
             {
