@@ -346,13 +346,13 @@ namespace VelteDor
         /// </summary>
         public Int32 GetCIDR()
         {
-            Int32 cidr = 0;
+            Int32 cidr = 32;
 
             for (Int32 val = 0; val < 32; ++val)
             {
                 // Tests bits from the most significant down and returns the index of the first
                 // zero bit, i.e. the count of leading one bits. Example: Mask 0xFFFFFF00 gives 24.
-                // An all-ones mask never breaks out of the loop, so it returns 0 rather than 32.
+                // An all-ones mask never breaks out of the loop, so it returns 32.
                 if (((unchecked((UInt32)Int32.MinValue)) >> val & Mask) == 0)
                 {
                     cidr = val;
