@@ -98,17 +98,15 @@ namespace VelteDor
                 Description = Base.GetStringVal(mo, "Description");
                 ElapsedTime = Base.GetTimeSpanVal(mo, "ElapsedTime");
                 ErrorCode = Base.GetUInt16Val(mo, "ErrorCode");
-                // ErrorDescription is read from the "Description" property, so it always matches
-                // Description.
-                ErrorDescription = Base.GetStringVal(mo, "Description");
+                // ErrorDescription is read from its own "ErrorDescription" property.
+                ErrorDescription = Base.GetStringVal(mo, "ErrorDescription");
                 IsBackgroundTask = Base.GetBoolVal(mo, "IsBackgroundTask");
                 JobType = GetJobType(mo, "JobType");
                 LocalOrUtcTime = GetTimeFormat(mo, "LocalOrUtcTime");
                 Name = Base.GetStringVal(mo, "Name");
                 ObjectId = Base.GetIdVal(mo, "ObjectId");
-                // Operational status is reset to a single Unknown on every load rather than read
-                // from the record.
-                OperationalStatus = new OperationalStatusEnum[1] { OperationalStatusEnum.Unknown };
+                // Operational status is read from the record; a missing value gives a single Unknown.
+                OperationalStatus = GetOperationalStatus(mo, "OperationalStatus");
                 OtherRecoveryAction = Base.GetStringVal(mo, "OtherRecoveryAction");
                 PercentComplete = Base.GetUInt16Val(mo, "PercentComplete");
                 RecoveryAction = GetRecoveryAction(mo, "RecoveryAction");
