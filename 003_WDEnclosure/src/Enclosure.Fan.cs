@@ -20,8 +20,8 @@ namespace WDEnclosure
         /// </summary>
         private const int MAX_RETRY = 3;
         /// <summary>
-        /// GetValues queries fan indices 0 to MAX_COUNT-1 and reports the highest RPM. With 1, only
-        /// index 0 is read.
+        /// GetValues queries fan indices FanIndex to FanIndex+MAX_COUNT-1 and reports the highest RPM.
+        /// With 1, only this fan's index is read.
         /// </summary>
         private const int MAX_COUNT = 1;
 
@@ -60,6 +60,9 @@ namespace WDEnclosure
                 if (!itemProfiles.TryGetValue(profileName, out itemProfile))      //check if profile is not null     
                     Log.Debug("Unable to find profile {0} for {1}", profileName, Name);    
             }
+
+            if (itemProfile == null)
+                return;
 
             // populate the default PWM ranges from the config
             FanThrottle fanThrottle = null;
@@ -157,7 +160,7 @@ namespace WDEnclosure
                     WDHWLib.HWStatus hwStatus = WDHWLib.HWStatus.HWERROR;
                     for (int j = 0; j < MAX_RETRY; j++)
                     {
-                        hwStatus = WDHWLib.HWGetFanRPM(hHW, i, FanType, ref fanRPM);
+                        hwStatus = WDHWLib.HWGetFanRPM(hHW, FanIndex + i, FanType, ref fanRPM);
                         // A reading is accepted early only when it succeeds and lies strictly
                         // between minRPM and maxRPM. After the last try, a successful but
                         // out-of-range reading is still used.
@@ -212,7 +215,7 @@ namespace WDEnclosure
             bool outcome = false;
             newPWM = lastPWM;
             FanThrottle fanThrottle = null;
-            if (itemProfile.ThrottleProfile.TryGetValue(actionName, out fanThrottle))
+            if (itemProfile != null && itemProfile.ThrottleProfile.TryGetValue(actionName, out fanThrottle))
             {
                 int value = 0;
                 // A preset Value takes precedence. Only an empty Value falls back to Delta
@@ -253,7 +256,7 @@ namespace WDEnclosure
         {
             bool outcome = false;
             FanThrottle fanThrottle = null;
-            if (itemProfile.ThrottleProfile.TryGetValue(actionName, out fanThrottle))
+            if (itemProfile != null && itemProfile.ThrottleProfile.TryGetValue(actionName, out fanThrottle))
             {
                 int pwmValue = lastPWM;
                 int value = 0;
