@@ -252,14 +252,18 @@ namespace WDEnclosure {
                         bool value = false;
                         // The value starts false, so 0 (off) is stored unless the call sets it to
                         // true.
-                        WDHWLib.HWGetPowerSupplyStatus(hwHandle, ps, ref value);
-                        // The entry Id is the 1-based map number, the form GetValue expects in
-                        // info.Id.
-                        SensorInfo info = new SensorInfo(map.Number, Name, string.Empty, string.Empty, value ? 1 : 0);
-                        infoList.Add(info);
-                        // True once any entry maps to port 0 or 1; entries on other ports are left
-                        // out of the list.
-                        result = true;
+                        WDHWLib.HWStatus hwStatus = WDHWLib.HWGetPowerSupplyStatus(hwHandle, ps, ref value);
+                        if (hwStatus == WDHWLib.HWStatus.HW_LIB_SUCCESS) {
+                            // The entry Id is the 1-based map number, the form GetValue expects in
+                            // info.Id.
+                            SensorInfo info = new SensorInfo(map.Number, Name, string.Empty, string.Empty, value ? 1 : 0);
+                            infoList.Add(info);
+                            // True once any entry on port 0 or 1 is read; entries on other ports or
+                            // with a failed read are left out of the list.
+                            result = true;
+                        } else {
+                            WDSoftwareServicesLib.Log.Debug("Unable to retrieve status for {0} PS {1}. {2}", Name, map.Number, GetError(hwStatus));
+                        }
                     }
                 }
 
