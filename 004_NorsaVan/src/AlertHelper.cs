@@ -31,7 +31,7 @@ namespace NorsaVan
                 string escapedAlertId = (strAlertId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
                 searcher = new ManagementObjectSearcher(
                         Cim.GetScope().Path.Path,
-                        string.Format("Select * From NORVENOR_Alert Where AlertID='" + escapedAlertId + "'"));
+                        string.Format("Select * From NORVENOR_Alert Where AlertID='{0}'", escapedAlertId));
                 // Only the first match is used; if more than one instance shares the AlertID, the
                 // rest are ignored.
                 foreach (ManagementObject mo in searcher.Get())

@@ -19,7 +19,7 @@ namespace VelteTec
                 string escapedAlertId = (strAlertId ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
                 ManagementObjectSearcher moSearcher = new ManagementObjectSearcher(Cim.GetScope().Path.Path,
                                                                                     string.Format(
-                                                                                        "Select * From NORVENOR_Alert Where AlertID='" + escapedAlertId + "'"));
+                                                                                        "Select * From NORVENOR_Alert Where AlertID='{0}'", escapedAlertId));
                 // Only the first matching instance is kept; any further alerts with the same id
                 // are ignored.
                 foreach (ManagementObject cimObj in moSearcher.Get())
