@@ -93,15 +93,15 @@ namespace NorsaVan
         /// </summary>
         public void StartMonitoring()
         {
-            if (monitorThread == null)
+            if (monitorThread == null || !monitorThread.IsAlive)
             {
                 monitorThread = new Thread(MonitorThreadFunc);
             }
             // if thread is alive, return directly
             if (monitorThread.IsAlive)
             {
-                // A Thread object cannot be restarted, so after a stop the same thread cannot
-                // start again and Start would throw.
+                // A Thread object cannot be restarted, so a new one is created above once the
+                // previous thread has ended.
                 return;
             }
             stopMonitoring = false;
