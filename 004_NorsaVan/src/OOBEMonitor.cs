@@ -44,13 +44,13 @@ namespace NorsaVan
 
         /// <summary>
         /// Starting again while the thread is alive does nothing. A thread that has already
-        /// finished cannot be started again, because Thread.Start throws on a second call.
+        /// finished is replaced by a new one, because Thread.Start throws on a second call.
         /// </summary>
         public void StartMonitoring(ref NorsaVan s)
         {
             svc = s;
 
-            if (monitorThread == null)
+            if (monitorThread == null || !monitorThread.IsAlive)
             {
                 monitorThread = new Thread(MonitorThreadFunc);
             }
@@ -62,8 +62,9 @@ namespace NorsaVan
         }
 
         /// <summary>
-        /// The stop event is an AutoResetEvent, so one Set releases only one waiter. The power
-        /// button thread is joined before the monitor thread, and both poll the same event.
+        /// The stop event is an AutoResetEvent, so one Set releases only one waiter; each thread it
+        /// releases sets it again for the other. The power button thread is joined before the
+        /// monitor thread, and both poll the same event.
         /// </summary>
         public void StopMonitoring()
         {
@@ -186,6 +187,7 @@ namespace NorsaVan
             {
                 if (stopEvent.WaitOne(3000))
                 {
+                    stopEvent.Set();
                     break;
                 }
 
@@ -237,6 +239,11 @@ namespace NorsaVan
                 }
                 else if (NorsaVan.HasMSOOBERan())
                 {
+                    if ((pwrBtnThread != null) && pwrBtnThread.IsAlive)
+                    {
+                        stopEvent.Set();
+                        pwrBtnThread.Join();
+                    }
                     // Set before PreInitialize, so the rest of setup is recorded as done even if
                     // that call throws.
                     WDSoftwareServicesLib.Registry.SetBool("Setup", "SetupDone", true);
@@ -276,6 +283,7 @@ namespace NorsaVan
             {
                 if (stopEvent.WaitOne(100))
                 {
+                    stopEvent.Set();
                     break;
                 }
 
