@@ -129,8 +129,9 @@ namespace NorsaVan
             // if this page is shown
             if (r)
             {
-                // This subscribes again on every entry; each `new` delegate removes only one copy,
-                // so several entries leave several subscriptions in place.
+                // Any earlier subscription is removed first, so repeated entries keep a single
+                // subscription in place.
+                StorageInfoCache.GetInstance().StorageChangedEvent -= new System.EventHandler<StorageInfoEventArgs>(OnVolumeEvent);
                 StorageInfoCache.GetInstance().StorageChangedEvent += new System.EventHandler<StorageInfoEventArgs>(OnVolumeEvent);
             }
             return r;
