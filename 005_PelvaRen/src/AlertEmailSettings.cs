@@ -211,7 +211,7 @@ namespace PelvaRen
                     bSuccess = true;
                 }
             }
-            catch (SystemException e)
+            catch (Exception e)
             {
                 bSuccess = false;
                 WDSoftwareServicesLib.Log.Except(e.Message);
