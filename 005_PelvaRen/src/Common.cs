@@ -159,14 +159,15 @@ namespace PelvaRen
         public static int GetDataPortCount()
         {
             WDSystemConfig.DriveMap driveMap = null;
-            // The double check under the lock stops two threads from both incrementing the shared
-            // counter.
+            // The double check under the lock stops two threads from both scanning the map; the
+            // shared counter is only set once the scan is complete.
             if (DataPortCount == 0)
             {
                 lock (DataPortCountLockObj)
                 {
                     if (DataPortCount == 0)
                     {
+                        int count = 0;
                         driveMap = null;
                         driveMap = WDSystemConfig.DriveMap.GetInstance();
                         if (driveMap != null)
@@ -176,10 +177,11 @@ namespace PelvaRen
                                 // Boot entries are excluded, so the count covers data ports only.
                                 if (!dm.IsBoot)
                                 {
-                                    DataPortCount++;
+                                    count++;
                                 }
                             }
                         }
+                        DataPortCount = count;
                     }
                 }
             }
