@@ -81,6 +81,16 @@ namespace PelvaRen
             {
                 base.Start(param);
                 _initDone = false;
+                _initDataReadyEvent.Reset();
+
+                // Stop drops the event timer, so a restart creates it again, disarmed.
+                lock (_eventTimerLock)
+                {
+                    if (_eventTimer == null)
+                    {
+                        _eventTimer = new Timer(CheckAllAlerts, null, Timeout.Infinite, Timeout.Infinite);
+                    }
+                }
 
                 // Fires at once and then every 30 s until the cache loads with at least one disk.
                 // This keeps Start from blocking while the disk provider is still coming up.
