@@ -60,6 +60,15 @@ namespace PelvaRen
                 base.Start(param);
 
                 _initDone = false;
+                _initDataReadyEvent.Reset();
+
+                lock (_eventTimerLock)
+                {
+                    if (_eventTimer == null)
+                    {
+                        _eventTimer = new System.Threading.Timer(CheckAllAlerts, false, -1, -1);
+                    }
+                }
 
                 // Retries every 30 seconds until a load returns at least one disk. After that the
                 // init timer is stopped and the event timer takes over.
@@ -95,7 +104,17 @@ namespace PelvaRen
                     return;
                 }
 
-                if (_physicalDisks.Load() && _physicalDisks.Count > 0)
+                Boolean loaded = false;
+                try
+                {
+                    loaded = _physicalDisks.Load() && _physicalDisks.Count > 0;
+                }
+                catch (Exception e)
+                {
+                    Log.Warning("Failed to load physical disks, will try again: {0}\n", e);
+                }
+
+                if (loaded)
                 {
                     _initDone = true;
                     _initTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -165,6 +184,13 @@ namespace PelvaRen
                     catch (Exception e)
                     {
                         Log.Warning("Failed to load physical disks, will try again: {0}\n", e);
+                        lock (_eventTimerLock)
+                        {
+                            if (_eventTimer != null)
+                            {
+                                _eventTimer.Change(5 * 60 * 1000, Timeout.Infinite);
+                            }
+                        }
                         return;
                     }
                 }
