@@ -45,6 +45,18 @@ namespace PelvaRen
             {
                 base.Start(param);
                 _initDone = false;
+                _initDataReadyEvent.Reset();
+                lock (_eventTimerLock)
+                {
+                    if (_eventTimer == null)
+                    {
+                        _eventTimer = new Timer(CheckVDAlerts, null, Timeout.Infinite, Timeout.Infinite);
+                    }
+                    if (_eventPDTimer == null)
+                    {
+                        _eventPDTimer = new Timer(CheckPDAlerts, null, Timeout.Infinite, Timeout.Infinite);
+                    }
+                }
                 // Retries Initialize immediately and then every 30 seconds until the storage
                 // subsystem and both disk lists load.
                 _initTimer = new Timer(Initialize, null, 0, 30000);
