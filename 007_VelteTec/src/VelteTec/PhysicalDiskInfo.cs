@@ -330,7 +330,7 @@ namespace VelteTec
                     // parts split on ':', and the first part must start with "mv" in any letter
                     // case. Every other non-data, non-boot drive keeps the -1 bay.
                     if ((deviceIdComponents.Length >= 2) &&
-                        (string.Compare(deviceIdComponents[0].Substring(0, 2), "mv", true) == 0))
+                        (string.Compare(deviceIdComponents[0], 0, "mv", 0, 2, true) == 0))
                     {
                         Bay = WDEnclosure.Drive.ConvertDeviceIdToBay(pdCimElement.DeviceId);
                     }
