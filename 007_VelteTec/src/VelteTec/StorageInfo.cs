@@ -508,6 +508,7 @@ namespace VelteTec
                 if(string.IsNullOrEmpty(vdObjectId))
                 {
                     Log.Error("scenario that could happen with disk import, retrieve all the disks from _physicalDiskCimList instead of via Associaiton Table");
+                    lock (lockObject)
                     foreach (KeyValuePair<object, CimElement> p in _physicalDiskCimList)
                     {
                         PhysicalDiskCimElement pdCimElement = (PhysicalDiskCimElement)p.Value;
@@ -715,6 +716,7 @@ namespace VelteTec
 
                 //Find all of the physical disks which are associated with this storage pool and add them to our list.
                 spInfo.PhysicalDiskList = new List<PhysicalDiskInfo>();
+                lock (lockObject)
                 foreach (CimElement cimEl3 in _physicalDiskCimList.Values)
                 {
                     PhysicalDiskCimElement pdCimElement = (PhysicalDiskCimElement)cimEl3;
@@ -967,6 +969,7 @@ namespace VelteTec
                     _physicalDiskList.Clear();
                 }
 
+                lock (lockObject)
                 foreach (KeyValuePair<object, CimElement> pair in _physicalDiskCimList)
                 {
                     PhysicalDiskCimElement pdcimEl = (PhysicalDiskCimElement)pair.Value;
