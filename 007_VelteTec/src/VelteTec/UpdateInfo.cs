@@ -430,7 +430,7 @@ namespace VelteTec
         /// Set by Monitor when the service is unreachable and not running. It is cleared when a
         /// channel opens or when exitEvent fires. ReconnectToService loops while it is true.
         /// </summary>
-        private bool reconnecting = false;
+        private volatile bool reconnecting = false;
         // The reconnect happens in two stages.  First it tries for a long time to
         // connect to the service.  This is the first stage.  After it is able to
         // connect successfully, it switches to the second stage.  In the second
@@ -583,6 +583,7 @@ namespace VelteTec
         public void Monitor()
         {
             Log.Info("Monitor");
+            bool alreadyReconnecting = reconnecting;
 
             // Open a channel just to make sure we are connected to the update service
             // If an exception is thrown, we abort the update procedure and start reconnecting
@@ -606,7 +607,7 @@ namespace VelteTec
                 }
             }
 
-            if (reconnecting)
+            if (reconnecting && !alreadyReconnecting)
                 StartReconnectToService();
         }
 
@@ -984,7 +985,8 @@ namespace VelteTec
                 // The handler is passed as the async state so that the callback can call EndInvoke
                 // on the same delegate. Without EndInvoke, the asynchronous call's resources are
                 // not released.
-                temp.BeginInvoke(this, new UpdateProgressEventArgs(itemIndex, itemCount, itemResult,
+                foreach (EventHandler<UpdateProgressEventArgs> handler in temp.GetInvocationList())
+                handler.BeginInvoke(this, new UpdateProgressEventArgs(itemIndex, itemCount, itemResult,
                                                             subItemIndex, subItemCount, subItemResult,
 													        statusString),
                                     delegate(IAsyncResult ar)
@@ -992,7 +994,7 @@ namespace VelteTec
 										EventHandler<UpdateProgressEventArgs> ev = (EventHandler<UpdateProgressEventArgs>)ar.AsyncState;
 										ev.EndInvoke(ar);
 									},
-                                    temp);
+                                    handler);
             }
         }
 
