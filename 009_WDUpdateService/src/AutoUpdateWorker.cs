@@ -218,13 +218,20 @@ namespace WDUpdateService
                     try
                     {
                         // A day that does not exist in the target month, such as 31 in April,
-                        // throws and falls to the 28th at 23:00.
+                        // throws and falls to the 28th at 23:00, or to the next month once that has passed.
                         updateTime = new DateTime(after.Year, after.Month, dayOfMonth, hourOfDay, 0, 0);
                     }
                     catch (ArgumentOutOfRangeException)
                     {
                         // fall back to the 28th of the month
                         updateTime = new DateTime(after.Year, after.Month, 28, 23, 0, 0);
+                        if (updateTime <= now)
+                        {
+                            after = after.AddMonths(1);
+                            updateTime = (dayOfMonth <= DateTime.DaysInMonth(after.Year, after.Month))
+                                ? new DateTime(after.Year, after.Month, dayOfMonth, hourOfDay, 0, 0)
+                                : new DateTime(after.Year, after.Month, 28, 23, 0, 0);
+                        }
                     }
                     break;
             }
