@@ -346,6 +346,11 @@ namespace WDUpdateService
             if (!string.IsNullOrEmpty(path))
             {
                 UpgradeSet upgradeSet = UpgradeSet.MakeFromFile(path);
+                if (upgradeSet == null)
+                {
+                    SendFailed(string.Format("Could not load update set from {0}", path));
+                    return false;
+                }
                 if (!upgradeSet.Complete)
                 {
                     upgradeSet.SystemHasRebooted = CheckForReboot();
@@ -691,6 +696,7 @@ namespace WDUpdateService
                     if (IsCancelling())
                     {
                         CancelUpgradeSet(item, upgradeSet);
+                        ClearUpdateRunning();
                         break;
                     }
                     else if (!UpdatingSelfComplete(item, upgradeSet) && !item.Complete)
@@ -1095,7 +1101,7 @@ namespace WDUpdateService
                 item.ResultString = string.Format("Exception during upgrade: [{0}] while processing {1}",
                     ex.Message,
                     item.Release.FullPath);
-                item.Result = UpdateResult.UpgradeSetFailed;
+                item.Result = UpdateResult.UpgradeFailed;
                 Log.Except("Exception during upgrade: {0}", ex.Message);
             }
             finally
@@ -1650,6 +1656,8 @@ namespace WDUpdateService
                 else
                 {
                     strMsg = "Uninstalling " + f.FileName + " failed.  " + item.ResultString;
+                    item.Result = UpdateResult.UpgradeFailed;
+                    success = false;
                 }
                 SendUpdateProgress(upgradeSet, item, strMsg);
             }
