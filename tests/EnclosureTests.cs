@@ -158,6 +158,26 @@ namespace Sentinel.Tests
         }
 
         [Fact]
+        public void FansReadTheirOwnIndexAndRunWithoutAProfileAndAnUnreadableSupplyIsLeftOut()
+        {
+            NewHardware("fan.FAN_TYPE_SYSTEM.1=900", "powersupply.POWER_SUPPLY_2=unreadable");
+            int rpm;
+            Assert.True(new SystemFan("System Fan", 1, "SystemFanProfile").GetValue(new SensorInfo(), out rpm));
+            Assert.Equal(900, rpm);
+
+            // Without a profile a fan keeps the default limits and knows no throttle action.
+            SystemFan plain = new SystemFan("System Fan", 0, "");
+            Assert.True(plain.GetValue(new SensorInfo(), out rpm));
+            Assert.Equal(1800, rpm);
+            Assert.False(plain.SetValue("High"));
+
+            // A supply whose status cannot be read is not reported as off.
+            List<SensorInfo> supplies;
+            Assert.True(new PowerSupply("Power Supply", "PowerSupplyProfile").GetValues(out supplies));
+            Assert.Equal(new[] { 1 }, supplies.Select(x => x.Id));
+        }
+
+        [Fact]
         public void DriveAndSystemLedsReachTheHardware()
         {
             string dir = NewHardware();

@@ -193,6 +193,29 @@ namespace Sentinel.Tests
         }
 
         [Fact]
+        public void EnterStopsTheServiceWhileFirstSetupRuns()
+        {
+            WDSoftwareServicesLib.Registry.SetBool("Setup", "SetupDone", false);
+            WDSoftwareServicesLib.Registry.SetBool("Setup", "MSOOBERan", false);
+            // A process named as the setup program that the service watches for.
+            string setup = Path.Combine(hwDir, "msoobe");
+            File.Copy("/bin/sleep", setup);
+            using (Process oobe = Process.Start(setup, "60"))
+            {
+                try
+                {
+                    Start();
+                    WaitFor(() => WDSoftwareServicesLib.Registry.GetBool("Setup", "MSOOBERan", false));
+                    Assert.True(Stop());
+                }
+                finally
+                {
+                    oobe.Kill();
+                }
+            }
+        }
+
+        [Fact]
         public void EnterStopsTheServiceAndClearsTheLcd()
         {
             Start();

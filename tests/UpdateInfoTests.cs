@@ -101,6 +101,17 @@ namespace Sentinel.Tests
         {
             Assert.Equal(UpdateResult.UpgradeSetComplete, Follow(info => info.UpdateFromFile(Zip, false, false, true)));
             Assert.True(File.Exists(fixture.ToolFile));
+
+            // Each of two listeners gets a progress report.
+            var listeners = new BlockingCollection<int>();
+            UpdateInfo two = new UpdateInfo();
+            two.UpdateProgressEvent += (s, e) => listeners.Add(1);
+            two.UpdateProgressEvent += (s, e) => listeners.Add(2);
+            two.RaiseUpdateProgress(0, 1, UpdateResult.UpgradeStarted, 0, 0, UpdateResult.None, "Installing");
+            int first, second;
+            Assert.True(listeners.TryTake(out first, 5000));
+            Assert.True(listeners.TryTake(out second, 5000));
+            Assert.Equal(3, first + second);
         }
 
         /// <summary>

@@ -223,13 +223,25 @@ namespace Sentinel.Tests
         }
 
         [Fact]
-        public void UpdateFromAPathWithoutPackagesFails()
+        public void UpdateFromFileFailsWithoutPackagesOrWhenAnUninstallFails()
         {
             string empty = Path.Combine(fixture.Root, "empty");
             Directory.CreateDirectory(empty);
+            // A component whose earlier version fails to uninstall.
+            string package = Path.Combine(fixture.Root, "reinstall");
+            Directory.CreateDirectory(package);
+            System.IO.File.WriteAllText(Path.Combine(package, "tool.sh"), "exit 0\n");
+            System.IO.File.WriteAllText(Path.Combine(package, "Tool.xml"),
+                "<Release><Id>Tool</Id><Name>Tool</Name><Version>1.0.0.0</Version><Files><File><FileName>tool.sh</FileName><Index>1</Index>" +
+                "<UninstallFileName>/bin/false</UninstallFileName><UninstallArgs>%file%</UninstallArgs>" +
+                "<InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File></Files></Release>");
+            string zip = Path.Combine(fixture.Root, "Tool.zip");
+            ZipFile.CreateFromDirectory(package, zip);
             using (UpdateClient client = new UpdateClient())
             {
                 client.Service.UpdateFromFile(empty, false);
+                Assert.Equal(Svc.UpdateResult.UpgradeSetFailed, client.WaitForEnd());
+                client.Service.UpdateFromFile(zip, false);
                 Assert.Equal(Svc.UpdateResult.UpgradeSetFailed, client.WaitForEnd());
                 client.Service.UpdateFromFile(Path.Combine(fixture.Root, "missing"), false);
                 Assert.Equal(Svc.UpdateResult.UpgradeSetFailed, client.WaitForEnd());
@@ -344,10 +356,16 @@ namespace Sentinel.Tests
             System.IO.File.Copy(Path.Combine(fixture.PackageFolder, "SampleTool-1.1.0.0.zip"), zip);
             set.Items.Add(Svc.UpdateServiceHelper.ProcessComponentZip(zip, set));
             set.SaveToFile();
-            Lib.Registry.SetString("SoftwareUpdate", "CurrentUpdateSetPath", set.GetFullPath());
 
             using (UpdateClient client = new UpdateClient())
             {
+                // A stored set that is gone fails the resume and leaves no update running.
+                Lib.Registry.SetString("SoftwareUpdate", "CurrentUpdateSetPath", Path.Combine(fixture.Root, "gone.xml"));
+                client.Service.ResumeUpdate();
+                Assert.Equal(Svc.UpdateResult.UpgradeSetFailed, client.WaitForEnd());
+                Assert.False(client.Service.IsUpdateRunning());
+
+                Lib.Registry.SetString("SoftwareUpdate", "CurrentUpdateSetPath", set.GetFullPath());
                 client.Service.ResumeUpdate();
 
                 Assert.Equal(Svc.UpdateResult.UpgradeSetComplete, client.WaitForEnd());

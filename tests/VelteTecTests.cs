@@ -118,6 +118,8 @@ namespace Sentinel.Tests
                 Assert.Equal("Data", vd.Name);
                 Assert.NotEmpty(vd.CurrentStorageJob);
                 Assert.Equal(StorageJobCimElement.JobStateEnum.Running, vd.CurrentStorageJob[0].State);
+                Assert.Equal(StorageJobCimElement.OperationalStatusEnum.OK, vd.CurrentStorageJob[0].OperationalStatus);
+                Assert.Equal(string.Empty, vd.CurrentStorageJob[0].ErrorDescription);
                 Assert.Contains(pools[0].VirtualDiskList, v => v.Name == "System");
 
                 PhysicalDiskInfo disk = info.GetPhysicalDiskList().Single(d => d.SerialNumber == "WD-WCC0000004");
@@ -269,6 +271,8 @@ namespace Sentinel.Tests
             {
                 Stop(sink);
             }
+            // With the server gone the send fails and says so.
+            Assert.False(new AlertEmailInfo().SendEmail("nas@sentinel.test", "ops@sentinel.test", "Server gone", "x", (ushort)port, "127.0.0.1", false, true, "nas", "secret"));
             string mail = sink.StandardOutput.ReadToEnd();
             Assert.Contains("Subject: Test alert mail", mail);
             Assert.DoesNotContain("No recipient", mail);
