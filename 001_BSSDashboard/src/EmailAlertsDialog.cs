@@ -19,11 +19,11 @@ namespace BSSDashboard
             // Escape that a focused child control already handled never reaches this handler.
             this.KeyDown += HandleKeyDown;
 
-            EmailAlertsDialogViewModel ExpandViewModel = new EmailAlertsDialogViewModel();
-            this.DataContext = ExpandViewModel;
+            EmailAlertsDialogViewModel viewModel = new EmailAlertsDialogViewModel();
+            this.DataContext = viewModel;
 
             // Lets the view model close this window without holding a reference to it.
-            ExpandViewModel.ClosingRequest += (sender, e) => this.Close();
+            viewModel.ClosingRequest += (sender, e) => this.Close();
 
         }
 

@@ -41,8 +41,8 @@ namespace BSSDashboard
             // must end in 2 to 4 letters or 1 to 3 digits.
             string EmailPattern = @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}" + @"\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\" + @".)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$";
 
-            Regex ch = new Regex(EmailPattern);
-            if (ch.IsMatch(email))
+            Regex regex = new Regex(EmailPattern);
+            if (regex.IsMatch(email))
             {
                 return new ValidationResult(true, null);
             }

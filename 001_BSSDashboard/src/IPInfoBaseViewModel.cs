@@ -50,38 +50,38 @@ namespace BSSDashboard
             System.Collections.Generic.List<NetworkPort> networkPorts = App.NetworkInfo.GetNetworkPortList();
 
             ObservableCollection<IPInfoBaseItem> newitems = new ObservableCollection<IPInfoBaseItem>();
-            IPInfoBaseItem networkPort;
+            IPInfoBaseItem item;
             List<string> ipaddrlist;
-            foreach (NetworkPort networkPort_ in networkPorts)
+            foreach (NetworkPort port in networkPorts)
             {
                 // Only ports outside a team and not in the Disabled state get a row. Team
                 // members and disabled ports are skipped.
-                if (networkPort_.TeamRole == TeamRoleType.None &&
-                   networkPort_.State != StateType.Disabled)
+                if (port.TeamRole == TeamRoleType.None &&
+                   port.State != StateType.Disabled)
                 {
-                    networkPort = new IPInfoBaseItem();
+                    item = new IPInfoBaseItem();
                     // The IPMI port gets a fixed label and a null link rate. Its LinkType keeps
                     // the default Unknown.
-                    if (String.Equals(networkPort_.Name,"IPMI")) 
+                    if (String.Equals(port.Name,"IPMI")) 
                     {
-                        networkPort.Port = "IPMI";
-                        networkPort.LinkRate = null;
+                        item.Port = "IPMI";
+                        item.LinkRate = null;
                     }
                     else
                     {
                         // Other ports are labelled with the localized ETH_PORT_txt text, a space
                         // and the port number, for example "<text> 2".
-                        networkPort.Port = WDLocale.LocaleMgr.Instance.LookupString("ETH_PORT_txt") + " " + networkPort_.PortNumber.ToString();
+                        item.Port = WDLocale.LocaleMgr.Instance.LookupString("ETH_PORT_txt") + " " + port.PortNumber.ToString();
                         
-                        networkPort.LinkRate = networkPort_.LinkRate;
-                        networkPort.LinkType = networkPort_.LinkStatus;
+                        item.LinkRate = port.LinkRate;
+                        item.LinkType = port.LinkStatus;
                     }
 
                     // Every endpoint address of the port is joined into a single display string.
-                    ipaddrlist = networkPort_.EndPoints.Select(ne => ne.IPAddress).ToList();
-                    networkPort.IpAddress = Network.MakeIPAddressString(ipaddrlist);
+                    ipaddrlist = port.EndPoints.Select(ne => ne.IPAddress).ToList();
+                    item.IpAddress = Network.MakeIPAddressString(ipaddrlist);
 
-                    newitems.Add(networkPort);
+                    newitems.Add(item);
                 }
             }
 
