@@ -91,8 +91,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(RadiusProperty);
-                return ret;
+                return (double) GetValue(RadiusProperty);
             }
             set { SetValue(RadiusProperty, value); }
         }
@@ -104,8 +103,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(InnerRadiusProperty);
-                return ret;
+                return (double) GetValue(InnerRadiusProperty);
             }
             set { SetValue(InnerRadiusProperty, value); }
         }
@@ -117,8 +115,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(WedgeAngleProperty);
-                return ret;
+                return (double) GetValue(WedgeAngleProperty);
             }
             set
             {
@@ -137,8 +134,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(RotationAngleProperty);
-                return ret;
+                return (double) GetValue(RotationAngleProperty);
             }
             set { SetValue(RotationAngleProperty, value); }
         }
@@ -150,8 +146,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(CenterXProperty);
-                return ret;
+                return (double) GetValue(CenterXProperty);
             }
             set { SetValue(CenterXProperty, value); }
         }
@@ -163,8 +158,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(CenterYProperty);
-                return ret;
+                return (double) GetValue(CenterYProperty);
             }
             set { SetValue(CenterYProperty, value); }
         }
@@ -176,8 +170,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(PercentageProperty);
-                return ret;
+                return (double) GetValue(PercentageProperty);
             }
             // The setter is private so that Percentage only changes as the WedgeAngle setter
             // derives it.
@@ -191,8 +184,7 @@ namespace BSSDashboard
         {
             get
             {
-                var ret = (double) GetValue(PieceValueProperty);
-                return ret;
+                return (double) GetValue(PieceValueProperty);
             }
             set { SetValue(PieceValueProperty, value); }
         }

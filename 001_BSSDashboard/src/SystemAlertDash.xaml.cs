@@ -12,8 +12,7 @@ namespace BSSDashboard
             InitializeComponent();
             // Each tile gets its own view model. Its counts stay at zero until alert info reports
             // a change.
-            SystemAlertDashViewModel ViewModel = new SystemAlertDashViewModel();
-            this.DataContext = ViewModel;
+            this.DataContext = new SystemAlertDashViewModel();
         }
 
     }

@@ -78,11 +78,9 @@ namespace BSSDashboard
         /// </summary>
         private bool IsTempSensor(SensorInfo sensor)
         {
-            bool returnValue = sensor != null 
+            return sensor != null 
                 && sensor.Type != ItemType.PowerSupply 
                 && sensor.Type != ItemType.Battery;
-
-            return returnValue;
         }
 
         private void InfoChanged(object sender, BaseInfoChangeEventArgs e)

@@ -19,9 +19,7 @@ namespace BSSDashboard
         {
             InitializeComponent();
 
-            PoolStatusViewModel viewModel = new PoolStatusViewModel();
-
-            DataContext = viewModel;
+            DataContext = new PoolStatusViewModel();
         }
     }
 

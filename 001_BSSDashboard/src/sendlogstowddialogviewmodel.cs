@@ -90,9 +90,7 @@ namespace BSSDashboard
                 App.Logger.Log(Logger.Destination.File, Logger.Severity.Information,
                     "SendLogsToWDDialogViewModel.OnProceedCommandClick", "Accepted DALMEVIA policy, logs gathered");
 
-                String message = url.ToString();
-               
-                App.LaunchProcess(message);
+                App.LaunchProcess(url.ToString());
 
                 // Closes only after the launch call has returned.
                 this.OnClosingRequest();

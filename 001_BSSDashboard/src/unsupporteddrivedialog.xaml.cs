@@ -61,7 +61,7 @@ namespace BSSDashboard
 		{
             // Requests the Enabled state to bring the drive online. The dialog returns Yes whether
             // or not the request succeeds; only the log records the result.
-            if(App.StorageInfo.RequestStateChange(DiskUUID, (PhysicalDiskCimElement.RequestedStateEnum)PhysicalDiskCimElement.RequestedStateEnum.Enabled, true))
+            if(App.StorageInfo.RequestStateChange(DiskUUID, PhysicalDiskCimElement.RequestedStateEnum.Enabled, true))
             {
 					   // User elected to continue with unsupported drive, online the drive
 					   App.Logger.Log(Logger.Destination.File, Logger.Severity.Information, "UnsupportedDriveViewModel.OnYesClick", string.Format("User selected to continue with unsupported drive, return: true"));
