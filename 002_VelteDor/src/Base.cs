@@ -104,20 +104,20 @@ namespace VelteDor
         /// </summary>
         public static char GetCharVal(ManagementBaseObject mo, string name)
         {
-            char retChrArray = ' ';
+            char result = ' ';
             try
             {
                 if (mo[name] != null)
                 {
-                    char tempArray = (char)mo[name];
-                    retChrArray = tempArray == 0 ? ' ' : tempArray;
+                    char value = (char)mo[name];
+                    result = value == 0 ? ' ' : value;
                 }
             }
             catch (System.Exception e)
             {
                 Log.Except("Exception in GetCharVal [{0}] : {1}", name, e.Message);
             }
-            return retChrArray;
+            return result;
         }
 
         public static uint GetUInt32Val(ManagementBaseObject mo, string name)

@@ -50,10 +50,10 @@ namespace VelteDor
             bool jbodSupported = false;
             currentJBODMode = false;
             // initialize out parameter
-            foreach (var rootCmd in this)
+            foreach (var entry in this)
             {
-                // each root command element represents a storage subsystem
-                StorageSubsystemCimElement subsystem = (StorageSubsystemCimElement)rootCmd.Value;
+                // each entry represents a storage subsystem
+                StorageSubsystemCimElement subsystem = (StorageSubsystemCimElement)entry.Value;
                 // Only the first subsystem that supports JBOD is read; any later ones are ignored.
                 if (subsystem.SupportsJBOD)
                 {
@@ -80,10 +80,10 @@ namespace VelteDor
             // two cases can't be told apart here.
             bool jbodMode = false;
 
-            foreach (var rootCmd in this)
+            foreach (var entry in this)
             {
-                // each root command element represents a storage subsystem
-                StorageSubsystemCimElement subsystem = (StorageSubsystemCimElement)rootCmd.Value;
+                // each entry represents a storage subsystem
+                StorageSubsystemCimElement subsystem = (StorageSubsystemCimElement)entry.Value;
                 if (subsystem.SupportsJBOD)
                 {
                     jbodMode = subsystem.JBODMode;

@@ -75,9 +75,9 @@ namespace VelteDor
         {
             DiskCimElement diskInfo = null;
 
-            foreach (var rootCmd in _disks)
+            foreach (var entry in _disks)
             {
-                DiskCimElement elem = (DiskCimElement)rootCmd.Value;
+                DiskCimElement elem = (DiskCimElement)entry.Value;
                 // An exact, case-sensitive comparison, where the first match wins.
                 if (string.Compare(elem.SerialNumber, serialNumber) == 0)
                 {

@@ -98,10 +98,9 @@ namespace VelteDor
         }
 
         /// <summary>
-        /// Despite its name this reads a load-balancing algorithm and falls back to Dynamic on
-        /// failure.
+        /// Falls back to Dynamic on failure.
         /// </summary>
-        protected TeamLoadBalancingAlgorithmType GetFailureReason(ManagementObject mo, string fieldName)
+        protected TeamLoadBalancingAlgorithmType GetLoadBalancingAlgorithm(ManagementObject mo, string fieldName)
         {
             try
             {

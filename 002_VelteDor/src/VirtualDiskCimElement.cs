@@ -66,9 +66,9 @@ namespace VelteDor
             NORVENOR_Disk disks = NORVENOR_Disk.GetInstance();
             DiskCimElement diskInfo = new DiskCimElement();
 
-            foreach (var rootCmd in disks)
+            foreach (var entry in disks)
             {
-                DiskCimElement elem = (DiskCimElement)rootCmd.Value;
+                DiskCimElement elem = (DiskCimElement)entry.Value;
                 if (string.Compare(elem.SerialNumber, serialNumber) == 0)
                 {
                     diskInfo = elem;
