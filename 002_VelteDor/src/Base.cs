@@ -303,9 +303,7 @@ namespace VelteDor
 
         public static string GetIdVal(ManagementBaseObject mo, string name)
         {
-            string val = GetStringVal(mo, name);
-
-            return ExtractId(val, name);
+            return ExtractId(GetStringVal(mo, name), name);
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ namespace VelteDor
 
                 for (byte b = 0x00; b <= 0x0b; b++)
                 {
-                    byte[] ucRequestData = { (byte)b };
+                    byte[] ucRequestData = { b };
                     //Refer to the standard for a description of this array of bytes.
                     inParams["RequestData"] = ucRequestData;
                     //Allows for variable length request. Always set this to the actual number of bytes contained in the RequestData array.

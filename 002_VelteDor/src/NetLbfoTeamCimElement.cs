@@ -397,8 +397,7 @@ namespace VelteDor
         /// </summary>
         public override string ExtractKey(ManagementObject mo, string fieldName, string keyName)
         {
-            string key = GetStringVal(mo, fieldName);
-            return key;
+            return GetStringVal(mo, fieldName);
         }
 
         public override string Dump()
@@ -762,8 +761,7 @@ namespace VelteDor
             //
             // create a string here based on the service for our logs for this object
             //
-            string s = string.Format("Name : {0}", Name) + Environment.NewLine;
-            return s;
+            return string.Format("Name : {0}", Name) + Environment.NewLine;
         }
     }
 

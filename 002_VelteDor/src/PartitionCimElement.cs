@@ -92,13 +92,12 @@ namespace VelteDor
 
 		public override string Dump()
 		{
-			string report =
+			return
 				string.Format("DriveLetter={0} DiskNumber={1} IsActive={2} IsBoot={3} IsHidden={4} IsOffline={5} " +
 					"IsReadOnly={6} IsShadowCopy={7} IsSystem={8} OpStatus={9} Size={10}",
 					DriveLetter, DiskNumber, IsActive, IsBoot, IsHidden, IsOffline, IsReadOnly, IsShadowCopy, IsSystem,
 					OperationalStatus, Size) +
 				System.Environment.NewLine;
-			return (report);
 		}
 		#endregion
 

@@ -354,7 +354,7 @@ namespace VelteDor
 			{
 				operationalStatus = OperationalStatus[0];
 			}
-			string report =
+			return
 					string.Format("{0,-13}\tSize={1,-14}\tJBODMode={2,-5} IsPartial={3,-5} OpStatus={4} IsVirtualDisk={5,-5} " +
 					"BootFromDisk={6,-5} Model={7} SerialNum={8} " +
 					"StoragePool={9} SPOpStatus={10} SPUnassigned={11} PDUnassigned={12} CanPool={13} Usage={14} Category={15} " +
@@ -363,7 +363,6 @@ namespace VelteDor
 					StoragePool, StoragePoolOperationalStatus, IsStoragePoolUnassigned, IsPhysicalDiskUnassigned, CanPool, Usage, Category,
 					IsData, DataPort, Temperature) +
 					System.Environment.NewLine;
-			return (report);
 		}
 		#endregion
 

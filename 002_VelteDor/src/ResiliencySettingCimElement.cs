@@ -47,9 +47,7 @@ namespace VelteDor
         {
             NORVENOR_Disk norvenorDisk = NORVENOR_Disk.GetInstance();
 
-            DiskCimElement diskInfo = (DiskCimElement)norvenorDisk.GetByKey(serialNumber);
-
-            return diskInfo;
+            return (DiskCimElement)norvenorDisk.GetByKey(serialNumber);
         }
 
         public override string Dump()
