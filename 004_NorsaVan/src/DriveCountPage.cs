@@ -24,7 +24,7 @@ namespace NorsaVan
             // Uses its own localhost scope, not Cim.GetScope.
             ManagementScope scope = new ManagementScope(@"\\localhost\root\wd_technologies");
             // Category 0 disks are left out of the count.
-            adapterSearch = new ManagementObjectSearcher(scope, new ObjectQuery("select FriendlyName from NORVENOR_PhysicalDisk where category != 0"));
+            driveSearch = new ManagementObjectSearcher(scope, new ObjectQuery("select FriendlyName from NORVENOR_PhysicalDisk where category != 0"));
 
             storageArrivalEventListener = new EventListener(
                     scope,
@@ -99,9 +99,9 @@ namespace NorsaVan
             // Get the new value for drive count.
             try
             {
-                if (adapterSearch != null)
+                if (driveSearch != null)
                 {
-                    ManagementObjectCollection mObjCollection = adapterSearch.Get();
+                    ManagementObjectCollection mObjCollection = driveSearch.Get();
                     if (null != mObjCollection)
                     {
                         // Each event runs the whole query again; failures keep the last count.
@@ -146,7 +146,7 @@ namespace NorsaVan
         /// <summary>
         /// used to get drive count
         /// </summary>
-        ManagementObjectSearcher adapterSearch;
+        ManagementObjectSearcher driveSearch;
 
         /// <summary>
         /// listener to handle various storage events

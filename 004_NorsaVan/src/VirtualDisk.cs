@@ -207,9 +207,9 @@ namespace NorsaVan
             {
                 foreach (CimElement e in _disks.Values)
                 {
-                    DiskCimElement x = (DiskCimElement)e;
+                    DiskCimElement disk = (DiskCimElement)e;
 
-                    if (x.BootFromDisk && String.Compare(x.SerialNumber,vd.Name)==0)
+                    if (disk.BootFromDisk && String.Compare(disk.SerialNumber,vd.Name)==0)
                         return true;
                 }
             }
