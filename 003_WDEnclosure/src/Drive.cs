@@ -84,11 +84,9 @@ namespace WDEnclosure
                 string index = _map.GetIndex(srcIndex, MapIndexType.ByDatabase, MapIndexType.ByDeviceBasedStorage);
                 if (!string.IsNullOrEmpty(index))
                 {
-                    int value;
                     try
                     {
-                        value = Int32.Parse(index);
-                        driveBay = value;
+                        driveBay = Int32.Parse(index);
                     }
                     catch (Exception)
                     {
@@ -117,11 +115,9 @@ namespace WDEnclosure
                     string index = _map.GetIndex(true, srcIndex, MapIndexType.ByDatabase, MapIndexType.ByDeviceName);
                     if (!string.IsNullOrEmpty(index))
                     {
-                        int value;
                         try
                         {
-                            value = Int32.Parse(index);
-                            driveBay = value;
+                            driveBay = Int32.Parse(index);
                         }
                         catch (Exception)
                         {

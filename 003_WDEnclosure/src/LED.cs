@@ -219,9 +219,7 @@ namespace WDEnclosure
 
         private string GetError(HWStatus status)
         {
-            HWStatus err = status;
-
-            switch (err)
+            switch (status)
             {
                 case HWStatus.HW_STATUS_ERROR_DRIVER: return "Driver error";
                 case HWStatus.HW_STATUS_ERROR_FAILED_TO_OPEN_DRIVER: return "Failed to open driver";

@@ -20,7 +20,7 @@ namespace NorsaVan
             if (args.Length > 0 && args[0].Trim().ToUpperInvariant() == "-D")
             {
                 System.Console.WriteLine("LCD Service Host");
-                NorsaVan w = (NorsaVan)NorsaVan.GetInstance();
+                NorsaVan w = NorsaVan.GetInstance();
                 if (w == null)
                 {
                     System.Console.WriteLine("Cannot create service instance.");

@@ -107,10 +107,10 @@ namespace NorsaVan
             _storageModificationIndication = new CimIndication(NORVENOR_STORAGE_NS,"Select * From NORVENOR_StorageModificationEvent",StorageChanged);
             _storageAlertIndication = new CimIndication(NORVENOR_STORAGE_NS, "Select * From NORVENOR_StorageAlertEvent", StorageChanged);
 
-            // Both timers are created disarmed (due time -1) and are armed by Start or by storage
+            // Both timers are created disarmed (due time Timeout.Infinite) and are armed by Start or by storage
             // events.
-            _virtualDiskUpdateTimer = new Timer(UpdateVirtualDisks,null,-1,-1);
-            _initTimer = new Timer(Initialize,null,-1,-1);
+            _virtualDiskUpdateTimer = new Timer(UpdateVirtualDisks,null,Timeout.Infinite,Timeout.Infinite);
+            _initTimer = new Timer(Initialize,null,Timeout.Infinite,Timeout.Infinite);
         }
 
         public void Start()
@@ -176,7 +176,7 @@ namespace NorsaVan
                     // The ready event is set even if subscribing failed, so StorageChangedEvent
                     // subscribers are not blocked forever.
                     _initDataReadyEvent.Set();
-                    _initTimer.Change(-1, -1);
+                    _initTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
 
             }
@@ -191,7 +191,7 @@ namespace NorsaVan
                 _storageDepartureIndication.Unsubscribe();
                 _storageModificationIndication.Unsubscribe();
                 _storageAlertIndication.Unsubscribe();
-                _virtualDiskUpdateTimer.Change(-1, -1);
+                _virtualDiskUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _virtualDiskUpdateTimer = null;
             }
         }
@@ -335,7 +335,7 @@ namespace NorsaVan
                 lock (cache)
                 {
                     if (!_stopped && _virtualDiskUpdateTimer != null)
-                        _virtualDiskUpdateTimer.Change(3000, -1);
+                        _virtualDiskUpdateTimer.Change(3000, Timeout.Infinite);
                 }
             }
         }
