@@ -182,9 +182,9 @@ namespace PelvaRen
 
                     bool any_critical_alert = false;
                     bool any_warning_alert = false;
-                    NORVENOR_Alert pdlist = (NORVENOR_Alert)NORVENOR_Alert.GetInstance();
-                    pdlist.Load();
-                    foreach (KeyValuePair<object, CimElement> kvp in (Dictionary<object, CimElement>)pdlist)
+                    NORVENOR_Alert alertList = NORVENOR_Alert.GetInstance();
+                    alertList.Load();
+                    foreach (KeyValuePair<object, CimElement> kvp in alertList)
                     {
                         VelteDor.AlertCimElement ae = (VelteDor.AlertCimElement)kvp.Value;
                         // Only alerts whose resolution state is Unresolved count, so resolved

@@ -187,7 +187,7 @@ namespace VelteTec
                                 SensorInfo currentSensor = new SensorInfo();
                                 currentSensor.Name = curEnclosureItem.ItemInfoList[i].Name;
                                 currentSensor.Type = curEnclosureItem.Sensor.GetSensorType();
-                                currentSensor.Id = (int)curEnclosureItem.ItemInfoList[i].Id;
+                                currentSensor.Id = curEnclosureItem.ItemInfoList[i].Id;
                                 currentSensor.Value = curEnclosureItem.ItemInfoList[i].CurrentValue;
                                 currentSensor.Status = curEnclosureItem.ItemInfoList[i].CurrentStatus;
                                 currentSensor.SerialNumber = curEnclosureItem.ItemInfoList[i].SerialNumber.TrimStart();

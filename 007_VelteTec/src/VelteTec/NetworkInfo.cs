@@ -212,13 +212,11 @@ namespace VelteTec
 
                     foreach (NetworkPort port in NetworkPorts)
                     {
-                        NetworkPort p = port;
-
                         // Is this element a TEAM
-                        if (p.TeamRole != VelteDor.TeamRoleType.Team)
+                        if (port.TeamRole != VelteDor.TeamRoleType.Team)
                             continue;
 
-                        NetworkTeam pTeam = (NetworkTeam)p;
+                        NetworkTeam pTeam = (NetworkTeam)port;
 
                         // Add the network port to the team.
                         foreach (NetworkTeamMember teamMember in pTeam.Members)

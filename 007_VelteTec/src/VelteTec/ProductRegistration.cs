@@ -89,8 +89,7 @@ namespace VelteTec
             }
             else
             {
-                string registerUrl = hostUrl + "/app/registration/register.asmx/RegisterProduct";
-                return registerUrl;
+                return hostUrl + "/app/registration/register.asmx/RegisterProduct";
             }
         }
 

@@ -259,13 +259,11 @@ namespace VelteTec
 
         public bool GetSubsystemJBODMode()
         {
-            bool enable = false;
             NORVENOR_StorageSubsystem norvenor_ss = NORVENOR_StorageSubsystem.GetInstance();
             // The subsystem is reloaded before reading, so the mode reflects current hardware
             // state rather than the last cached load.
             norvenor_ss.Load();
-            enable = norvenor_ss.GetJBODMode();
-            return enable;
+            return norvenor_ss.GetJBODMode();
         }
         public bool SetSubsystemJBODMode(bool enable)
         {
