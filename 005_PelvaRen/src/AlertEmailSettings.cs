@@ -161,18 +161,18 @@ namespace PelvaRen
             bool bSuccess = false;
             try
             {
-                bool useWdsMtpServer = UseWDSMTPServer;
+                bool useWDSMTPServer = UseWDSMTPServer;
                 string fromAddress = FromAddress;
                 string toAddress = ToAddress;
                 // When UseWDSMTPServer is true, every server, port, account and security value
                 // comes from the static defaults and the stored server settings are ignored; the
                 // from and to addresses always come from the stored settings.
-                string smtpServerName = (useWdsMtpServer == true) ? defaultSmtpServerName : SmtpServerName;
-                ushort smtpServerPort = (useWdsMtpServer == true) ? defaultSmtpServerPort : SmtpServerPort;
-                string smtpUserName = (useWdsMtpServer == true) ? defaultSmtpUserName : SmtpUserName;
-                string smtpUserPassword = (useWdsMtpServer == true) ? defaultSmtpUserPassword : SmtpUserPassword;
-                bool smtpSSlSetting = (useWdsMtpServer == true) ? defaultSmtpServerRequiresSSL : SmtpServerRequiresSSL;
-                bool smtpAuthSetting = (useWdsMtpServer == true) ? defaultSmtpServerRequiresAuth : SmtpServerRequiresAuth;
+                string smtpServerName = (useWDSMTPServer == true) ? defaultSmtpServerName : SmtpServerName;
+                ushort smtpServerPort = (useWDSMTPServer == true) ? defaultSmtpServerPort : SmtpServerPort;
+                string smtpUserName = (useWDSMTPServer == true) ? defaultSmtpUserName : SmtpUserName;
+                string smtpUserPassword = (useWDSMTPServer == true) ? defaultSmtpUserPassword : SmtpUserPassword;
+                bool smtpSSlSetting = (useWDSMTPServer == true) ? defaultSmtpServerRequiresSSL : SmtpServerRequiresSSL;
+                bool smtpAuthSetting = (useWDSMTPServer == true) ? defaultSmtpServerRequiresAuth : SmtpServerRequiresAuth;
 
                 // Both addresses are checked before MailMessage is built, so an empty address is
                 // logged as a warning and returns false instead of raising an exception.

@@ -58,7 +58,7 @@ namespace PelvaRen
 
 		private static LinkStatusType[] LinkStatus = null;
 
-        protected object monitorTimerLock = new object();
+        protected object networkEventLock = new object();
 
 		// Raw CIM data.
         private static Win32_NetworkAdapter networkAdapterList = null;
@@ -129,7 +129,7 @@ namespace PelvaRen
 		//	Ethernet Status Event from Wmi. It checks networking status and raise alert if any network connection is disconnected.
         protected virtual void NetworkEventHandler(ManagementBaseObject eventArg)
 		{
-            lock (this.monitorTimerLock)
+            lock (this.networkEventLock)
             {
                 bool alertCleared = false;
                 bool alertRaised = false;

@@ -524,7 +524,7 @@ namespace PelvaRen
             }
         }
 
-        private StorageStatusEventType IsOurEvent(ManagementBaseObject evt)
+        private StorageStatusEventType GetEventType(ManagementBaseObject evt)
         {
             string classname = Base.GetStringVal(evt, "SourceClassName");
             if (classname == string.Empty)
@@ -549,7 +549,7 @@ namespace PelvaRen
             var evt = args.NewEvent;
 
             StorageStatusEventType esrc = StorageStatusEventType.EventTypeNone;
-            esrc = IsOurEvent(evt);
+            esrc = GetEventType(evt);
 
             if (esrc != StorageStatusEventType.EventTypeNone)
             {
