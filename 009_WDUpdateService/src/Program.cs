@@ -33,13 +33,13 @@ namespace WDUpdateService
              {
                    Console.WriteLine("Update Service Host");
 
-                   // Step 2 Create a ServiceHost instance
+                   // Create a ServiceHost instance
                    using (ServiceHost serviceHost = new ServiceHost(typeof(UpdateService)))
                       {
-                      // Step 4 Open the serviceHost to start listening for messages.
+                      // Open the serviceHost to start listening for messages.
                       serviceHost.Open();
 
-                            // Step 5 Start the threaded timer for auto updates.
+                            // Start the threaded timer for auto updates.
                             AutoUpdateWorker worker = new AutoUpdateWorker();
                             // Kept so NotifyAutoUpdateSettingsChange reaches it.
                             consoleWorker = worker;
@@ -51,7 +51,7 @@ namespace WDUpdateService
                             // then stopped before the host closes, matching OnStop.
                             Console.ReadLine();
 
-                            // Step 6 Close down timer and service.
+                            // Close down timer and service.
                             worker.Stop();
                             serviceHost.Close();
                     }

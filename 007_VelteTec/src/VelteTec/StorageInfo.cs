@@ -502,7 +502,6 @@ namespace VelteTec
                 bootStorageInfo.PhysicalDiskList = new List<PhysicalDiskInfo>();
                 // empty vdObjectId means the Virtual Disk is actually not associated with Storage Pool
                 // so instead of query, direct pointer to _physicalDiskCimList - get the first PD.
-                // see WOPR45522917 for more info.
                 if(string.IsNullOrEmpty(vdObjectId))
                 {
                     Log.Error("scenario that could happen with disk import, retrieve all the disks from _physicalDiskCimList instead of via Associaiton Table");
@@ -848,9 +847,8 @@ namespace VelteTec
                 _storagePoolCimList = NORVENOR_StoragePool.GetInstance();
                 _storagePoolCimList.Load();
 
-                //30) Prepare NORVENOR_StorageSubsystem, in order to get :
-                // 30-10) JBOD Mode Information
-                // 30-20) JBOD Mode on/off
+                // Prepare NORVENOR_StorageSubsystem, in order to get the JBOD mode information
+                // and whether JBOD mode is on or off.
                 
                 NORVENOR_StorageSubsystem ssInstance = NORVENOR_StorageSubsystem.GetInstance();
                 ssInstance.Load();
