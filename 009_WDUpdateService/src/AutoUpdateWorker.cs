@@ -93,9 +93,9 @@ namespace WDUpdateService
                     autoInstallTimer = new Timer(callback, null, waittime, new TimeSpan(0));
                 }
                 
-                DateTime bootUp = now + waittime;
-                Log.Info("Auto Update Timer SET - Next Check in {0} at {1}", waittime.ToString(), bootUp.ToString());
-                SystemProperties.SetNextUpdateTime(bootUp);
+                DateTime nextUpdateTime = now + waittime;
+                Log.Info("Auto Update Timer SET - Next Check in {0} at {1}", waittime.ToString(), nextUpdateTime.ToString());
+                SystemProperties.SetNextUpdateTime(nextUpdateTime);
             }
         }
 

@@ -1783,7 +1783,7 @@ namespace WDUpdateService
         private static bool StartUninstaller(string productcode, string filename, string dest, UpgradeSetItem item, UpgradeSet upgradeSet)
         {
             item.UninstallComplete = true;
-            string newProdCode_filename = productcode + " - " + filename;
+            string productCodeAndFilename = productcode + " - " + filename;
             string path = dest + "\\" + filename;
             int result = ExecuteCompanionScript(path, preUninstBatSuf);
             if (result != 0)
@@ -1835,7 +1835,7 @@ namespace WDUpdateService
                                 break;
                             default:
                                 item.UninstallComplete = false;
-                                item.ResultString = string.Format("Uninstalling {0} failed; error:{1}", newProdCode_filename, exeProcess.ExitCode);
+                                item.ResultString = string.Format("Uninstalling {0} failed; error:{1}", productCodeAndFilename, exeProcess.ExitCode);
                                 item.Result = UpdateResult.UninstallingExistingComponentAborted;
                                 Log.Warning(item.ResultString);
                                 break;
@@ -1845,7 +1845,7 @@ namespace WDUpdateService
                 catch (System.SystemException e)
                 {
                     item.UninstallComplete = false;
-                    item.ResultString = string.Format("StartUninstaller id:{0} Exception: {1}", newProdCode_filename, e.Message);
+                    item.ResultString = string.Format("StartUninstaller id:{0} Exception: {1}", productCodeAndFilename, e.Message);
                     item.Result = UpdateResult.UninstallingExistingComponentAborted;
                 }
             }
