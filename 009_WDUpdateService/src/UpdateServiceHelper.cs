@@ -1460,8 +1460,7 @@ namespace WDUpdateService
                             {
                                 if (fullpath.EndsWith(msiExt))
                                 {
-                                    string upgradecode = file.UpgradeCode;
-                                    if (!ProcessComponentMsiFile(fullpath, filename, upgradecode, dest, item, upgradeSet))
+                                    if (!ProcessComponentMsiFile(fullpath, filename, file.UpgradeCode, dest, item, upgradeSet))
                                     {
                                         break;
                                     }
@@ -2453,8 +2452,7 @@ namespace WDUpdateService
                                 //make sure we don't look beyond the component element
                                 if (inner.NodeType == XmlNodeType.Element)
                                 {
-                                    string nodename = inner.Name; 
-                                    if (nodename == "component")
+                                    if (inner.Name == "component")
                                     {
                                         break;
                                     }
