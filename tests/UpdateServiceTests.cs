@@ -175,6 +175,21 @@ namespace Sentinel.Tests
             fixture.Reset();
         }
 
+        /// <summary>
+        /// A zipped component package: its script (id in lower case, .sh) and a manifest naming the files given.
+        /// </summary>
+        private string Package(string id, string script, string files)
+        {
+            string package = Path.Combine(fixture.Root, id);
+            Directory.CreateDirectory(package);
+            System.IO.File.WriteAllText(Path.Combine(package, id.ToLowerInvariant() + ".sh"), script);
+            System.IO.File.WriteAllText(Path.Combine(package, id + ".xml"),
+                "<Release><Id>" + id + "</Id><Name>" + id + "</Name><Version>1.0.0.0</Version><Files>" + files + "</Files></Release>");
+            string zip = Path.Combine(fixture.Root, id + ".zip");
+            ZipFile.CreateFromDirectory(package, zip);
+            return zip;
+        }
+
         [Fact]
         public void GetAvailableComponentsListsTheServersComponentsAndRaisesUpdateAvailable()
         {
@@ -228,15 +243,9 @@ namespace Sentinel.Tests
             string empty = Path.Combine(fixture.Root, "empty");
             Directory.CreateDirectory(empty);
             // A component whose earlier version fails to uninstall.
-            string package = Path.Combine(fixture.Root, "reinstall");
-            Directory.CreateDirectory(package);
-            System.IO.File.WriteAllText(Path.Combine(package, "tool.sh"), "exit 0\n");
-            System.IO.File.WriteAllText(Path.Combine(package, "Tool.xml"),
-                "<Release><Id>Tool</Id><Name>Tool</Name><Version>1.0.0.0</Version><Files><File><FileName>tool.sh</FileName><Index>1</Index>" +
-                "<UninstallFileName>/bin/false</UninstallFileName><UninstallArgs>%file%</UninstallArgs>" +
-                "<InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File></Files></Release>");
-            string zip = Path.Combine(fixture.Root, "Tool.zip");
-            ZipFile.CreateFromDirectory(package, zip);
+            string zip = Package("Tool", "exit 0\n",
+                "<File><FileName>tool.sh</FileName><Index>1</Index><UninstallFileName>/bin/false</UninstallFileName><UninstallArgs>%file%</UninstallArgs>" +
+                "<InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File>");
             using (UpdateClient client = new UpdateClient())
             {
                 client.Service.UpdateFromFile(empty, false);
@@ -266,16 +275,9 @@ namespace Sentinel.Tests
         public void CancelStopsARunningUpdate()
         {
             // A package of two slow files: the cancel is seen before the second one.
-            string package = Path.Combine(fixture.Root, "slow");
-            Directory.CreateDirectory(package);
-            System.IO.File.WriteAllText(Path.Combine(package, "slow.sh"), "sleep 2\n");
-            System.IO.File.WriteAllText(Path.Combine(package, "Slow.xml"),
-                "<Release><Id>Slow</Id><Name>Slow</Name><Version>1.0.0.0</Version><Files>" +
+            string zip = Package("Slow", "sleep 2\n",
                 "<File><FileName>slow.sh</FileName><Index>1</Index><InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File>" +
-                "<File><FileName>slow.sh</FileName><Index>2</Index><InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File>" +
-                "</Files></Release>");
-            string zip = Path.Combine(fixture.Root, "Slow.zip");
-            ZipFile.CreateFromDirectory(package, zip);
+                "<File><FileName>slow.sh</FileName><Index>2</Index><InstallFileName>/bin/sh</InstallFileName><InstallArgs>%file%</InstallArgs></File>");
 
             using (UpdateClient client = new UpdateClient())
             using (UpdateClient other = new UpdateClient())
