@@ -354,11 +354,14 @@ namespace BSSDashboard
         }
 
         /// <summary>
-        /// The dialog may have changed these drive values outside this object, so listeners are
-        /// told to read them again.
+        /// The dialog may have changed these drive values outside this object, so consent and
+        /// state are read again from the disk and listeners are told to read them again.
         /// </summary>
         private void UpdateProperties()
         {
+            PhysicalDiskCimElement disk = new PhysicalDiskCimElement(NORVENOR_PhysicalDisk.GetPDByUniqueId(UniqueId));
+            _ConsentToUse = disk.ConsentToUse;
+            _RequestedState = disk.RequestedState;
             OnPropertyChanged("DedicatedSpare");
             OnPropertyChanged("ConsentToUse");
             OnPropertyChanged("RequestedState");
