@@ -299,9 +299,8 @@ namespace BSSDashboard
         {
             get
             {
-                // Enablement looks only at the unfiltered list. A filter that shows no rows still
-                // leaves the button enabled if any alerts exist.
-                if (AlertItems != null && AlertItems.Count > 0)
+                // Save writes the selected alert, so the button needs alerts and a selection.
+                if (AlertItems != null && AlertItems.Count > 0 && SelectedAlert != null)
                 {
                     return true;
                 }
@@ -361,7 +360,7 @@ namespace BSSDashboard
                         "SystemAlertsDialogViewModel.OnDeleteCommand - delete all", "Unable to delete all alerts");
                 }
             }
-            else
+            else if (SelectedAlert != null)
             {
                 if (!App.AlertInfo.RemoveAlert(SelectedAlert.AlertId))
                 {
@@ -434,7 +433,7 @@ namespace BSSDashboard
         {
             get
             {
-                if (AlertItems != null && AlertItems.Count > 0)
+                if (AlertItems != null && AlertItems.Count > 0 && SelectedAlert != null)
                 {
                     return true;
                 }
@@ -447,13 +446,13 @@ namespace BSSDashboard
 
         /// <summary>
         /// The label shows Ignore for an Unresolved alert and Activate for every other state. With
-        /// no alerts it falls back to Ignore.
+        /// no alerts, or none selected, it falls back to Ignore.
         /// </summary>
         public string ActionText
         {
             get
             {
-                if (AlertItems != null && AlertItems.Count > 0)
+                if (AlertItems != null && AlertItems.Count > 0 && SelectedAlert != null)
                 {
                     if (SelectedAlert.ResolutionState == AlertResolutionType.Unresolved)
                     {
