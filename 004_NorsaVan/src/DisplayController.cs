@@ -31,8 +31,16 @@ namespace NorsaVan
         public DisplayController()
         {
             lcdLock = new object();
-            lcd = new DnLcd();
-            if (!lcd.Initialize())
+            try
+            {
+                lcd = new DnLcd();
+            }
+            catch (SystemException e)
+            {
+                // Without a driver lcd stays null; every LCD call below checks for that.
+                Log.Except(e.Message);
+            }
+            if (null == lcd || !lcd.Initialize())
             {
                 // Unable to initialize LCD
                 Log.Error("Failed to initialize LCD");
