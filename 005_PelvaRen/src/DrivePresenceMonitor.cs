@@ -283,7 +283,8 @@ namespace PelvaRen
             base.Stop();
 
             // The bay wait is cancelled before the handle is closed so the monitor thread returns
-            // from HWWaitForDriveBayChange and Join can finish.
+            // from HWWaitForDriveBayChange and Join can finish. Join waits outside the lock,
+            // which the monitor thread takes when it reports a change.
             lock (_eventTimerLock)
             {
                 if (_portMonitorThread != null)
@@ -294,7 +295,6 @@ namespace PelvaRen
                         WDHWLib.HWCloseHandle(_hwlib);
                         _hwlib = IntPtr.Zero;
                     }
-                    _portMonitorThread.Join();
                 }
 
                 if (_eventTimer != null)
@@ -302,6 +302,11 @@ namespace PelvaRen
                     _eventTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     _eventTimer = null;
                 }
+            }
+
+            if (_portMonitorThread != null)
+            {
+                _portMonitorThread.Join();
             }
         }
 
