@@ -235,6 +235,22 @@ namespace Sentinel.Tests
                 Assert.False(client.Service.IsUpdateRunning());
                 Assert.Equal(string.Empty, Lib.Registry.GetString("SoftwareUpdate", "CurrentUpdateSetPath", null));
             }
+
+            // A replace whose copy fails leaves the identity file free for a load on another thread.
+            bool replaced = true;
+            ManualResetEventSlim copied = new ManualResetEventSlim(), loaded = new ManualResetEventSlim();
+            Lib.Registry.SetString("", "Version", "");
+            new Thread(() =>
+            {
+                replaced = Svc.SystemProperties.ReplaceProductIdentity(Path.Combine(fixture.Root, "gone.xml"), fixture.IdentityFile);
+                copied.Set();
+                loaded.Wait();
+            }).Start();
+            copied.Wait();
+            Svc.SystemProperties.LoadProductIdentity();
+            loaded.Set();
+            Assert.False(replaced);
+            Assert.Equal("1.1.0.0", Lib.Registry.GetString("", "Version", null));
         }
 
         [Fact]

@@ -700,12 +700,18 @@ namespace WDUpdateService
                         if (identityFileMutex.WaitOne(10000))
                         {
                             Log.Info("ReplaceProductIdentity: copying identity file {0} to {1}.", newid, oldid);
-                            // Clears read-only and other attributes on the destination, because
-                            // File.Copy with overwrite fails on a read-only target.
-                            System.IO.File.SetAttributes(oldid, System.IO.FileAttributes.Normal);
-                            System.IO.File.Copy(newid, oldid, true);
-                            bChanged = true;
-                            identityFileMutex.ReleaseMutex();
+                            try
+                            {
+                                // Clears read-only and other attributes on the destination, because
+                                // File.Copy with overwrite fails on a read-only target.
+                                System.IO.File.SetAttributes(oldid, System.IO.FileAttributes.Normal);
+                                System.IO.File.Copy(newid, oldid, true);
+                                bChanged = true;
+                            }
+                            finally
+                            {
+                                identityFileMutex.ReleaseMutex();
+                            }
                         }
                         else
                         {
